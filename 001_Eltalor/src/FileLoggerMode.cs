@@ -1,0 +1,11 @@
+using System.Timers;
+
+namespace Eltalor
+{
+    public enum FileLoggerMode
+    {
+        Cyclic,
+        New,
+        Append,
+    }
+}

@@ -1,0 +1,12 @@
+namespace Eltalor
+{
+    public enum NoticeGroup
+    {
+        None,
+        General,
+        Warning,
+        Error,
+        Statistic,
+        Config,
+    }
+}

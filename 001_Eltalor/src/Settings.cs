@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Xml.Serialization;
+using System.Windows.Forms;
+using System.Runtime.Serialization.Formatters.Soap;
+using System.Runtime.Serialization.Formatters.Binary;
+
+
+namespace Eltalor
+{
+    public sealed class Settings
+    {
+        /// <summary>
+        /// Create a Settings object.
+        /// </summary>
+        public Settings()
+            : this(false)
+        { }
+
+        /// <summary>
+        /// Create a Settings object.
+        /// </summary>
+        internal Settings(bool global)
+        {
+            SettingsPath = "settings.xml";
+            this.Format = SettingsFormat.SOAP;
+            this.mGlobal = global;
+        }
+
+        /// <summary>
+        /// Destructor.
+        /// </summary>
+        ~Settings()
+        {
+            if (this.mGlobal)
+                Persist();
+        }
+
+        /// <summary>
+        /// Path to settings file.
+        /// </summary>
+        public string SettingsPath { get; set; }
+
+        /// <summary>
+        /// Settings file format.
+        /// </summary>
+        public SettingsFormat Format { get; set; }
+
+        /// <summary>
+        /// Save a persistable class instance.
+        /// </summary>
+        /// <param name="name">Name to save under.</param>
+        /// <param name="obj">Object to save.</param>
+        public void Save(string name, object obj)
+        {
+            AnalyseSaveObject(name, obj);
+        }
+
+        [Serializable]
+        public class NameValPair
+        {
+            public string Name { get; set; }
+            public object Value { get; set; }
+
+            public NameValPair()
+            {
+                this.Name = "";
+                this.Value = null;
+            }
+            public NameValPair(string name)
+            {
+                this.Name = name;
+            }
+        }
+
+        private void AnalyseSaveObject(string name, object obj)
+        {
+            Type type = obj.GetType();
+            object[] tAttribs = type.GetCustomAttributes(typeof(PersistableAttribute), false);
+            bool persistType = tAttribs.Length > 0;
+
+            System.Reflection.PropertyInfo[] props = obj.GetType().GetProperties();
+            for (int i = 0; i < props.Length; ++i)
+            {
+                string fname = GetName(name, obj, props[i].Name);
+                object[] attribs = props[i].GetCustomAttributes(typeof(PersistableAttribute), false);
+
+                if (persistType && attribs.Length == 0)
+                    attribs = new object[1];
+
+                for (int j = 0; j < attribs.Length; ++j)
+                    AddToTables(fname, props[i].GetValue(obj, new object[0]));
+            }
+
+            System.Reflection.FieldInfo[] fields = obj.GetType().GetFields();
+            for (int i = 0; i < fields.Length; ++i)
+            {
+                string fname = GetName(name, obj, fields[i].Name);
+                object[] attribs = fields[i].GetCustomAttributes(typeof(PersistableAttribute), false);
+
+                if (persistType && attribs.Length == 0)
+                    attribs = new object[1];
+
+                for (int j = 0; j < attribs.Length; ++j)
+                    AddToTables(fname, fields[i].GetValue(obj));
+            }
+        }
+
+        private void AddToTables(string fname, object val)
+        {
+            if (!mHashTable.ContainsKey(fname))
+            {
+                mSettings.Add(new NameValPair(fname));
+                mHashTable.Add(fname, mSettings[mSettings.Count - 1]);
+            }
+            mHashTable[fname].Value = val;
+        }
+
+        public void Load(string name, object obj)
+        {
+            Type type = obj.GetType();
+            object[] atribs = type.GetCustomAttributes(typeof(PersistableAttribute), false);
+            bool persistType = atribs.Length > 0;
+
+            System.Reflection.PropertyInfo[] props = obj.GetType().GetProperties();
+            for (int i = 0; i < props.Length; ++i)
+            {
+                string fname = GetName(name, obj, props[i].Name);
+                object[] attribs = props[i].GetCustomAttributes(typeof(PersistableAttribute), false);
+
+                if (persistType && attribs.Length == 0)
+                    attribs = new object[1];
+
+                for (int j = 0; j < attribs.Length; ++j)
+                    if (mHashTable.ContainsKey(fname))
+                        props[i].SetValue(obj, mHashTable[fname].Value, new object[0]);
+            }
+
+            System.Reflection.FieldInfo[] fields = obj.GetType().GetFields();
+            for (int i = 0; i < fields.Length; ++i)
+            {
+                string fname = GetName(name, obj, fields[i].Name);
+                object[] attribs = fields[i].GetCustomAttributes(typeof(PersistableAttribute), false);
+
+                if (persistType && attribs.Length == 0)
+                    attribs = new object[1];
+
+                for (int j = 0; j < attribs.Length; ++j)
+                    if (mHashTable.ContainsKey(fname))
+                    {
+                        try
+                        {
+                            fields[i].SetValue(obj, mHashTable[fname].Value);
+                        }
+                        catch (Exception){ }
+                    }
+            }
+        }
+
+        /// <summary>
+        /// Read settings into memory.
+        /// </summary>
+        public void Fill()
+        {
+            Fill(SettingsPath);
+        }
+
+        /// <summary>
+        /// Read settings from a specified file into memory.
+        /// </summary>
+        /// <param name="filename">Path to settings file.</param>
+        public void Fill(string filename)
+        {
+            mHashTable.Clear();
+            mSettings.Clear();
+
+            System.IO.FileStream fileStream = null;
+            try
+            {
+                fileStream = new System.IO.FileStream(filename, System.IO.FileMode.OpenOrCreate);
+            }
+            catch (Exception exception)
+            {
+                MessageBox.Show(exception.Message);
+            }
+
+            if (fileStream != null)
+            {
+                IFormatter formatter = CreateFormatter();
+
+                try
+                {
+                    NameValPair[] nvPairs;
+                    if (this.Format == SettingsFormat.Xml)
+                        nvPairs = (NameValPair[])new XmlSerializer(typeof(NameValPair[])).Deserialize(System.Xml.XmlReader.Create(fileStream));
+                    else
+                        nvPairs = (NameValPair[])formatter.Deserialize(fileStream);
+
+                    if (nvPairs != null)
+                        for (int i = 0; i < nvPairs.Length; ++i)
+                            AddToTables(nvPairs[i].Name, nvPairs[i].Value);
+                }
+                catch (Exception)
+                {
+                    mSettings.Clear();
+                    mHashTable.Clear();
+                }
+
+                fileStream.Flush();
+                fileStream.Close();
+            }
+        }
+
+        /// <summary>
+        /// Write current settings to file specified in settings path.
+        /// </summary>
+        public void Persist()
+        {
+            Persist(SettingsPath);
+        }
+
+        /// <summary>
+        /// Persist settings to a specified file.
+        /// </summary>
+        /// <param name="filename">Path to settings file</param>
+        public void Persist(string filename)
+        {
+            System.IO.FileStream fileStream = new System.IO.FileStream(filename, System.IO.FileMode.Create);
+            if (fileStream != null)
+            {
+                if (this.Format == SettingsFormat.Xml)
+                {
+                    XmlSerializer serializer = new XmlSerializer(typeof(NameValPair[]));                    
+                    serializer.Serialize(fileStream, mSettings.ToArray());
+                }
+                else
+                {
+                    IFormatter formatter = CreateFormatter();
+                    formatter.Serialize(fileStream, mSettings.ToArray());
+                }
+
+                fileStream.Flush();
+                fileStream.Close();
+            }
+        }
+
+        private IFormatter CreateFormatter()
+        {
+            switch (Format)
+            {
+                case SettingsFormat.SOAP:
+                    return new SoapFormatter()
+                    {
+                        TypeFormat = System.Runtime.Serialization.Formatters.FormatterTypeStyle.XsdString,
+                        FilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low,
+                        AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple
+                    };
+                case SettingsFormat.Binary:
+                    return new BinaryFormatter();
+                case SettingsFormat.Ini:
+                    throw new NotImplementedException();
+            }
+            return null;
+        }
+
+        private string GetName(string name, object obj, string pname)
+        {
+            return name + "."+obj.GetType().Name + (pname != "" ? "." + pname : "");
+        }
+
+        List<NameValPair> mSettings = new List<NameValPair>();
+        Dictionary<string, NameValPair> mHashTable = new Dictionary<string, NameValPair>();
+        bool mGlobal;
+    }
+}

@@ -1,0 +1,10 @@
+namespace Eltalor
+{
+    public enum SettingsFormat
+    {
+        Binary,
+        SOAP,
+        Xml,
+        Ini,
+    }
+}

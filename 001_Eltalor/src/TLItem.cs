@@ -1,0 +1,10 @@
+using System.Timers;
+
+namespace Eltalor
+{
+    public enum TLItem
+    {
+        Separator,
+        Blank,
+    }
+}

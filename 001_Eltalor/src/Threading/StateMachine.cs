@@ -1,0 +1,14 @@
+namespace Eltalor.Threading
+{
+    /// <summary>
+    /// Our delegate that will return the next state.
+    /// </summary>
+    public delegate int StateMachineCoreDelegate(StateMachine data, int state, SubState substate);
+
+    public enum SubState
+    {
+        Entry,
+        Body,
+        Exit
+    }
+}
