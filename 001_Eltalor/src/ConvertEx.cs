@@ -59,7 +59,7 @@ namespace Eltalor
         /// <summary>
         /// Each char must be below 256, or Convert.ToByte throws OverflowException.
         /// </summary>
-        public static byte[] ToByteArray(string ascii)
+        public static byte[] ToByteArray(this string ascii)
         {
             byte[] dest = new byte[ascii.Length];
 
@@ -73,7 +73,7 @@ namespace Eltalor
         /// The cast keeps only the low byte of each char, so characters of 256 and above are
         /// silently truncated.
         /// </summary>
-        public static byte[] ToByteArray(char[] chars)
+        public static byte[] ToByteArray(this char[] chars)
         {
             byte[] dest = new byte[chars.Length];
 

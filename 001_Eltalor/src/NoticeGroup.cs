@@ -8,5 +8,6 @@ namespace Eltalor
         Error,
         Statistic,
         Config,
+        Failure,
     }
 }

@@ -208,7 +208,6 @@ namespace Eltalor
                     mHashTable.Clear();
                 }
 
-                fileStream.Flush();
                 fileStream.Close();
             }
         }

@@ -1,6 +1,5 @@
 using Eltalor.IO;
 using Eltalor.Data;
-using Eltalor.Data.XPath;
 using Eltalor.Threading;
 
 namespace Eltalor.Boot

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Eltalor.Text;
+using Timeout = Eltalor.Threading.Timeout;
 
 namespace Eltalor.IO
 {

@@ -159,7 +159,12 @@ namespace Eltalor.Threading
             DeviceTimeout,
             DeviceError,
             DeviceUknown,
-            UserCancel
+            UserCancel,
+            NoCancel = NoCancelReason,
+            Owner = UserCancel,
+            Critical = DeviceError,
+            Others = DeviceTimeout,
+            Retry = DeviceUknown
         };
 
         //--------------------------------------------

@@ -9,6 +9,11 @@ namespace Eltalor.Threading
     {
         Entry,
         Body,
-        Exit
+        Exit,
+        Begin = Entry,
+        Enter = Entry,
+        Execute = Body,
+        Running = Body,
+        End = Exit
     }
 }

@@ -8,6 +8,7 @@ using Eltalor.Threading;
 using Eltalor.IO;
 using System.Windows.Forms;
 using System.Threading;
+using Timeout = Eltalor.Threading.Timeout;
 
 #region SuppressMessages
 [assembly: SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Scope = "member", Target = "Eltalor.Boot.Protocols.LegacyDSPes.Protocol.#ProtocolStateMachine(Eltalor.Threading.StateMachine,Eltalor.Threading.SubState)")]

@@ -3,7 +3,6 @@ using System.Linq;
 using System.IO;
 using Eltalor.IO;
 using Eltalor.Threading;
-using Eltalor.Encoding;
 using System.IO.Ports;
 using System.Windows.Forms;
 using System.Diagnostics;

@@ -11,7 +11,9 @@ namespace Eltalor.Data.B2050
         LSB,
         USB,
         AFSK,
-        CW
+        CW,
+        FM,
+        CwAsk
     }
 
     public enum Power
@@ -27,6 +29,10 @@ namespace Eltalor.Data.B2050
         International,
         CCIR,
         OEM,
-        RFDS
+        RFDS,
+        Off = None,
+        Std,
+        FleetCall,
+        Silent
     }
 }
