@@ -83,10 +83,11 @@ namespace Eltalor.IO.Devices
                     }
                     matches++;
                 }
-                // Unmatched lines are still reported, so listeners see every CR-terminated line.
+                // Unmatched lines are still reported with their text, so listeners see every
+                // CR-terminated line.
                 if (matches == 0 && _2019Receive != null)
                 {
-                    _2019Receive(this, B2019DataType.Unknown, encoder.GetBytes(out_str));
+                    _2019Receive(this, B2019DataType.Unknown, encoder.GetBytes(str));
                 }
                 // The buffer is cleared only on CR; LF and other characters stay in the next
                 // line's text.
@@ -120,8 +121,8 @@ namespace Eltalor.IO.Devices
                     case 8:
                     case 9:
                     case 10:
-                        // For 10 this sends the two characters "10", not one.
-                        str = idx.ToString();
+                        // One key each: 10 is the '0' key, below the ')' that turns it off.
+                        str = (idx % 10).ToString();
                         break;
                     case 11:
                         str = "-";

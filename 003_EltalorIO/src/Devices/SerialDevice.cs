@@ -53,7 +53,7 @@ namespace Eltalor.IO.Devices
                 writer.Dispose();
             if (port != null)
             {
-                reader = new IOStreamQuerier(port);
+                reader = new IOStreamQuerier(port) { QueryTimeout = queryTimeout, InterTimeout = interTimeout };
                 writer = new IOStreamWriter(port);
                 reader.Timeout += new EventHandler(reader_Timeout);
             }
@@ -68,16 +68,19 @@ namespace Eltalor.IO.Devices
 
         #region IIOQuerier Members
 
+        // Kept here as well, so values set before a port exists apply to the reader SetPort makes.
+        int queryTimeout = Timeout.Infinite, interTimeout;
+
         public int QueryTimeout
         {
-            get { return reader.QueryTimeout; }
-            set { reader.QueryTimeout = value; }
+            get { return queryTimeout; }
+            set { queryTimeout = value; if (reader != null) reader.QueryTimeout = value; }
         }
 
         public int InterTimeout
         {
-            get { return reader.InterTimeout; }
-            set { reader.InterTimeout = value; }
+            get { return interTimeout; }
+            set { interTimeout = value; if (reader != null) reader.InterTimeout = value; }
         }
 
         #endregion
@@ -151,10 +154,11 @@ namespace Eltalor.IO.Devices
             get { return reader.IOStream; }
         }
 
-        /// <summary>
-        /// This value is kept separately and is not passed on to the internal reader.
-        /// </summary>
-        public LineEnd ReadTerminator { get; set; }
+        public LineEnd ReadTerminator
+        {
+            get { return reader.ReadTerminator; }
+            set { reader.ReadTerminator = value; }
+        }
 
         public string Read(int count)
         {
