@@ -90,6 +90,7 @@ namespace Eltalor.Boot.Protocols
         private long now;
 
         private byte[] data = new byte[512];
+        private byte[] footer = new byte[] { (byte)'G', (byte)'M', (byte)'H', (byte)'!' };
 
         #region IProtocol Implementation
 
@@ -121,6 +122,7 @@ namespace Eltalor.Boot.Protocols
 
             codeSize = 0;
             dataCnt = 0;
+            totalSize = 0;
 
             sm.Reset((int)State.Initialise);
             sectionIdx = -1;
@@ -184,8 +186,9 @@ namespace Eltalor.Boot.Protocols
                 }
             }
 
-            //if something happened at core loading, loader should cancel.
-            if (signal.CancelReason != MonitoredWorker.WorkerCancelReasons.NoCancel)
+            //if something happened at core loading, loader should cancel; the user's own cancel
+            //(Owner) always stops.
+            if (signal.CancelReason != MonitoredWorker.WorkerCancelReasons.NoCancel && signal.CancelReason != MonitoredWorker.WorkerCancelReasons.Owner)
                 switch ((State)sm.CurrentState)
                 {
                     case State.SendHeader:
@@ -608,17 +611,20 @@ namespace Eltalor.Boot.Protocols
                                 case SendState.Send:
                                     length = this.src.Read(data, 0, BLOCK_SIZE);
                                     sp.Write(data, 0, length);
+                                    // Application data ending 1 to 3 bytes short of a whole block
+                                    // fills it with the first footer bytes; Footer sends the rest.
+                                    sp.Write(footer, 0, BLOCK_SIZE - length);
 
                                     sendstate = SendState.Wait;
                                     break;
                                 case SendState.Footer:
-                                    byte[] footer = new byte[] { (byte)'G', (byte)'M', (byte)'H', (byte)'!' };
-                                    // Zero bytes fill the last block up to codeSize * BLOCK_SIZE;
-                                    // the 8 header and footer bytes are counted in codeSize.
-                                    byte[] pad = new byte[codeSize * BLOCK_SIZE - this.src.Length];
+                                    int sent = (codeSize - 1) * BLOCK_SIZE - 4 - (int)this.src.Seek(0, SeekOrigin.Current);
+                                    // Zero bytes fill the last block up to codeSize * BLOCK_SIZE,
+                                    // less the 4 length and 4 footer bytes codeSize also counts.
+                                    byte[] pad = new byte[codeSize * BLOCK_SIZE - this.src.Length - 8];
                                     length = this.src.Read(data, 0, BLOCK_SIZE);
                                     sp.Write(data, 0, length);
-                                    sp.Write(footer, 0, 4);
+                                    sp.Write(footer, sent, 4 - sent);
                                     sp.Write(pad, 0, pad.Length);
                                     sendstate = SendState.Wait;
                                     break;
