@@ -312,7 +312,7 @@ namespace Eltalor.IO.Devices
             block_size = (block_size > 1000) ? 1000 : block_size;
             // Sends 1000-byte blocks while the last block was full. Data up to 1000 bytes goes as
             // one block; 2500 bytes go as 1000+1000+500.
-            while (block_size == 1000)
+            do
             {
                 block_size = data.Length - step * 1000;
                 block_size = (block_size > 1000) ? 1000 : block_size;
@@ -325,7 +325,7 @@ namespace Eltalor.IO.Devices
                 Thread.Sleep(300);
                 cur_count += block_size;
                 step++;
-            }
+            } while (block_size == 1000);
             if (update != null)
             {
                 update(cur_count, cur_count);
