@@ -127,8 +127,8 @@ namespace Eltalor
 
             if (max > 0)
             {
-                if (consoleArgumentsType.Values[consoleArgumentsType.Count - 1] != ArgumentType.CompulsoryMany ||
-                    consoleArgumentsType.Values[consoleArgumentsType.Count - 1] != ArgumentType.OptionalMany)
+                if (consoleArgumentsType.Values[consoleArgumentsType.Count - 1] == ArgumentType.CompulsoryMany ||
+                    consoleArgumentsType.Values[consoleArgumentsType.Count - 1] == ArgumentType.OptionalMany)
                 {
                     max = 9999999;
                 }

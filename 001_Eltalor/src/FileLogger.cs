@@ -77,10 +77,11 @@ namespace Eltalor
         }
 
         /// <summary>
-        /// The file is never closed here; it stays open until the stream is finalised.
+        /// Closes the writer and with it the file.
         /// </summary>
         public void Dispose()
         {
+            this.writer.Close();
         }
         #endregion
 

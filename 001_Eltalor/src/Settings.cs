@@ -194,7 +194,14 @@ namespace Eltalor
                 {
                     NameValPair[] nvPairs;
                     if (this.Format == SettingsFormat.Xml)
-                        nvPairs = (NameValPair[])new XmlSerializer(typeof(NameValPair[])).Deserialize(System.Xml.XmlReader.Create(fileStream));
+                    {
+                        // The value types listed by Persist build the same serializer.
+                        System.Xml.XmlReader reader = System.Xml.XmlReader.Create(fileStream);
+                        reader.MoveToContent();
+                        Type[] types = reader.GetAttribute("Types").Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries).Select(t => Type.GetType(t, true)).ToArray();
+                        reader.ReadStartElement("Settings");
+                        nvPairs = (NameValPair[])new XmlSerializer(typeof(NameValPair[]), types).Deserialize(reader);
+                    }
                     else
                         nvPairs = (NameValPair[])formatter.Deserialize(fileStream);
 
@@ -231,8 +238,16 @@ namespace Eltalor
             {
                 if (this.Format == SettingsFormat.Xml)
                 {
-                    XmlSerializer serializer = new XmlSerializer(typeof(NameValPair[]));                    
-                    serializer.Serialize(fileStream, mSettings.ToArray());
+                    // The serializer must know every value type; they are listed on the root
+                    // element so that Fill can build the same one.
+                    Type[] types = mSettings.Where(p => p.Value != null).Select(p => p.Value.GetType()).Distinct().ToArray();
+                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(fileStream);
+                    writer.WriteStartElement("Settings");
+                    writer.WriteAttributeString("Types", String.Join("|", types.Select(t => t.AssemblyQualifiedName)));
+                    XmlSerializer serializer = new XmlSerializer(typeof(NameValPair[]), types);
+                    serializer.Serialize(writer, mSettings.ToArray());
+                    writer.WriteEndElement();
+                    writer.Close();
                 }
                 else
                 {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Reflection;
+using Eltalor.Data;
 
 namespace Eltalor
 {
@@ -73,21 +74,21 @@ namespace Eltalor
             // A null field or property value throws here, since GetType is called on it.
             Type tp = node.GetType();
 
-            // We don't handle arrays, ignore value types
-            if (tp.IsValueType)
+            // We don't handle arrays, ignore value types; a string is written as a value too.
+            if (tp.IsValueType || node is string)
             {
                 WriteIndent(level);
-                // No separator is written between the type name and the Value attribute, and
-                // values are neither quoted nor escaped, so the output is not parsed as XML.
-                sw.WriteLine("<" + tp.Name + "Value=" + node.ToString() + " Type=" + tp.ToString() + "/>");
+                // Attribute values are quoted and escaped by XML.StringToField.
+                sw.WriteLine("<" + tp.Name + " Value=" + XML.StringToField(node.ToString()) + " Type=" + XML.StringToField(tp.ToString()) + "/>");
                 return;
             }
 
-            PropertyInfo[] properties = tp.GetProperties();
-            FieldInfo[] fields = tp.GetFields();
+            // Only instance members: static ones such as String.Empty would recurse for ever.
+            PropertyInfo[] properties = tp.GetProperties(BindingFlags.Public | BindingFlags.Instance);
+            FieldInfo[] fields = tp.GetFields(BindingFlags.Public | BindingFlags.Instance);
 
             WriteIndent(level);
-            sw.WriteLine("<" + tp.Name + "Type=" + tp.ToString() + ">");
+            sw.WriteLine("<" + tp.Name + " Type=" + XML.StringToField(tp.ToString()) + ">");
 
 
             for (int i = 0; i < fields.Length; i++)
@@ -109,7 +110,7 @@ namespace Eltalor
             }
 
             WriteIndent(level);
-            sw.WriteLine(">");
+            sw.WriteLine("</" + tp.Name + ">");
         }
 
         private void WriteIndent(int level)

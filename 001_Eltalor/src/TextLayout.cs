@@ -210,6 +210,10 @@ namespace Eltalor
         // Now wraps text, and can handle multiple lines.
         private string[] FormatString(int width, string str)
         {
+            // A column without a width (no window width given) is not wrapped or padded.
+            if (width < 1)
+                return str.Split(new char[] { '\n' });
+
             // An empty cell still yields one row of spaces so the column keeps its width.
             if (str == "")
             {
@@ -223,8 +227,8 @@ namespace Eltalor
             temp = StringExtender.ToStr(WordWrap(width, ch)).Split(new char[] { '\n' });
 
             // Each wrapped piece is padded to exactly width. A piece longer than width, left by
-            // WordWrap when a word had no space to break at, is cut once at width and the
-            // remainder goes on the next row.
+            // WordWrap when a word had no space to break at, is cut at width and the remainder
+            // goes round again as the next row.
             for (int i = 0; i < temp.Length; i++)
             {
                 if (temp[i].Length < width)
@@ -235,9 +239,8 @@ namespace Eltalor
                 else if (temp[i].Length > width)
                 {
                     linebuffer.Append(temp[i].Substring(0, width));
-                    linebuffer.Append('\n');
-                    linebuffer.Append(temp[i].Substring(width, temp[i].Length - width));
-                    linebuffer.Append(' ', width - (temp[i].Length-width));
+                    temp[i] = temp[i].Substring(width);
+                    i--;
                 }
                 else
                     linebuffer.Append(temp[i]);

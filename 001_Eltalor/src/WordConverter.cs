@@ -15,7 +15,7 @@ namespace Eltalor
 		{
 			byte carry = 1;
 			int val;
-			for ( int i = length - 1 ; i >= 0 ; i-- )
+			for ( int i = start + length - 1 ; i >= start ; i-- )
 			{
 				val = ( byte )( ~value[i] ) + carry;
 				// A carry only comes from a 0x00 byte: ~0x00 + 1 = 0x100.

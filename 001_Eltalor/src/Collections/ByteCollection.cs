@@ -425,17 +425,16 @@ namespace Eltalor.Collections
 
 			//find delimeter
 			int end = mStart;
-			// Walks whole-array indexes from mStart but stops at mLength, a count, so once mStart
-			// is above 0 the last bytes are not searched.
-			for (int i = mStart; i < mLength; i++)
+			// Walks whole-array indexes from mStart to the last live byte.
+			for (int i = mStart; i < mStart + mLength; i++)
 			{
 				end = i;
 				if (mData[i] == b)
 					break;
 			}
 
-			//make a new array and copy data.
-			if (end < mLength - 1)
+			//make a new array and copy data, only when the delimiter was found.
+			if (end < mStart + mLength && mData[end] == b)
 			{
 				result = Pull(end - mStart);
 			}

@@ -491,9 +491,11 @@ namespace Eltalor.Text
 
         protected int SubstInt(string num)
         {
-            // A '$' prefix is read as 0 here. Otherwise the text must be a decimal number or
-            // int.Parse throws.
-            return num[0] == '$' ? 0 : int.Parse(num);
+            // "$n" and "$(name)" take the decimal number captured by that group in the current
+            // match. Otherwise the text must be a decimal number or int.Parse throws.
+            if (num[0] == '$')
+                num = (num[1] == '(' ? groupByName[num.Substring(2, num.Length - 3)] : groups[int.Parse(num.Substring(1))]).ToAscii();
+            return int.Parse(num);
         }
 
         private void AddToGroups(byte ch)
@@ -609,10 +611,11 @@ namespace Eltalor.Text
                             paren = nptr;
                         }
                         // rep counts bytes taken by this Span. Below low, every byte is taken
-                        // unconditionally. At high the node ends. In between, it ends early when
-                        // the next Exact character is seen. For example, {2,4} followed by 'X' on
-                        // "ABX" takes A and B and then ends on X.
-                        if (rep++ >= low)
+                        // unconditionally. At high the node ends, also when low equals high as in
+                        // a {$n} substitution. In between, it ends early when the next Exact
+                        // character is seen. For example, {2,4} followed by 'X' on "ABX" takes A
+                        // and B and then ends on X.
+                        if (rep++ >= low || rep == high)
                         {
                             if (rep == high)
                             {
@@ -749,19 +752,17 @@ namespace Eltalor.Text
                     throw new Exception("Group " + str + " not defined.");
 
                 index++;
-                // Substitutions read captured bytes at parse time. In the constructor these lists
-                // are still empty, because matching has not run.
-                return groupByName[str].ToArray().ToStr();
+                // The substitution is kept as text; SubstInt reads the group when matching.
+                return "$(" + str + ")";
             }
             else
             {
                 int grpId = int.Parse(ParseNumber(ref index));
-                // grpId must be at most groups.Count - 2. The group currently being parsed has not
-                // been added yet, so this excludes the newest earlier group.
-                if (grpId > groups.Count - 2)
+                // grpId must name a group already registered.
+                if (grpId > groups.Count - 1)
                     throw new Exception("Group " + grpId + " not defined.");
 
-                return groups[grpId].ToArray().ToStr();
+                return "$" + grpId;
             }
         }
 

@@ -37,8 +37,6 @@ namespace Eltalor.Collections
 
                 dataT[] temp = new dataT[this.mArray.Length + expandBy];
 
-                // mEnd equal to mStart here means the array is full, not empty, so this branch
-                // copies nothing when called from Enqueue.
                 if (this.mEnd >= mStart)
                 {
                     Array.Copy(this.mArray, this.mStart, temp, 0, this.mEnd - this.mStart);
@@ -88,13 +86,13 @@ namespace Eltalor.Collections
         /// </summary>
         public void Enqueue(dataT data)
         {
+            // Grows while one slot is still free, so mEnd never catches up with mStart and
+            // mEnd == mStart always means empty.
+            if (this.Count >= this.mArray.Length - 1)
+                Expand(1);
+
             if (this.mEnd == this.mArray.Length)
                 this.mEnd = 0;
-
-            // After wrapping, mEnd reaching mStart means the next write would overwrite the oldest
-            // item.
-            if (mEnd == mStart)
-                Expand(1);
 
             this.mArray[this.mEnd] = data;
             this.mEnd++;

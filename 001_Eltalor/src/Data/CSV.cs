@@ -13,7 +13,7 @@ namespace Eltalor.Data
 		/// Any one of these characters makes StringToField quote the field; this covers separators,
 		/// quotes and leading characters that spreadsheets may treat as formulas.
 		/// </summary>
-		private static char[] csvInvalidChars = new char[] { ' ', '\r', '\n', '\t', '"', '\'', '@', '<', '>', '-', '+', '=', '!' };
+		private static char[] csvInvalidChars = new char[] { ',', ' ', '\r', '\n', '\t', '"', '\'', '@', '<', '>', '-', '+', '=', '!' };
 
 		/// <summary>
 		/// Convert a string to a CSV field.

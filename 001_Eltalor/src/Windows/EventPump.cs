@@ -227,6 +227,7 @@ namespace Eltalor.Windows
             // Starts at 500 ms; the first tick replaces this with a period computed from the
             // events.
             mTimer.Interval = 500;
+            mLastTick = System.Environment.TickCount;
             mTimer.Tick += new EventHandler(OnTimerTick);
             mTimer.Start();
         }
@@ -249,8 +250,13 @@ namespace Eltalor.Windows
             }
         }
 
+        /// <summary>
+        /// Brings the next tick forward, so a newly added one-shot event does not wait out the
+        /// current period; that tick then sets the period again.
+        /// </summary>
         public void Trigger()
         {
+            mTimer.Interval = 1;
         }
 
         void OnTimerTick(object sender, EventArgs e)
@@ -260,8 +266,8 @@ namespace Eltalor.Windows
             mNowTick = System.Environment.TickCount;
 
             // Adds the milliseconds elapsed since the last tick; a negative difference is taken as
-            // TickCount having wrapped, and the gap up to int.MaxValue is added instead. On the
-            // first tick mLastTick is zero, so mTicks starts at the current TickCount value.
+            // TickCount having wrapped, and the gap up to int.MaxValue is added instead. mLastTick
+            // starts at the TickCount of construction, so Ticks counts from there.
             mTicks += (mNowTick - mLastTick) >= 0 ? (mNowTick - mLastTick) : (int.MaxValue - mLastTick) + mNowTick;
             mLastTick = mNowTick;
 

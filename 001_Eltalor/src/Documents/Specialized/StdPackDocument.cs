@@ -115,9 +115,9 @@ namespace Eltalor.Documents.Specialized
         protected void TableToPack()
         {
             // Tables are picked by position in the file: 0 channels, 1 labels, 2 scan tables.
+            // The pack is emptied first, so a second Open replaces its contents.
+            pack.Clear();
             labels = Tables[1];
-            // Labels and channels are appended to the current pack's lists without clearing them
-            // first.
             for (int i = 0; i < labels.Count; i++)
                 pack.Labels.Add((String)labels[i]["Label"]);
 

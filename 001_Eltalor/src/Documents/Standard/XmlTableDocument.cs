@@ -144,10 +144,10 @@ namespace Eltalor.Documents.Standard
                             switch (att.Name)
                             {
                                 case "name":
-                                    tableName = XML.FieldToString(att.Value);
+                                    tableName = att.Value;
                                     break;
                                 case "id":
-                                    String id = XML.FieldToString(att.Value);
+                                    String id = att.Value;
                                     break;
                             }
                         }
@@ -170,7 +170,7 @@ namespace Eltalor.Documents.Standard
                                                     // Each type is prefixed with ';', e.g.
                                                     // ";int;string", and Parse is given the leading
                                                     // separator.
-                                                    colDef.Append(";" + XML.FieldToString(att.Value));
+                                                    colDef.Append(";" + att.Value);
                                                     break;
                                                 case "name":
                                                     break;
@@ -192,7 +192,7 @@ namespace Eltalor.Documents.Standard
                                         foreach (XmlAttribute att in rowNode.Attributes)
                                         {
                                             SimpleTable<String>.Column col = table.Columns[i];
-                                               rowData[i++] = col.Convert.FromOut(XML.FieldToString(att.Value));
+                                               rowData[i++] = col.Convert.FromOut(att.Value);
                                         }
                                         table.AddRow(rowData);
                                     }

@@ -123,17 +123,17 @@ namespace Eltalor.Windows.Forms.Editor
             re = new Regex(pattern);
         }
 
+        /// <summary>
+        /// Each token is matched on its own, as with words; there is no span state to keep.
+        /// </summary>
         public override bool IsSpan
         {
-            get { return true; }
+            get { return false; }
         }
 
-        /// <summary>
-        /// Never matches; the compiled pattern is not consulted here.
-        /// </summary>
         public override MatchResult Match(string token)
         {
-            return MatchResult.False;
+            return re.IsMatch(token) ? MatchResult.True : MatchResult.False;
         }
 
         public override void Reset()

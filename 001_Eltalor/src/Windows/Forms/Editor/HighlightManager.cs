@@ -251,7 +251,7 @@ namespace Eltalor.Windows.Forms.Editor
 				colourTable.Clear( );
 
 				// build up default font
-				fonts.Add( @"\f0\fnil\fcharset0" + Font.Name + ";" );
+				fonts.Add( @"{\f0\fnil\fcharset0 " + Font.Name + ";}" );
 				// The default font always takes index 0, which GetDefaultFont refers to as \f0.
 				fontTable.Add( Font.Name, fontIndex++ );
 
@@ -271,7 +271,7 @@ namespace Eltalor.Windows.Forms.Editor
 					if ( hd.Font != null )
 						if ( fontTable.ContainsKey( hd.Font ) == false )
 						{
-							fonts.Add( @"\f" + fontIndex + @"\fnil\fcharset0 " + hd.Font + ";" );
+							fonts.Add( @"{\f" + fontIndex + @"\fnil\fcharset0 " + hd.Font + ";}" );
 							// Each distinct font name gets one entry. Later descriptors with the
 							// same name reuse its index.
 							fontTable.Add( hd.Font, fontIndex++ );
@@ -295,10 +295,10 @@ namespace Eltalor.Windows.Forms.Editor
 		{
 			StringBuilder sb = new StringBuilder( );
 
-			sb.Append( @"{\rtf1\fbidis\ansi\ansicpg1255\deff0\deftab420\deflang1037{\fonttbl{" );
+			sb.Append( @"{\rtf1\fbidis\ansi\ansicpg1255\deff0\deftab420\deflang1037{\fonttbl" );
 			foreach ( string f in fonts )
 				sb.Append( f );
-			sb.Append( @"}}" + "\n" );
+			sb.Append( @"}" + "\n" );
 			sb.Append( @"{\colortbl ;" );
 			foreach ( string c in colours )
 				sb.Append( c );
