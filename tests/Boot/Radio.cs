@@ -24,7 +24,7 @@ namespace Tests.Boot
 
         public Radio(string port, string options = "")
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
+            string root = Path.GetDirectoryName(typeof(Radio).Assembly.Location);
             while (!File.Exists(Path.Combine(root, "stubs", "radio.py")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             proc = new Process { StartInfo = new ProcessStartInfo("python3",

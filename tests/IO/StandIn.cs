@@ -20,7 +20,7 @@ namespace Tests.IO
 
         public StandIn(string script, string link, bool log = false)
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
+            string root = Path.GetDirectoryName(typeof(StandIn).Assembly.Location);
             while (!Directory.Exists(Path.Combine(root, "stubs")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             this.link = link;
