@@ -51,7 +51,7 @@ namespace bcpgui
 			// 
 			// ofdCode
 			// 
-			this.ofdCode.Filter = "All code files|*.bin; *.mif; *.bdl|Legacy binary files (*.bin)|*.bin|MIF (*.mif)|*.mif|Bundle files (*.bdl)|*.bdl";
+			this.ofdCode.Filter = "All code files|*.bin; *.mif; *.bdl; *.cpk|Legacy binary files (*.bin)|*.bin|MIF (*.mif)|*.mif|Bundle files (*.bdl)|*.bdl|Channel pack files (*.cpk)|*.cpk";
 			// 
 			// tbLog
 			// 

@@ -155,6 +155,10 @@ namespace bcpgui
 				LoadProgrammingPackage();
 			}
 
+			// FileSelected defers its "Cannot find" prompt through BeginInvoke, which needs the
+			// window handle.
+			CreateHandle();
+
 			// select file
 			FileSelected(0);		
 
@@ -179,10 +183,18 @@ namespace bcpgui
 			string autoDir = programDir + "\\" + LOAD_DIR;
 			string filePath = autoDir + "\\" + autoFile;
 
-			if (File.Exists(filePath))
+			byte[] image = null;
+			string fileText = File.Exists(filePath) ? File.ReadAllText(filePath) : ReadSelfPackage(out image);
+
+			if (fileText != null)
 			{
-				
-				string fileText = File.ReadAllText(filePath);
+				if (image != null)
+				{
+					// A Self package's image is unpacked to a folder of its own, which then stands
+					// for the program's folder.
+					programDir = Path.GetTempPath() + Path.GetFileNameWithoutExtension(Application.ExecutablePath);
+					Directory.CreateDirectory(programDir + "\\" + LOAD_DIR);
+				}
 
 				// Reads one attribute per self-closing tag, e.g. <Target Value="dsp"/> gives type
 				// "Target" and value "dsp". This is a regex scan, not an XML parse, so the file
@@ -194,7 +206,14 @@ namespace bcpgui
 				{
 					if (m.Groups["type"].Value == "Filename")
 					{
-						AddToRecent(m.Groups["value"].Value);
+						// The package names the image relative to the program's folder, e.g.
+						// .load\fw.bin.
+						string imagePath = Path.Combine(programDir, m.Groups["value"].Value);
+						if (image != null)
+						{
+							File.WriteAllBytes(imagePath, image);
+						}
+						AddToRecent(imagePath);
 					}
 					else if (m.Groups["type"].Value == "Target")
 					{
@@ -215,6 +234,26 @@ namespace bcpgui
 				ShowConvertPopup(false);
 				tsbSettings.Visible = false;
 			}
+		}
+
+		private string ReadSelfPackage(out byte[] image)
+		{
+			// A Self package is this program with "AUTO", the auto-file lines, a zero byte and the
+			// image appended (see CreateProgrammingPackage); without them this returns null.
+			byte[] program = File.ReadAllBytes(Application.ExecutablePath);
+			int start = Encoding.GetEncoding(28591).GetString(program).IndexOf("AUTO<", StringComparison.Ordinal);
+			image = null;
+
+			if (start == -1)
+			{
+				return null;
+			}
+
+			int end = Array.IndexOf(program, (byte)0, start);
+			image = new byte[program.Length - end - 1];
+			Array.Copy(program, end + 1, image, 0, image.Length);
+
+			return Encoding.UTF8.GetString(program, start + 4, end - start - 4);
 		}
 
 		private void RemoveProgrammingPackageLock()
@@ -465,11 +504,10 @@ namespace bcpgui
 									}
 
 									// The image is built in the packages folder and then copied to
-									// the chosen folder. Only top-level files are copied, so the
-									// .load subfolder is not carried over by this loop.
-									Directory.CreateDirectory(cdImgPath);
+									// the chosen folder with its .load subfolder.
+									Directory.CreateDirectory(pckCDPath.ToPath() + LOAD_DIR);
 
-									string[] files = Directory.GetFiles(cdImgPath, "*");
+									string[] files = Directory.GetFiles(cdImgPath, "*", SearchOption.AllDirectories);
 									foreach (string file in files)
 									{
 										System.IO.File.Copy(file, file.Replace(cdImgPath, pckCDPath), true);
@@ -541,6 +579,13 @@ namespace bcpgui
 				}
 				
 				propertyPop.ShowDialog();
+
+				// FileSelected restores the rate kept with each file, so the current file keeps
+				// the rate picked here.
+				if (currentFileIndex != -1)
+				{
+					recentItems[currentFileIndex].ConnectRate = commsRate.ConnectionRate;
+				}
 			}
 			else
 			{
@@ -911,6 +956,11 @@ namespace bcpgui
 							sourceVersion = ProcessVersionData(type);
 							break;
 
+						case ProviderType.LegacyPack:
+							cbTarget.SelectedItem = "pack";
+							ProcessVersionData(type);
+							break;
+
 						case ProviderType.Bundle:
 							cbTarget.SelectedItem = BUNDLE_STR;
 
@@ -956,9 +1006,9 @@ namespace bcpgui
 				else
 				{
 					AddMessage(string.Format("Cannot find {0}\r\n", recentItems[index].Path));
-					// The prompt is deferred through the dispatcher and captures index, so it
-					// assumes both lists are unchanged when the prompt runs.
-					System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send , (Action)(() =>
+					// The prompt is deferred through the form's message loop and captures index, so
+					// it assumes both lists are unchanged when the prompt runs.
+					BeginInvoke((Action)(() =>
 					{
 						if (MessageBox.Show(string.Format("Cannot find {0}\r\n", recentItems[index].Path) +
 							"Do you want to remove it from the file list?", "Load file", MessageBoxButtons.YesNo,

@@ -132,7 +132,6 @@ namespace Eltalor.Boot.Providers
                         bw.Write(this.Sections[i].Data);
                         bw.Flush();
                     }
-                    fs.Flush();
                 }
             }
         }

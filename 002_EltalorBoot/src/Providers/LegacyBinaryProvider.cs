@@ -61,6 +61,14 @@ namespace Eltalor.Boot.Providers
             // can be loaded again.
             byte[] lhdr = ((int)(me.Sections[index].Data.Length - 1).Flip()).ToByteArray();
             byte[] data = me.Sections[index].Data;
+
+            // Fill gives core and DSP images offset 0 and reads them raw; only a source image
+            // (offset 0x020000) carries the header, trailer and padding.
+            if (me.Sections[index].Offset == 0)
+            {
+                stream.Write(data, 0, data.Length);
+                return;
+            }
             byte[] trailer = new byte[] { (byte)'G', (byte)'M', (byte)'H', (byte)'!' };
             // Pads header, data and trailer up to a multiple of 256 bytes; a total that is already
             // a multiple still gets a full 256 bytes of padding.

@@ -53,6 +53,8 @@ namespace Eltalor.Boot.Providers
 			string[] pair, split;
 			short data;
 
+			this.BaseAddress = -1;
+
 			for(int idx=0; idx<lines.Length; idx++)
 			{
 				line = lines[idx].Trim();
@@ -60,8 +62,6 @@ namespace Eltalor.Boot.Providers
 				switch (state)
 				{
 					case State.Body:
-						this.BaseAddress = -1;
-
 						if (line.StartsWith("/*"))
 						{
 							line = line.Replace("/*", "").Replace("*/", "").Trim();
@@ -192,7 +192,7 @@ namespace Eltalor.Boot.Providers
 
 			for (int idx = 0; idx < provider.Sections.Length; idx++)
 			{
-				sw.Write("/* 0x" + (provider.Sections[idx].Start + provider.BaseAddress).ToString("x8") + "-0x" + (provider.Sections[idx].End - 1).ToString("x8") + " */\n");
+				sw.Write("/* 0x" + provider.Sections[idx].Start.ToString("x8") + "-0x" + (provider.Sections[idx].End - 1).ToString("x8") + " */\n");
 				maxLength = Math.Max(maxLength, provider.Sections[idx].Data.Length);
 			}
 
@@ -207,7 +207,7 @@ namespace Eltalor.Boot.Providers
 			{
 				for (int idx = 0; idx < provider.Sections[secidx].Data.Length; idx+=2)
 				{
-					sw.Write(" " + ((provider.Sections[secidx].Start + idx + provider.BaseAddress) / 2).ToString("X8") + " : " + provider.Sections[secidx].Data[idx + 1].ToString("X2") + provider.Sections[secidx].Data[idx].ToString("X2") + ";\n");
+					sw.Write(" " + ((provider.Sections[secidx].Start + idx) / 2).ToString("X8") + " : " + provider.Sections[secidx].Data[idx + 1].ToString("X2") + provider.Sections[secidx].Data[idx].ToString("X2") + ";\n");
 				}
 			}
 
