@@ -100,14 +100,16 @@ namespace Tests.Gui
         }
 
         [Fact]
-        public void MissingFileIsReportedAndRemovedOnYes()
+        public void MissingFileIsReportedAtStartAndRemovedOnYes()
         {
             Ui.Run(() =>
             {
                 MainForm form = Ui.NewForm();
                 Ui.Open(form, core);
+                form.Close();
                 File.Delete(core);
-                List<string> seen = Ui.Answering(() => Ui.Call(form, "FileSelected", 0), Ui.Reply(DialogResult.Yes));
+
+                List<string> seen = Ui.Answering(() => form = Ui.NewForm(), Ui.Reply(DialogResult.Yes));
                 Assert.Contains("Cannot find " + core, Ui.Log(form));
                 Assert.StartsWith("Load file: Cannot find " + core, seen.Single());
                 Assert.Empty(Ui.Get<List<MainForm.RecentItem>>(form, "recentItems"));

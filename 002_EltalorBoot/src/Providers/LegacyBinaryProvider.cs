@@ -69,6 +69,7 @@ namespace Eltalor.Boot.Providers
                 stream.Write(data, 0, data.Length);
                 return;
             }
+
             byte[] trailer = new byte[] { (byte)'G', (byte)'M', (byte)'H', (byte)'!' };
             // Pads header, data and trailer up to a multiple of 256 bytes; a total that is already
             // a multiple still gets a full 256 bytes of padding.
