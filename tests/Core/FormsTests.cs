@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests.Core
 {
-    [Collection("WinForms")]
+    [Collection("Gui")]
     public class FormsTests
     {
         static bool PumpUntil(Func<bool> done)

@@ -9,6 +9,7 @@ using Xunit;
 namespace Tests.IO
 {
     /// <summary>Registering port types, hot-plug discovery and creating ports from strings.</summary>
+    [Collection("Gui")]
     public class PortManagerTests
     {
         const string Link = "/dev/ttyUSB96";
