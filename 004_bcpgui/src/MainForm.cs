@@ -702,10 +702,10 @@ namespace bcpgui
 						loader.loaders = pairs;
 					}
 
-					// A single .mif image is also written out as a .bin next to the source before
-					// the download runs.
+					// A single .mif image (not an entry of a bundle) is also written out as a .bin
+					// next to it before the download runs.
 					if (loader.Path.Length == 1 &&
-						loader.Path[0].Source.PType.Extension == ".mif")
+						Path.GetExtension(path) == ".mif")
 					{
 						FileStream outStream = new FileStream(GetConvertName(path), FileMode.Create);
 
@@ -865,7 +865,7 @@ namespace bcpgui
 		{
 			settingsData.RecentList = recentItems.ToArray();
 			settingsData.Target = cbTarget.SelectedItem != null ? cbTarget.SelectedItem.ToString() : "source";
-			settingsData.Port = cbPorts.SelectedPort != null ? cbPorts.SelectedName : "";
+			settingsData.Port = cbPorts.SelectedPort != null ? cbPorts.SelectedItem.Name : "";
 			settingsData.FastLoad = commsRate.FastLoad;
 			settingsData.ConnectRate = commsRate.ConnectionRate;
 

@@ -28,7 +28,10 @@ namespace Tests.Gui
 
         static Ui()
         {
-            Thread t = new Thread(() => { foreach (Action a in work.GetConsumingEnumerable()) a(); });
+            // DoEvents gives the thread its message queue first: under Mono a WinForms timer started
+            // before the thread has one (as a form's fields do) never ticks once another thread
+            // has used WinForms.
+            Thread t = new Thread(() => { Application.DoEvents(); foreach (Action a in work.GetConsumingEnumerable()) a(); });
             t.IsBackground = true;
             t.SetApartmentState(ApartmentState.STA);
             t.Start();

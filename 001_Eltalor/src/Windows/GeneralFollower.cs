@@ -46,6 +46,8 @@ namespace Eltalor.Windows
             lock (this.lockObj)
             {
                 this.worker = worker;
+                // Cleared on Follow, so a run that ends between two ticks is still reported.
+                this.isIdle = false;
             }
         }
 
@@ -62,10 +64,10 @@ namespace Eltalor.Windows
                         this.isIdle = false;
                         if (this.progressHandler != null) this.progressHandler(this, this.worker.RunState, this.worker.GetPercentage());
                     }
-                    else if ((this.worker.RunState == WorkerRunState.Finished) || (this.worker.RunState == WorkerRunState.Cancelled) || (this.worker.RunState == WorkerRunState.Idle))
+                    else if ((this.worker.RunState == WorkerRunState.Finished) || (this.worker.RunState == WorkerRunState.Cancelled))
                     {
                         // isIdle makes the zero progress report fire once per run, not on every
-                        // tick.
+                        // tick; a worker not started yet (Idle) has not ended.
                         if (!isIdle)
                         {
                             if (this.progressHandler != null) this.progressHandler(this, this.worker.RunState, 0);
