@@ -308,8 +308,6 @@ namespace Eltalor.IO.Devices
                 }
             }
             buffer.Clear();
-            block_size = data.Length;
-            block_size = (block_size > 1000) ? 1000 : block_size;
             // Sends 1000-byte blocks while the last block was full. Data up to 1000 bytes goes as
             // one block; 2500 bytes go as 1000+1000+500.
             do
