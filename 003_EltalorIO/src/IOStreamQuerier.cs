@@ -49,7 +49,8 @@ namespace Eltalor.IO
             
             /// <summary>
             /// Called on every spin pass. Each time the buffer length changes, the quiet-gap timer
-            /// restarts, so the reply is only taken once no bytes have arrived for InterTimeout ms.
+            /// restarts, so the reply is only taken once no bytes have arrived for InterTimeout ms;
+            /// while nothing has come, only QueryTimeout ends the query.
             /// </summary>
             private void RxPacketSpinTimer(object sender, EventArgs e)
             {
@@ -58,7 +59,7 @@ namespace Eltalor.IO
                     rxTimeout.Reset(owner.InterTimeout);
                 }                
 
-                if (rxTimeout.IsTimeout())
+                if (rxTimeout.IsTimeout() && owner.Buffer.Count > 0)
                 {
                     QueryResult = owner.Buffer.ToArray();
                     Set();

@@ -121,9 +121,10 @@ namespace Eltalor.IO
         }
 
         /// <summary>
-        /// Returns the text before the first terminator but removes nothing from the buffer, so
-        /// calling it twice returns the same line. If no terminator is found, it returns all
-        /// buffered text. A lone '\r' under CRLF is kept as part of the line.
+        /// Returns the text before the first terminator and takes it and the terminator out of the
+        /// buffer, so successive calls return successive lines. If no terminator is found, it
+        /// returns all buffered text and removes nothing. A lone '\r' under CRLF is kept as part
+        /// of the line.
         /// </summary>
         public string ReadLine()
         {
@@ -169,6 +170,8 @@ namespace Eltalor.IO
                             }
                             break;
                     }
+                    if (sb.Length < rxBuffer.Count)
+                        rxBuffer.RemoveRange(0, sb.Length + (ReadTerminator == LineEnd.CRLF ? 2 : 1));
                     return sb.ToString();
                 }
             }

@@ -171,7 +171,7 @@ namespace Eltalor.IO
             else
             {
                 port = ports[portName].Port;
-                port.Configure(opts.Remove(port.Address));
+                port.Configure(opts);
             }
 
             return port;

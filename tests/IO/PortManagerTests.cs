@@ -32,6 +32,8 @@ namespace Tests.IO
                     Port port = manager.Create("[Serial] Addr=" + Link + ";Port=" + Link + ",19200");
                     Assert.Same(item().Port, port);
                     Assert.Equal(19200, ((EltalorSerialPort)port).BaudRate);
+                    Assert.Same(port, manager.Create("[Serial] " + Link + ";" + Link + ",4800,8,None,1,None"));
+                    Assert.Equal(4800, ((EltalorSerialPort)port).BaudRate);
                     Assert.Equal("[Serial] " + Link, item().ToString());
                     changes = 0;
                 }

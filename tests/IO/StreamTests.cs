@@ -67,25 +67,23 @@ namespace Tests.IO
             writer.Write(new byte[] { (byte)'e', (byte)'f' });
             Assert.True(StandIn.Until(() => received() == "ab\rc\r\nd\nef"));
 
-            Assert.Equal("ab", reader.ReadLine());
-            reader.ReadTerminator = LineEnd.LF;
-            Assert.Equal("ab\rc\r", reader.ReadLine());
             reader.ReadTerminator = LineEnd.CRLF;
             Assert.Equal("ab\rc", reader.ReadLine());
-            Assert.Equal("ab\r", reader.Read(3));
-            Assert.Equal('c', reader.ReadByte());
-            Assert.Equal("", reader.ReadLine());
+            Assert.Equal("d\nef", reader.ReadLine());
+            reader.ReadTerminator = LineEnd.LF;
+            Assert.Equal("d", reader.ReadLine());
+            Assert.Equal("e", reader.Read(1));
             var bytes = new byte[8];
-            Assert.Equal(4, reader.Read(bytes, 1, 4));
-            Assert.Equal("\r\nd\n", new List<byte>(bytes).GetRange(1, 4).ToAscii());
-            Assert.Equal("ef", reader.ReadToEnd());
+            Assert.Equal(1, reader.Read(bytes, 1, 4));
+            Assert.Equal((byte)'f', bytes[1]);
+            Assert.Equal("", reader.ReadToEnd());
             Assert.Equal(-1, reader.ReadByte());
         }
 
         [Fact]
         public void QuerierWaitsSpinsMatchesAndTimesOut()
         {
-            var querier = new IOStreamQuerier(stream) { QueryTimeout = 5000 };
+            var querier = new IOStreamQuerier(stream);
             int timeouts = 0;
             querier.Timeout += (s, e) => timeouts++;
 
@@ -102,6 +100,12 @@ namespace Tests.IO
             querier.QueryTimeout = 300;
             Assert.Equal("", querier.Query("abc", "xyz"));
             Assert.Equal(1, timeouts);
+            querier.InterTimeout = 200;
+            querier.QueryTimeout = 700;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal("", querier.Query(""));
+            Assert.True(watch.ElapsedMilliseconds >= 700, watch.ElapsedMilliseconds.ToString());
+            Assert.Equal(2, timeouts);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Eltalor.Threading
 
         public bool IsTimeout()
         {
-            return sw.IsRunning && sw.ElapsedMilliseconds >= timeoutMs;
+            return sw.IsRunning && timeoutMs != System.Threading.Timeout.Infinite && sw.ElapsedMilliseconds >= timeoutMs;
         }
 
         private Stopwatch sw = new Stopwatch();
