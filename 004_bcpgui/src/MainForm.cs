@@ -340,7 +340,7 @@ namespace bcpgui
 					StreamWriter writer = new StreamWriter(autoStream);
 					writer.WriteLine("<Filename Value=\"" + LOAD_DIR + "\\" + Path.GetFileName(newFilePath) + "\"/>");
 					writer.WriteLine("<Target Value=\"" + cbTarget.SelectedItem.ToString() + "\"/>");
-					writer.WriteLine("<Options Value=\"\"/>");
+					writer.WriteLine("<FastLoad Value=\"" + commsRate.FastLoad + "\"/>");
 					writer.Flush();
 
 					// Closing the FileStream here is required before the zip or CD branch copies

@@ -65,12 +65,16 @@ namespace Tests.Boot
 
         /// <summary>
         /// 1017 bytes: the data ends 3 bytes short of the footer block, so "GMH!" straddles the last
-        /// two blocks; each block is 256 bytes and nothing follows the last one.
+        /// two blocks; each block is 256 bytes and nothing follows the last one. 200 bytes fit the
+        /// first block with the footer; with 250 the footer straddles the first two blocks.
         /// </summary>
-        [Fact]
-        public void SourceImageLandsInSectorTwoWithNothingAfterItsLastBlock()
+        [Theory]
+        [InlineData(1017)]
+        [InlineData(200)]
+        [InlineData(250)]
+        public void SourceImageLandsInSectorTwoWithNothingAfterItsLastBlock(int length)
         {
-            byte[] data = Random(1017, 2);
+            byte[] data = Random(length, 2);
             using (var radio = new Radio(Port))
             {
                 Result r = Download.Run(Write("source.bin", Framed(data)), Port);

@@ -212,6 +212,40 @@ namespace Tests.Gui
             finally { Directory.Delete(chosen, true); }
         }
 
+        /// <summary>The package's auto file, put beside the program, starts it with the fast load it was made with.</summary>
+        [Fact]
+        public void PackageMadeWithFastLoadStartsWithFastLoad()
+        {
+            string chosen = Ui.Dir();
+            string load = Path.GetDirectoryName(Application.ExecutablePath) + "/.load";
+            try
+            {
+                Ui.Run(() =>
+                {
+                    MainForm form = Ui.NewForm();
+                    Ui.Open(form, core);
+                    Ui.Get<MainForm.CommsRate>(form, "commsRate").FastLoad = true;
+                    Ui.Get<FolderBrowserDialog>(form, "fbdLoader").SelectedPath = chosen;
+                    Ui.Answering(() => Ui.Call(form, "MainForm_KeyDown", form, new KeyEventArgs(Keys.Control | Keys.Alt | Keys.Home)),
+                        Pick(AutoSelect.Dest.CD), Ui.Reply(DialogResult.OK), Ui.Reply(DialogResult.OK));
+                    form.Close();
+                    File.Delete(Ui.SettingsFile);
+
+                    Directory.CreateDirectory(load);
+                    foreach (string f in Directory.GetFiles(Path.Combine(chosen, "bcpgui_radio-core-1.2.3_CD/.load")))
+                        File.Copy(f, Path.Combine(load, Path.GetFileName(f)));
+                    form = Ui.NewForm();
+                    Assert.True(Ui.Get<MainForm.CommsRate>(form, "commsRate").FastLoad);
+                    form.Close();
+                });
+            }
+            finally
+            {
+                Directory.Delete(chosen, true);
+                if (Directory.Exists(load)) Directory.Delete(load, true);
+            }
+        }
+
         [Fact]
         public void SettingsPopupRateAndFastLoadAreKept()
         {

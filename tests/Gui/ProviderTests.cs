@@ -103,5 +103,19 @@ namespace Tests.Gui
             Assert.Equal(Ui.Core(), File.ReadAllBytes(Path.Combine(dir, "out", "radio-core-1.2.3.bin")));
             Assert.Equal(File.ReadAllBytes(mif), File.ReadAllBytes(Path.Combine(dir, "out", "radio-source-2.2.0.mif")));
         }
+
+        [Fact]
+        public void BundleAddOfAFolderTakesTheImagesItKnows()
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(dir, "images")).FullName;
+            Ui.Write(folder, "radio-core-1.2.3.bin", Ui.Core());
+            Ui.Write(folder, "radio-source-2.0.bin", Ui.Source(new byte[10]));
+            Ui.Write(folder, "x.bin", new byte[64]);
+            Ui.Write(folder, "notes.txt", new byte[3]);
+            BundleProvider bundle = new BundleProvider(null);
+            bundle.Add(folder);
+            var entries = bundle.Contents.Zip(bundle.Sections, (c, s) => c + ":" + s.Data.Length).OrderBy(e => e);
+            Assert.Equal(new[] { "Core.LegacyCore.radio, 1.2.3, .bin:120832", "Source.LegacySource.radio, 2.0.0, .bin:256" }, entries);
+        }
     }
 }

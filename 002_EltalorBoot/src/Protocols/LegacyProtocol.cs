@@ -601,10 +601,14 @@ namespace Eltalor.Boot.Protocols
                             {
                                 case SendState.Header:
                                     // First application block: a 4-byte length (Length - 1, byte
-                                    // order flipped) plus 252 data bytes fills one 256-byte block.
+                                    // order flipped) plus 252 data bytes fills one 256-byte block;
+                                    // shorter data fills it with the footer and zero bytes, and
+                                    // Footer sends what the block does not hold.
                                     length = this.src.Read(data, 0, 252);
                                     sp.Write(IntExtender.ToByteArray(IntExtender.Flip((int)this.src.Length - 1)), 0, 4);
                                     sp.Write(data, 0, length);
+                                    sp.Write(footer, 0, Math.Min(4, 252 - length));
+                                    sp.Write(new byte[BLOCK_SIZE], 0, Math.Max(0, 248 - length));
 
                                     sendstate = SendState.Wait;
                                     break;

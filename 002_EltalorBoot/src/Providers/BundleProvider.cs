@@ -155,9 +155,26 @@ namespace Eltalor.Boot.Providers
             this.SetSections(new CodeSection[0]);
         }
 
+        /// <summary>
+        /// Adds each file of the folder whose type ProviderFactory knows; other files (an unknown
+        /// .bin, or an extension GetFullType refuses) are left out.
+        /// </summary>
         public void Add(string directory)
         {
-
+            foreach (string file in Directory.GetFiles(directory))
+            {
+                PType type;
+                try
+                {
+                    type = ProviderFactory.GetFullType(file);
+                }
+                catch (Exception)
+                {
+                    continue;
+                }
+                if (type.Type != ProviderType.Unknown)
+                    this.Add(type, file);
+            }
         }
 
         public void Add(PType type, string filename)
