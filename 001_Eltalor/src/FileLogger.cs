@@ -25,10 +25,9 @@ namespace Eltalor
                 case FileLoggerMode.Cyclic:
                     var fileNameWithoutExtension = Path.GetFileNameWithoutExtension(filename);
                     var extension = Path.GetExtension(filename);
-                    // Cyclic mode writes next to the working directory, not the given folder, with
-                    // a time stamp in the name; "log.txt" becomes "log_20240101T120000.txt" style
-                    // names.
-                    this.logfile = new FileStream(fileNameWithoutExtension + "_" + DateTime.Now.ToString("s").Replace(":", "").Replace("-", "") + extension, FileMode.Create);
+                    // Cyclic mode writes into the given file's folder with a time stamp in the
+                    // name; "log.txt" becomes "log_20240101T120000.txt" style names.
+                    this.logfile = new FileStream(Path.Combine(Path.GetDirectoryName(filename), fileNameWithoutExtension + "_" + DateTime.Now.ToString("s").Replace(":", "").Replace("-", "") + extension), FileMode.Create);
                     break;
                 case FileLoggerMode.New:
                     this.logfile = new FileStream(filename, FileMode.Create);

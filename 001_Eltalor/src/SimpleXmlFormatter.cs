@@ -61,25 +61,26 @@ namespace Eltalor
             this.stream = serializationStream;
             sw = new StreamWriter(this.stream);
 
-            SerialiseNode(0, graph);
+            SerialiseNode(0, graph, graph.GetType());
             sw.Flush();
         }
 
         /// <summary>
         /// Writes value types as a single self-closing element and reference types as an element
-        /// holding their public fields and writable properties, recursing into each.
+        /// holding their public fields and writable properties, recursing into each. A null member
+        /// is written as an empty value of its declared type.
         /// </summary>
-        private void SerialiseNode(int level, object node)
+        private void SerialiseNode(int level, object node, Type tp)
         {
-            // A null field or property value throws here, since GetType is called on it.
-            Type tp = node.GetType();
+            if (node != null)
+                tp = node.GetType();
 
             // We don't handle arrays, ignore value types; a string is written as a value too.
-            if (tp.IsValueType || node is string)
+            if (tp.IsValueType || node is string || node == null)
             {
                 WriteIndent(level);
                 // Attribute values are quoted and escaped by XML.StringToField.
-                sw.WriteLine("<" + tp.Name + " Value=" + XML.StringToField(node.ToString()) + " Type=" + XML.StringToField(tp.ToString()) + "/>");
+                sw.WriteLine("<" + tp.Name + " Value=" + XML.StringToField(Convert.ToString(node)) + " Type=" + XML.StringToField(tp.ToString()) + "/>");
                 return;
             }
 
@@ -95,7 +96,7 @@ namespace Eltalor
             {
                 if (fields[i].IsPublic)
                 {
-                    SerialiseNode(((level + 1)), fields[i].GetValue(node));
+                    SerialiseNode(((level + 1)), fields[i].GetValue(node), fields[i].FieldType);
                 }
             }
 
@@ -105,7 +106,7 @@ namespace Eltalor
                 // Properties reached this way are recursed into with no guard against cycles.
                 if (properties[i].CanWrite)
                 {
-                    SerialiseNode(((level + 1)), properties[i].GetValue(node, null));
+                    SerialiseNode(((level + 1)), properties[i].GetValue(node, null), properties[i].PropertyType);
                 }
             }
 

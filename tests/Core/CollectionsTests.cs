@@ -19,10 +19,34 @@ namespace Tests.Core
             q.Dequeue();
             for (int i = 8; i <= 12; i++)
                 q.Enqueue(i);
+            Assert.Equal(Enumerable.Range(3, 10), Drain(q));
+        }
+
+        static RingQueue<int> Fill(RingQueue<int> q, int from, int to)
+        {
+            for (int i = from; i <= to; i++)
+                q.Enqueue(i);
+            return q;
+        }
+
+        static List<int> Drain(RingQueue<int> q)
+        {
             List<int> back = new List<int>();
-            while (q.Count > 0)
+            while (q.Count > 0 && back.Count < 20)
                 back.Add(q.Dequeue());
-            Assert.Equal(Enumerable.Range(3, 10), back);
+            return back;
+        }
+
+        [Fact]
+        public void RingQueueDrainsToEmptyAfterAWrapOrATrimAtAnyCapacity()
+        {
+            RingQueue<int> q = Fill(new RingQueue<int>(10), 1, 5);
+            Drain(q);
+            Assert.Equal(Enumerable.Range(6, 5), Drain(Fill(q, 6, 10)));
+            q = Fill(new RingQueue<int>(10), 1, 3);
+            q.Trim();
+            Assert.Equal(Enumerable.Range(1, 3), Drain(q));
+            Assert.Equal(Enumerable.Range(1, 3), Drain(Fill(new RingQueue<int>(1), 1, 3)));
         }
 
         [Fact]
@@ -46,6 +70,14 @@ namespace Tests.Core
             Assert.Equal("ab", bc.PullUntil((byte)';').ToAscii());
             Assert.Equal(";", bc.ToArray().ToAscii());
             Assert.Empty(bc.PullUntil((byte)'#'));
+        }
+
+        [Fact]
+        public void ByteCollectionFindsASequenceAfterAPartialMatch()
+        {
+            ByteCollection bc = new ByteCollection(new byte[] { 9, 1, 1, 1, 2, 7 });
+            Assert.True(bc.Contains(new byte[] { 1, 1, 2 }));
+            Assert.False(bc.Contains(new byte[] { 1, 2, 2 }));
         }
 
         [Fact]
@@ -108,6 +140,7 @@ namespace Tests.Core
             Assert.Equal(3, sl[1]);
             Assert.True(sl.Remove(3));
             Assert.Equal(new[] { 1, 5 }, sl.ToList());
+            Assert.Equal(new[] { 1, 5 }, sl.OfType<int>());
         }
 
         [Fact]

@@ -136,6 +136,9 @@ namespace Tests.Core
 
             TextDocument again = (TextDocument)dm.Open<TextDocument>(path);
             Assert.Equal("hello", again.Text);
+            Assert.Null(dm.Open<TextDocument>(path));
+            Assert.True(again.Close());
+            Assert.Null(dm.ActiveDocument);
         }
 
         [Fact]
@@ -148,6 +151,10 @@ namespace Tests.Core
             Assert.Equal("Swatch", xd.DocumentElement.Name);
             Assert.Equal("a & b", xd.DocumentElement["String"].GetAttribute("Value"));
             Assert.Equal("Dark", xd.DocumentElement["Shade"].GetAttribute("Value"));
+            ms = new MemoryStream();
+            new SimpleXmlFormatter().Serialize(ms, new Swatch());
+            xd.LoadXml(System.Text.Encoding.UTF8.GetString(ms.ToArray()));
+            Assert.Equal("", xd.DocumentElement["String"].GetAttribute("Value"));
         }
 
         [Fact]

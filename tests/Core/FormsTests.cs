@@ -34,12 +34,27 @@ namespace Tests.Core
             TimerEventPump pump = new TimerEventPump(true);
             Stopwatch sw = Stopwatch.StartNew();
             long now = -1, later = -1;
+            pump.Add(1000, (s, e) => { }, null, EventArgs.Empty);
             pump.Enqueue(600, (s, e) => later = sw.ElapsedMilliseconds, null, EventArgs.Empty);
             pump.Enqueue((s, e) => now = sw.ElapsedMilliseconds, null, EventArgs.Empty);
             Assert.True(PumpUntil(() => later >= 0));
             pump.Dispose();
-            Assert.InRange(later, 580, 15000);
+            Assert.InRange(later, 580, 900);
             Assert.InRange(now, 0, later - 300);
+        }
+
+        [Fact]
+        public void TimerEventPumpTimesAnEventAddedLaterFromItsAdding()
+        {
+            TimerEventPump pump = new TimerEventPump(true);
+            Stopwatch sw = Stopwatch.StartNew();
+            PumpUntil(() => sw.ElapsedMilliseconds > 1200);
+            long first = -1;
+            sw.Restart();
+            pump.Add(300, (s, e) => { if (first < 0) first = sw.ElapsedMilliseconds; }, null, EventArgs.Empty);
+            Assert.True(PumpUntil(() => first >= 0));
+            pump.Dispose();
+            Assert.InRange(first, 250, 700);
         }
 
         [Fact]
@@ -134,7 +149,7 @@ namespace Tests.Core
         [Fact]
         public void HighlightManagerColoursWordsAndRegexMatches()
         {
-            HighlightManager hm = new HighlightManager { Delimiters = " \n" };
+            HighlightManager hm = new HighlightManager { Delimiters = " \n", ForeColor = Color.Green };
             hm.Add(new WordHighlightDescriptor(Color.Blue, "Serif", FontStyle.Bold, false, "int"));
             hm.Add(new RegexHighlightDescriptor(Color.Red, null, FontStyle.Regular, "^[0-9]+$"));
             RichTextBox rtb = new RichTextBox();
@@ -147,8 +162,27 @@ namespace Tests.Core
                 rtb.Select(at[i], 1);
                 colours[i] = rtb.SelectionColor;
             }
-            Assert.Equal(new[] { Color.Blue.ToArgb(), Color.Black.ToArgb(), Color.Red.ToArgb() }, Array.ConvertAll(colours, c => c.ToArgb()));
+            Assert.Equal(new[] { Color.Blue.ToArgb(), Color.Green.ToArgb(), Color.Red.ToArgb() }, Array.ConvertAll(colours, c => c.ToArgb()));
+            rtb.Rtf = hm.Format("{a}\n\\b\nint\n{c}", 7, 10);
+            Assert.Equal("{a}\n\\b\nint\n{c}", rtb.Text);
             rtb.Dispose();
+        }
+
+        [Fact]
+        public void HighlightManagerFormatsAlikeAfterSaveAndLoad()
+        {
+            HighlightManager hm = new HighlightManager { Delimiters = " \n", Font = new Font(FontFamily.GenericSerif, 12), BackColor = Color.Ivory };
+            hm.Add(new WordHighlightDescriptor(Color.Blue, "Serif", FontStyle.Bold, false, "int"));
+            hm.Add(new RegexHighlightDescriptor(Color.Red, null, FontStyle.Regular, "^[0-9]+$"));
+            hm.Add(new BoundHighlightDescriptor(Color.Gray, null, FontStyle.Italic, "/*", "*/"));
+            string text = "int x /* 1 */ 42";
+            string rtf = hm.Format(text);
+            MemoryStream ms = new MemoryStream();
+            hm.Save(ms);
+            HighlightManager back = new HighlightManager();
+            back.Add(new WordHighlightDescriptor(Color.Red, null, FontStyle.Regular, false, "x"));
+            back.Load(ms);
+            Assert.Equal(rtf, back.Format(text));
         }
     }
 }

@@ -109,6 +109,10 @@ namespace Tests.Core
                 string text = File.ReadAllText(path);
                 Assert.Contains("one", text);
                 Assert.EndsWith("two", text);
+                log = new FileLogger(path, FileLoggerMode.Cyclic);
+                log.Dispose();
+                File.Delete(log.Name);
+                Assert.Equal(Path.GetDirectoryName(path), Path.GetDirectoryName(log.Name));
             }
             finally
             {

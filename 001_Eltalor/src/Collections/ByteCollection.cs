@@ -604,8 +604,6 @@ namespace Eltalor.Collections
 			int j = 0;
 			for (int i = mStart; i < mLength + mStart; i++)
 			{
-				// After a partial match, a mismatch resets j without retesting the current byte,
-				// so overlapping matches such as 1,1,2 in 1,1,1,2 are missed.
 				if (mData[i] == array[j++])
 				{
 					if (j == array.Length)
@@ -615,6 +613,8 @@ namespace Eltalor.Collections
 				}
 				else
 				{
+					// Goes back to one byte after where the partial match began.
+					i -= j - 1;
 					j = 0;
 				}
 			}

@@ -3,9 +3,8 @@ using System;
 namespace Eltalor.Collections
 {
     /// <summary>
-    /// Fixed-array ring queue that grows in steps of half its starting capacity. mStart is the
-    /// first item and mEnd is one past the last. A capacity of 0 or 1 gives a step of 0, and then
-    /// Expand does nothing.
+    /// Fixed-array ring queue that grows in steps of half its starting capacity, at least 1.
+    /// mStart is the first item and mEnd is one past the last.
     /// </summary>
     public class RingQueue<dataT>
     {
@@ -17,7 +16,7 @@ namespace Eltalor.Collections
 
         public RingQueue(int capacity)
         {
-            this.mGrowBy = capacity / 2;
+            this.mGrowBy = Math.Max(1, capacity / 2);
             this.mArray = new dataT[capacity];
         }
 
@@ -105,7 +104,9 @@ namespace Eltalor.Collections
 
             dataT result = this.mArray[this.mStart++];
 
-            if (this.mStart == this.mArray.Length)
+            if (this.mStart == this.mEnd)
+                this.mStart = this.mEnd = 0;
+            else if (this.mStart == this.mArray.Length)
                 this.mStart = 0;
 
             return result;

@@ -315,8 +315,7 @@ namespace Eltalor.Documents
 				}
 			}
 
-			// Sets the original document again, which also pushes it onto the access stack and
-			// raises ActiveDocumentChanged.
+			// Sets the original document again, which raises ActiveDocumentChanged.
 			if (closeVal)
 				ActiveDocument = activeDoc;
 
@@ -353,7 +352,7 @@ namespace Eltalor.Documents
 				if (!documents.Contains(document))
 					throw new Exception("Document is not managed.");
 				// The previous document is pushed so that closing the new one can fall back to it.
-				if (activeDocument != null)
+				if (activeDocument != null && activeDocument != document)
 					accessStack.Push(activeDocument);
 				activeDocument = document;
 			}

@@ -159,12 +159,12 @@ namespace Eltalor.Windows
             set
             {
                 mParent = value;
-                // Attaching resets the reference point: with no delay mLastTick is zero, so the
-                // first Expired check passes once Ticks reaches Interval; with a delay the
+                // Attaching resets the reference point: with no delay mLastTick is the current
+                // Ticks, so the first Expired check passes Interval later; with a delay the
                 // reference is pushed into the future. Example: attached at Ticks 1000 with Delay
                 // 200 and Interval -1, mLastTick becomes 1200 and Expired first returns true at
                 // Ticks 1199.
-                mLastTick = 0;
+                mLastTick = mParent.Ticks;
                 if (Delay > 0)
                 {
                     mLastTick = mParent.Ticks + Delay;
@@ -185,6 +185,11 @@ namespace Eltalor.Windows
             }
             return result;
         }
+
+        /// <summary>
+        /// Milliseconds of Ticks left until Expired returns true.
+        /// </summary>
+        public long Remaining { get { return mLastTick + Interval - mParent.Ticks; } }
 
         public bool Execute()
         {
@@ -209,8 +214,9 @@ namespace Eltalor.Windows
         Timer mTimer;
 
         /// <summary>
-        /// mTicks is the running millisecond total exposed as Ticks; mLastTick and mNowTick hold
-        /// the previous and current Environment.TickCount readings.
+        /// mTicks is the running millisecond total up to the last tick, and Ticks adds the time
+        /// since; mLastTick and mNowTick hold the previous and current Environment.TickCount
+        /// readings.
         /// </summary>
         long mTicks;
         int mLastTick;
@@ -290,6 +296,11 @@ namespace Eltalor.Windows
                 {
                     mEvents.Remove(list[i]);
                 }
+                else if (list[i].Interval <= 0 && list[i].Remaining < interval)
+                {
+                    // A one-shot still waiting out its delay brings the next tick forward to it.
+                    interval = (int)list[i].Remaining;
+                }
 
                 // With AutoAjdust on, the timer is sped up to the smallest positive interval seen.
                 // Example: events with intervals 100 and 50 start the period at 100, then the
@@ -310,7 +321,7 @@ namespace Eltalor.Windows
             }
         }
 
-        public long Ticks { get { return mTicks; } }
+        public long Ticks { get { return mTicks + (System.Environment.TickCount - mLastTick); } }
         public bool AutoAjdust { get; set; }
 
         public void Dispose()

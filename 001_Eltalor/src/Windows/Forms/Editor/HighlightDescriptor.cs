@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
 using System.Drawing;
+using System.Runtime.Serialization;
 
 namespace Eltalor.Windows.Forms.Editor
 {
@@ -9,6 +10,7 @@ namespace Eltalor.Windows.Forms.Editor
     /// Rule for highlighting tokens. Span rules keep state between calls and must be Reset before a
     /// new pass.
     /// </summary>
+    [Serializable]
     public abstract class HighlightDescriptor
     {
         public Color Color { get; private set; }
@@ -30,6 +32,7 @@ namespace Eltalor.Windows.Forms.Editor
 
     }
 
+    [Serializable]
     public class WordHighlightDescriptor : HighlightDescriptor
     {
         public String[] Words { get; private set; }
@@ -68,6 +71,7 @@ namespace Eltalor.Windows.Forms.Editor
         public override void Reset() { }
     }
 
+    [Serializable]
     public class BoundHighlightDescriptor : HighlightDescriptor
     {
         public String Start { get; private set; }
@@ -113,12 +117,25 @@ namespace Eltalor.Windows.Forms.Editor
         }
     }
 
+    [Serializable]
     public class RegexHighlightDescriptor : HighlightDescriptor
     {
+        String pattern;
+        [NonSerialized]
         Regex re;
 
         public RegexHighlightDescriptor(Color color, String font, FontStyle style, String pattern)
             : base(color, font, style)
+        {
+            this.pattern = pattern;
+            re = new Regex(pattern);
+        }
+
+        /// <summary>
+        /// Regex is not serializable under Mono, so it is built again from the pattern.
+        /// </summary>
+        [OnDeserialized]
+        void OnDeserialized(StreamingContext context)
         {
             re = new Regex(pattern);
         }

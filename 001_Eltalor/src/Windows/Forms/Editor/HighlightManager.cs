@@ -5,6 +5,8 @@ using System.Text;
 using System.Drawing;
 using Eltalor.Collections;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Text.RegularExpressions;
 
 namespace Eltalor.Windows.Forms.Editor
 {
@@ -115,7 +117,7 @@ namespace Eltalor.Windows.Forms.Editor
 		/// <param name="stream">The stream.</param>
 		public void Save( Stream stream )
 		{
-
+			new BinaryFormatter( ).Serialize( stream, new object[] { descriptors, Delimiters, font, backColor, foreColor } );
 		}
 
 		/// <summary>
@@ -125,6 +127,13 @@ namespace Eltalor.Windows.Forms.Editor
 		public void Load( Stream stream )
 		{
 			stream.Seek( 0, SeekOrigin.Begin );
+			object[] setup = ( object[] )new BinaryFormatter( ).Deserialize( stream );
+			descriptors = ( List<HighlightDescriptor> )setup[0];
+			Delimiters = ( string )setup[1];
+			font = ( Font )setup[2];
+			backColor = ( Color )setup[3];
+			foreColor = ( Color )setup[4];
+			DoChanged( );
 		}
 
 		/// <summary>
@@ -310,7 +319,7 @@ namespace Eltalor.Windows.Forms.Editor
 		string GetDefaultFont( )
 		{
 			// RTF \fs counts half-points, so a 10 pt font gives \fs20.
-			return @"\f0\fs" + ( int )( Font.Size * 2 ) + @"\cf0\cb1";
+			return @"\f0\fs" + ( int )( Font.Size * 2 ) + @"\cf1\cb2";
 		}
 		string GetFont( HighlightDescriptor hd )
 		{
@@ -437,9 +446,9 @@ namespace Eltalor.Windows.Forms.Editor
 			StringBuilder rtf = new StringBuilder( );
 
 			rtf.Append( InitialiseRTF( ) );
-			// Text before start is copied without highlighting, with only newlines turned into
+			// Text before start is copied without highlighting, escaped, with newlines turned into
 			// \par.
-			rtf.Append( plain.Substring( 0, start ).Replace( "\n", "\\par\n" ) );
+			rtf.Append( Regex.Replace( plain.Substring( 0, start ), @"[\\{}]", @"\$0" ).Replace( "\n", "\\par\n" ) );
 
 			Stopwatch stop = new Stopwatch( );
 
@@ -518,8 +527,8 @@ namespace Eltalor.Windows.Forms.Editor
 					rtf.Append( tokens[i] );
 			}
 			stop.Stop( );
-			// Text after end is copied unhighlighted, again with only newlines converted.
-			rtf.Append( plain.Substring( end, plain.Length - end  ).Replace( "\n", "\\par\n"  ) );
+			// Text after end is copied unhighlighted, again escaped and with newlines converted.
+			rtf.Append( Regex.Replace( plain.Substring( end, plain.Length - end  ), @"[\\{}]", @"\$0" ).Replace( "\n", "\\par\n"  ) );
 			return rtf.ToString( );
 		}
 		#endregion
