@@ -24,9 +24,6 @@ namespace Eltalor.Collections
 
         private void Expand(int amount)
         {
-            if (mGrowBy == 0)
-                return;
-
             lock (mLockObj)
             {
                 // Rounds the growth up to a whole number of steps. With step 50 and amount 1:

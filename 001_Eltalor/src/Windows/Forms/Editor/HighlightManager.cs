@@ -6,7 +6,6 @@ using System.Drawing;
 using Eltalor.Collections;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
-using System.Text.RegularExpressions;
 
 namespace Eltalor.Windows.Forms.Editor
 {
@@ -364,6 +363,22 @@ namespace Eltalor.Windows.Forms.Editor
 			return @"\cf" + ( ( int )colourTable[hd.Color] + 1 );
 		}
 
+		/// <summary>
+		/// Text outside the parsed range: reserved characters escaped as Tokenise escapes them, and
+		/// newlines turned into \par.
+		/// </summary>
+		string Unparsed( string text )
+		{
+			StringBuilder sb = new StringBuilder( );
+			foreach ( char c in text )
+			{
+				if ( IsRtfReserved( c ) )
+					sb.Append( '\\' );
+				sb.Append( c );
+			}
+			return sb.Replace( "\n", "\\par\n" ).ToString( );
+		}
+
 		bool IsRtfReserved( char val )
 		{
 			switch ( val )
@@ -448,7 +463,7 @@ namespace Eltalor.Windows.Forms.Editor
 			rtf.Append( InitialiseRTF( ) );
 			// Text before start is copied without highlighting, escaped, with newlines turned into
 			// \par.
-			rtf.Append( Regex.Replace( plain.Substring( 0, start ), @"[\\{}]", @"\$0" ).Replace( "\n", "\\par\n" ) );
+			rtf.Append( Unparsed( plain.Substring( 0, start ) ) );
 
 			Stopwatch stop = new Stopwatch( );
 
@@ -528,7 +543,7 @@ namespace Eltalor.Windows.Forms.Editor
 			}
 			stop.Stop( );
 			// Text after end is copied unhighlighted, again escaped and with newlines converted.
-			rtf.Append( Regex.Replace( plain.Substring( end, plain.Length - end  ), @"[\\{}]", @"\$0" ).Replace( "\n", "\\par\n"  ) );
+			rtf.Append( Unparsed( plain.Substring( end, plain.Length - end ) ) );
 			return rtf.ToString( );
 		}
 		#endregion
