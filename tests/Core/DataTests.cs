@@ -139,6 +139,13 @@ namespace Tests.Core
             Assert.Null(dm.Open<TextDocument>(path));
             Assert.True(again.Close());
             Assert.Null(dm.ActiveDocument);
+
+            Document first = dm.New<TextDocument>("a"), second = dm.New<TextDocument>("b");
+            Document third = dm.New<TextDocument>("c");
+            dm.ActiveDocument = second;
+            Assert.True(third.Close());
+            Assert.True(second.Close());
+            Assert.Same(first, dm.ActiveDocument);
         }
 
         [Fact]

@@ -43,7 +43,7 @@ namespace Eltalor.Documents
 		private SortedList<Document> documents = new SortedList<Document>();
 		/// <summary>
 		/// Holds documents that were active before, most recent on top; entries can go stale after
-		/// a close, so PopFromStack skips disposed ones.
+		/// a close, so PopFromStack skips disposed ones and the one closing.
 		/// </summary>
 		private Stack<Document> accessStack = new Stack<Document>();
 
@@ -323,10 +323,10 @@ namespace Eltalor.Documents
 		}
 
 		/// <summary>
-		/// Returns the most recently active document that is not disposed, or null if the stack
-		/// runs out.
+		/// Returns the most recently active document that is not disposed or closing, or null if
+		/// the stack runs out.
 		/// </summary>
-		private Document PopFromStack()
+		private Document PopFromStack(Document closing)
 		{
 			Document doc = null;
 			if (accessStack.Count > 0)
@@ -335,11 +335,11 @@ namespace Eltalor.Documents
 				{
 					doc = accessStack.Pop();
 				}
-				while (doc.IsDisposed && accessStack.Count > 0);
+				while ((doc.IsDisposed || doc == closing) && accessStack.Count > 0);
 
-				// The loop can also end on an empty stack while holding a disposed document, so it
-				// is checked again.
-				if (doc.IsDisposed)
+				// The loop can also end on an empty stack while holding a disposed or the closing
+				// document, so it is checked again.
+				if (doc.IsDisposed || doc == closing)
 					return null;
 			}
 			return doc;
@@ -381,7 +381,7 @@ namespace Eltalor.Documents
 			// the stack is still as it was.
 			if (ActiveDocument == (Document)sender)
 			{
-				ActiveDocument = PopFromStack();
+				ActiveDocument = PopFromStack((Document)sender);
 			}
 
 			RemoveDocumentEvents((Document)sender);
