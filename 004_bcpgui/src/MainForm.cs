@@ -1103,9 +1103,12 @@ namespace bcpgui
 
 		private void cbTarget_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			// This throws while currentFileIndex is still -1, i.e. before any existing file has
-			// been selected.
-			recentItems[currentFileIndex].Target = cbTarget.Text;
+			// Nothing to keep it with while currentFileIndex is still -1, i.e. before any existing
+			// file has been selected.
+			if (currentFileIndex != -1)
+			{
+				recentItems[currentFileIndex].Target = cbTarget.Text;
+			}
 		}
 
 		private void cbConnectRate_SelectedIndexChanged(object sender, EventArgs e)
