@@ -19,6 +19,10 @@ namespace Tests.Core
             Assert.True(p.Match("A12N1x2"));
             Assert.Equal("1x2", p["name"].ToAscii());
             Assert.False(p.Match("B12N1x2"));
+            p = new Protex("[x\\:y]");
+            Assert.True(p.Match("x:y"));
+            Assert.Equal("x:y", p[0].ToAscii());
+            Assert.True(new Protex("A{1}B{0,}C").Match("AxBxyC"));
         }
 
         [Fact]
@@ -31,6 +35,9 @@ namespace Tests.Core
             p = new Protex("[#]{$0}");
             Assert.True(p.Match("2AB"));
             Assert.False(p.Match("2ABC"));
+            p = new Protex("[#]{$0,}X");
+            Assert.True(p.Match("2ABCX"));
+            Assert.False(p.Match("2AX"));
         }
 
         [Fact]

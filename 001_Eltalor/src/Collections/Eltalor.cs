@@ -492,7 +492,10 @@ namespace Eltalor.Text
         protected int SubstInt(string num)
         {
             // "$n" and "$(name)" take the decimal number captured by that group in the current
-            // match. Otherwise the text must be a decimal number or int.Parse throws.
+            // match. An empty limit, as in {$n,}, has no top. Otherwise the text must be a decimal
+            // number or int.Parse throws.
+            if (num == "")
+                return int.MaxValue;
             if (num[0] == '$')
                 num = (num[1] == '(' ? groupByName[num.Substring(2, num.Length - 3)] : groups[int.Parse(num.Substring(1))]).ToAscii();
             return int.Parse(num);
@@ -809,15 +812,15 @@ namespace Eltalor.Text
 
             index++;
             
-            // {0,} becomes Star and {1} becomes Single. Every other form stays a Span holding its
-            // text limits.
+            // {0,} becomes Star and {1} becomes Single. Every node keeps its text limits, which
+            // ParseQuantifier reads.
             if (max == "" && min == "0")
             {
-                return new Node(NodeType.Star);
+                return new Node(NodeType.Star) { Max = max, Min = min };
             }
             else if (max == "1" && min == "1")
             {
-                return new Node(NodeType.Single);
+                return new Node(NodeType.Single) { Max = max, Min = min };
             }
             else
             {
@@ -836,7 +839,7 @@ namespace Eltalor.Text
             {
                 if (pattern[end++] == ':')
                 {
-                    if (end > 0 && pattern[end - 1] != '\\')
+                    if (end > 0 && pattern[end - 2] != '\\')
                     {
                         return true;
                     }
@@ -985,7 +988,7 @@ namespace Eltalor.Text
                             res.Add(new Node(NodeType.Single));
                         }
                     }
-                    else if (kind.Min[0] != '0' && kind.Max == "")
+                    else if (kind.Min[0] != '0' && kind.Min[0] != '$' && kind.Max == "")
                     {
                         var times = int.Parse(kind.Min);
                         for (var i = 0; i < times; i++)
