@@ -98,6 +98,13 @@ namespace Tests.Core
         }
 
         [Fact]
+        public void XmlFieldToStringDecodesCharacterReferences()
+        {
+            Assert.Equal("A\u20AC\uFFFF<", XML.FieldToString("&#x41;&#x20AC;&#65535;&#60;"));
+            Assert.Equal("R&D&", XML.FieldToString("R&D&"));
+        }
+
+        [Fact]
         public void WordConverterNegatesTheGivenRange()
         {
             byte[] data = { 0xAA, 0x00, 0x01, 0xBB };

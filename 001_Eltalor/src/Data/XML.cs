@@ -70,8 +70,8 @@ namespace Eltalor.Data
 					case 0:
 						if (field[i] == '&')
 						{
-							// The '&' itself is never copied; in mode 1 the next character is also
-							// dropped when it is not '#'.
+							// The '&' is held back until the next character shows whether a
+							// character reference follows.
 							mode = 1;
 						}
 						else
@@ -88,6 +88,10 @@ namespace Eltalor.Data
 						}
 						else
 						{
+							// Not a character reference: the '&' is kept and this character is
+							// read again as normal text.
+							sb.Append('&');
+							i--;
 							mode = 0;
 						}
 						break;
@@ -106,7 +110,7 @@ namespace Eltalor.Data
 
 							mode = 0;
 						}
-						else if (i - startEsc > 4)
+						else if (i - startEsc > 6)
 						{
 							mode = 0;
 						}
@@ -117,6 +121,9 @@ namespace Eltalor.Data
 				}
 			}
 
+			// A '&' at the very end is kept as well.
+			if (mode == 1)
+				sb.Append('&');
 
 			return sb.ToString();
 		}
