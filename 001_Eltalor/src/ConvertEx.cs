@@ -146,7 +146,7 @@ namespace Eltalor
         {
             float[] dest = new float[data.Length / sizeof(float)];
 
-            Buffer.BlockCopy(data, 0, dest, 0, data.Length);
+            Buffer.BlockCopy(data, 0, dest, 0, dest.Length * sizeof(float));
 
             return dest;
         }

@@ -118,6 +118,7 @@ namespace Tests.Core
             Assert.Equal("AB", ConvertEx.ToString(new byte[] { 65, 66, 0, 67 }, 0, 4));
             Assert.Equal(new byte[] { 65, 66, 0, 0 }, ConvertEx.GetBytes("AB".ToCharArray(), 4));
             Assert.Equal("bc  ", new string("abc".ToCharArrayFixed(1, 4)));
+            Assert.Equal(new[] { 1f }, ConvertEx.ToSingleArray(new byte[] { 0, 0, 0x80, 0x3F, 9, 9 }));
         }
 
         [Fact]
