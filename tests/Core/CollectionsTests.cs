@@ -107,6 +107,11 @@ namespace Tests.Core
             Assert.True(hl.RemoveKey("b"));
             Assert.Equal(10, hl[0]);
             Assert.Throws<ArgumentException>(() => hl.Add("a", 3));
+            HashedList<string, string> hs = new HashedList<string, string>();
+            hs.Add("x", null);
+            hs.Add("y", "v");
+            Assert.Equal(1, hs.IndexOf("v"));
+            Assert.Equal(0, hs.LastIndexOf(null));
         }
 
         [Fact]

@@ -47,9 +47,12 @@ namespace Eltalor.Collections
         //key
         public dataT GetKeyValue(keyT key)
         {
-            if (mHash.ContainsKey(key))
-                return this.mHash[key].Value;
-            return default(dataT);
+            lock (this.mLock)
+            {
+                if (mHash.ContainsKey(key))
+                    return this.mHash[key].Value;
+                return default(dataT);
+            }
         }
         public void SetKeyValue(keyT key, dataT value)
         {
@@ -98,8 +101,7 @@ namespace Eltalor.Collections
                 int count = this.mList.Count;
                 for (int i = 0; i < count; i++)
                 {
-                    // Calls Equals on the stored value, so a null value in the list throws here.
-                    if (this.mList[i].Value.Equals(item))
+                    if (object.Equals(this.mList[i].Value, item))
                     {
                         index = i;
                         break;
@@ -116,7 +118,7 @@ namespace Eltalor.Collections
                 int count = this.mList.Count;
                 for (int i = count - 1; i >= 0; i--)
                 {
-                    if (this.mList[i].Value.Equals(item))
+                    if (object.Equals(this.mList[i].Value, item))
                     {
                         index = i;
                         break;
