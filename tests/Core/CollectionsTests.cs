@@ -81,6 +81,12 @@ namespace Tests.Core
         }
 
         [Fact]
+        public void ArrayExtenderScalesOtherNumberTypes()
+        {
+            Assert.Equal(new[] { 3, 6 }, new[] { 2, 4 }.Scale(1.5));
+        }
+
+        [Fact]
         public void EventedListRaisesEventsAroundChanges()
         {
             EventedList<string> list = new EventedList<string>();

@@ -95,9 +95,7 @@ namespace Eltalor.Collections
 			dataT[] d2 = new dataT[d.Length];
 			for (int i = 0; i < d2.Length; i++)
 			{
-				// Unboxing the double only works when dataT is double; other types throw
-				// InvalidCastException.
-				d2[i] = (dataT)(object)(Convert.ToDouble(d[i]) * s);
+				d2[i] = (dataT)Convert.ChangeType(Convert.ToDouble(d[i]) * s, typeof(dataT));
 			}
 
 			return d2;
