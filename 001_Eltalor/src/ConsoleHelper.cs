@@ -657,12 +657,11 @@ namespace Eltalor
                         {
                             // Only tag ('-') marks the next argument as a key here, so a following
                             // "/x" is taken as the value.
-                            if (args[i + 1].Length > 0 && args[i + 1][0] != tag)//Is not a key
+                            if (args[i + 1].Length == 0 || args[i + 1][0] != tag)//Is not a key
                             {
                                 param = args[i + 1];
+                                skipped = true; //Skip the value taken.
                             }
-                            
-                            skipped = true; //Either way, skip the next one.
                         }
                     }
 
@@ -738,7 +737,7 @@ namespace Eltalor
 
         private bool IsKey(string arg)
         {
-            return (arg[0] == '-' || arg[0] == '/');
+            return (arg.Length > 0 && (arg[0] == '-' || arg[0] == '/'));
         }
 
         #endregion

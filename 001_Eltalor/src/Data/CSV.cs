@@ -73,7 +73,7 @@ namespace Eltalor.Data
 
 			if (value.ContainsASCII(csvInvalidChars))
 			{
-				if (s[0] == '"' && s[s.Length - 1] == '"')
+				if (s.Length > 1 && s[0] == '"' && s[s.Length - 1] == '"')
 				{
 					// Drops the outer quotes and halves doubled quotes, so "a""b" gives a"b.
 					return s.Substring(1, s.Length - 2).Replace("\"\"", "\"");

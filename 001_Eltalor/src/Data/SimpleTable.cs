@@ -273,7 +273,7 @@ namespace Eltalor.Data
             private List<Column> columns = new List<Column>();
             /// <summary>
             /// Maps a column name to its position; a duplicate name makes Add throw
-            /// ArgumentException after the column was already appended to the list.
+            /// ArgumentException before the column is appended to the list.
             /// </summary>
             private SortedList<String, Int32> sorted = new SortedList<String, Int32>();
 
@@ -298,8 +298,8 @@ namespace Eltalor.Data
             /// </summary>
             public void Add(Column column)
             {
+                this.sorted.Add(column.Name, this.columns.Count);
                 this.columns.Add(column);
-                this.sorted.Add(column.Name, this.columns.Count-1);
                 this.owner.Clear();
             }
 
@@ -314,7 +314,7 @@ namespace Eltalor.Data
                 this.columns.Clear();
                 this.sorted.Clear();
 
-                this.owner.OnDataChanged();
+                this.owner.Clear();
             }
 
             public Int32 Count
