@@ -81,6 +81,12 @@ namespace Tests.Core
         }
 
         [Fact]
+        public void ArrayExtenderScalesOtherNumberTypes()
+        {
+            Assert.Equal(new[] { 3, 6 }, new[] { 2, 4 }.Scale(1.5));
+        }
+
+        [Fact]
         public void EventedListRaisesEventsAroundChanges()
         {
             EventedList<string> list = new EventedList<string>();
@@ -107,6 +113,11 @@ namespace Tests.Core
             Assert.True(hl.RemoveKey("b"));
             Assert.Equal(10, hl[0]);
             Assert.Throws<ArgumentException>(() => hl.Add("a", 3));
+            HashedList<string, string> hs = new HashedList<string, string>();
+            hs.Add("x", null);
+            hs.Add("y", "v");
+            Assert.Equal(1, hs.IndexOf("v"));
+            Assert.Equal(0, hs.LastIndexOf(null));
         }
 
         [Fact]

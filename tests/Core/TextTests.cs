@@ -19,6 +19,10 @@ namespace Tests.Core
             Assert.True(p.Match("A12N1x2"));
             Assert.Equal("1x2", p["name"].ToAscii());
             Assert.False(p.Match("B12N1x2"));
+            p = new Protex("[x\\:y]");
+            Assert.True(p.Match("x:y"));
+            Assert.Equal("x:y", p[0].ToAscii());
+            Assert.True(new Protex("A{1}B{0,}C").Match("AxBxyC"));
         }
 
         [Fact]
@@ -31,6 +35,9 @@ namespace Tests.Core
             p = new Protex("[#]{$0}");
             Assert.True(p.Match("2AB"));
             Assert.False(p.Match("2ABC"));
+            p = new Protex("[#]{$0,}X");
+            Assert.True(p.Match("2ABCX"));
+            Assert.False(p.Match("2AX"));
         }
 
         [Fact]
@@ -91,6 +98,13 @@ namespace Tests.Core
         }
 
         [Fact]
+        public void XmlFieldToStringDecodesCharacterReferences()
+        {
+            Assert.Equal("A\u20AC\uFFFF<", XML.FieldToString("&#x41;&#x20AC;&#65535;&#60;"));
+            Assert.Equal("R&D&", XML.FieldToString("R&D&"));
+        }
+
+        [Fact]
         public void WordConverterNegatesTheGivenRange()
         {
             byte[] data = { 0xAA, 0x00, 0x01, 0xBB };
@@ -104,6 +118,7 @@ namespace Tests.Core
             Assert.Equal("AB", ConvertEx.ToString(new byte[] { 65, 66, 0, 67 }, 0, 4));
             Assert.Equal(new byte[] { 65, 66, 0, 0 }, ConvertEx.GetBytes("AB".ToCharArray(), 4));
             Assert.Equal("bc  ", new string("abc".ToCharArrayFixed(1, 4)));
+            Assert.Equal(new[] { 1f }, ConvertEx.ToSingleArray(new byte[] { 0, 0, 0x80, 0x3F, 9, 9 }));
         }
 
         [Fact]
