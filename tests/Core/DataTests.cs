@@ -29,6 +29,14 @@ namespace Tests.Core
         public int Count = 5;
     }
 
+    /// <summary>A text document that cannot read an empty file.</summary>
+    public class NonEmptyTextDocument : TextDocument
+    {
+        public NonEmptyTextDocument(string path) : base(path) { }
+
+        protected override bool ReadFromStream(Stream stream) { return base.ReadFromStream(stream) && stream.Length > 0; }
+    }
+
     public class DataTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "core-" + Guid.NewGuid());
@@ -112,6 +120,17 @@ namespace Tests.Core
             pack.CleanLabels();
             Assert.Equal(new[] { "base" }, pack.Labels);
             Assert.Equal(2, pack.Channels.GetNextChannelId());
+        }
+
+        [Fact]
+        public void DocumentOpenFailsAndReleasesTheFileWhenTheReadFails()
+        {
+            string path = Path.Combine(dir, "empty.txt");
+            File.WriteAllText(path, "");
+            NonEmptyTextDocument doc = new NonEmptyTextDocument(path);
+            Assert.False(doc.Open());
+            Assert.Equal(DocumentState.Closed, doc.State);
+            new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         }
 
         [Fact]

@@ -149,6 +149,7 @@ namespace Eltalor.Documents
 						else
 						{
 							Close();
+							success = false;
 						}
 					}
 					else
@@ -323,8 +324,14 @@ namespace Eltalor.Documents
 				}
 				else
 				{
-					// Already closed: this re-sends Closed, but InternalStateChange ignores it
-					// when the last event was also Closed.
+					// Already closed: a stream opened by a failed Open is still closed here. This
+					// re-sends Closed, but InternalStateChange ignores it when the last event was
+					// also Closed.
+					if (stream != null)
+					{
+						CloseStream(stream);
+						stream = null;
+					}
 					InternalStateChange(DocEvent.Closed);
 				}
 			}
