@@ -75,7 +75,8 @@ namespace Tests.Core
             StringTable t = doc.CreateTable("People & Co");
             t.Columns.Add("Name", typeof(string));
             t.Columns.Add("Age", typeof(int));
-            t.AddRow("Smith & Sons <\"x\">", 40);
+            t.Columns.Add("2nd (alias)", typeof(string));
+            t.AddRow("Smith & Sons <\"x\">", 40, "Smith");
             SaveAs(doc, path);
 
             XmlTableDocument back = new XmlTableDocument(path);
@@ -83,6 +84,7 @@ namespace Tests.Core
             Assert.Equal("People & Co", back.Tables[0].Name);
             Assert.Equal("Smith & Sons <\"x\">", back.Tables[0][0]["Name"]);
             Assert.Equal(40, back.Tables[0][0]["Age"]);
+            Assert.Equal("Smith", back.Tables[0][0]["2nd (alias)"]);
         }
 
         [Fact]

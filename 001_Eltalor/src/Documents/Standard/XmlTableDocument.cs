@@ -94,9 +94,9 @@ namespace Eltalor.Documents.Standard
                 for (int c = 0; c < table.Columns.Count; c++)
                 {
                     SimpleTable<string>.Column col = table.Columns[c];
-                    // Spaces in column names become underscores so the names are valid XML
-                    // attribute names.
-                    sw.Write(" " + table.Columns[c].Name.Replace(' ', '_') + "=");
+                    // Spaces in column names become underscores and other characters not valid
+                    // in XML names are encoded, so the names are valid XML attribute names.
+                    sw.Write(" " + XmlConvert.EncodeLocalName(table.Columns[c].Name.Replace(' ', '_')) + "=");
                     sw.Write(XML.StringToField(col.Convert.ToOut(table[r][c])));
                 }
                 sw.WriteLine(" />");
