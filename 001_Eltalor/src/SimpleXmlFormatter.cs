@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Reflection;
+using System.Xml;
 using Eltalor.Data;
 
 namespace Eltalor
@@ -79,8 +80,9 @@ namespace Eltalor
             if (tp.IsValueType || node is string || node == null)
             {
                 WriteIndent(level);
-                // Attribute values are quoted and escaped by XML.StringToField.
-                sw.WriteLine("<" + tp.Name + " Value=" + XML.StringToField(Convert.ToString(node)) + " Type=" + XML.StringToField(tp.ToString()) + "/>");
+                // Attribute values are quoted and escaped by XML.StringToField; type names such as
+                // List`1 are encoded into valid element names.
+                sw.WriteLine("<" + XmlConvert.EncodeLocalName(tp.Name) + " Value=" + XML.StringToField(Convert.ToString(node)) + " Type=" + XML.StringToField(tp.ToString()) + "/>");
                 return;
             }
 
@@ -89,7 +91,7 @@ namespace Eltalor
             FieldInfo[] fields = tp.GetFields(BindingFlags.Public | BindingFlags.Instance);
 
             WriteIndent(level);
-            sw.WriteLine("<" + tp.Name + " Type=" + XML.StringToField(tp.ToString()) + ">");
+            sw.WriteLine("<" + XmlConvert.EncodeLocalName(tp.Name) + " Type=" + XML.StringToField(tp.ToString()) + ">");
 
 
             for (int i = 0; i < fields.Length; i++)
@@ -102,16 +104,17 @@ namespace Eltalor
 
             for (int i = 0; i < properties.Length; i++)
             {
-                // Only properties with a setter are written; read-only ones are skipped.
-                // Properties reached this way are recursed into with no guard against cycles.
-                if (properties[i].CanWrite)
+                // Only properties with a setter are written; read-only ones and indexers are
+                // skipped. Properties reached this way are recursed into with no guard against
+                // cycles.
+                if (properties[i].CanWrite && properties[i].GetIndexParameters().Length == 0)
                 {
                     SerialiseNode(((level + 1)), properties[i].GetValue(node, null), properties[i].PropertyType);
                 }
             }
 
             WriteIndent(level);
-            sw.WriteLine("</" + tp.Name + ">");
+            sw.WriteLine("</" + XmlConvert.EncodeLocalName(tp.Name) + ">");
         }
 
         private void WriteIndent(int level)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using Eltalor;
@@ -183,6 +184,10 @@ namespace Tests.Core
             new SimpleXmlFormatter().Serialize(ms, new Swatch());
             xd.LoadXml(System.Text.Encoding.UTF8.GetString(ms.ToArray()));
             Assert.Equal("", xd.DocumentElement["String"].GetAttribute("Value"));
+            ms = new MemoryStream();
+            new SimpleXmlFormatter().Serialize(ms, new List<string> { "a" });
+            xd.LoadXml(System.Text.Encoding.UTF8.GetString(ms.ToArray()));
+            Assert.Equal(XmlConvert.EncodeLocalName("List`1"), xd.DocumentElement.Name);
         }
 
         [Fact]
