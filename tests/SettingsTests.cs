@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using Eltalor;
 using Xunit;
@@ -22,6 +23,13 @@ namespace Tests
         public bool FastLoad;
         public Speed Rate;
         public RecentEntry[] RecentList = new RecentEntry[0];
+    }
+
+    [Persistable]
+    public class ListSettings
+    {
+        public string Target = "core";
+        public ArrayList List = new ArrayList();
     }
 
     public class SettingsTests
@@ -49,14 +57,42 @@ namespace Tests
         }
 
         [Fact]
-        public void SoapSettingsReadBackAfterPersistAndFill()
+        public void SettingsReadBackAfterPersistAndFill()
         {
-            StoredSettings back = RoundTrip(SettingsFormat.SOAP);
-            Assert.Equal("core", back.Target);
-            Assert.True(back.FastLoad);
-            Assert.Equal(Speed.Fast, back.Rate);
-            Assert.Equal("/tmp/a.bin", back.RecentList[0].Path);
-            Assert.Equal(Speed.Slow, back.RecentList[0].Rate);
+            foreach (SettingsFormat format in new[] { SettingsFormat.SOAP, SettingsFormat.Binary })
+            {
+                StoredSettings back = RoundTrip(format);
+                Assert.Equal("core", back.Target);
+                Assert.True(back.FastLoad);
+                Assert.Equal(Speed.Fast, back.Rate);
+                Assert.Equal("/tmp/a.bin", back.RecentList[0].Path);
+                Assert.Equal(Speed.Slow, back.RecentList[0].Rate);
+            }
+        }
+
+        [Fact]
+        public void FillBindsNoTypeBeyondPlainValues()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                foreach (SettingsFormat format in new[] { SettingsFormat.SOAP, SettingsFormat.Binary, SettingsFormat.Xml })
+                {
+                    Settings s = new Settings() { Format = format };
+                    s.Save("Settings", new ListSettings());
+                    s.Persist(file);
+                    Settings r = new Settings() { Format = format };
+                    r.Fill(file);
+                    ListSettings back = new ListSettings { Target = "kept", List = null };
+                    r.Load("Settings", back);
+                    Assert.Equal("kept", back.Target);
+                    Assert.Null(back.List);
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]

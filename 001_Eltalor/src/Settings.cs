@@ -198,12 +198,15 @@ namespace Eltalor
                         // The value types listed by Persist build the same serializer.
                         System.Xml.XmlReader reader = System.Xml.XmlReader.Create(fileStream);
                         reader.MoveToContent();
-                        Type[] types = reader.GetAttribute("Types").Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries).Select(t => Type.GetType(t, true)).ToArray();
+                        Type[] types = reader.GetAttribute("Types").Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries).Select(t => StoredType(Type.GetType(t, true))).ToArray();
                         reader.ReadStartElement("Settings");
                         nvPairs = (NameValPair[])new XmlSerializer(typeof(NameValPair[]), types).Deserialize(reader);
                     }
                     else
+                    {
+                        formatter.SurrogateSelector = new StoredTypeSelector();
                         nvPairs = (NameValPair[])formatter.Deserialize(fileStream);
+                    }
 
                     if (nvPairs != null)
                         for (int i = 0; i < nvPairs.Length; ++i)
@@ -269,14 +272,65 @@ namespace Eltalor
                     {
                         TypeFormat = System.Runtime.Serialization.Formatters.FormatterTypeStyle.XsdString,
                         FilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low,
-                        AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple
+                        AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple,
+                        Binder = new StoredTypeBinder()
                     };
                 case SettingsFormat.Binary:
-                    return new BinaryFormatter();
+                    return new BinaryFormatter() { Binder = new StoredTypeBinder() };
                 case SettingsFormat.Ini:
                     throw new NotImplementedException();
             }
             return null;
+        }
+
+        /// <summary>
+        /// Binds only the types that settings store, so a settings file cannot make the formatter
+        /// create objects of any other type.
+        /// </summary>
+        private sealed class StoredTypeBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                return StoredType(Type.GetType(typeName + ", " + assemblyName, true));
+            }
+        }
+
+        /// <summary>
+        /// Sees every type Fill's formatter reads, also those it resolves without the binder (as
+        /// Mono's SoapFormatter does for mscorlib types).
+        /// </summary>
+        private sealed class StoredTypeSelector : SurrogateSelector
+        {
+            public override ISerializationSurrogate GetSurrogate(Type type, StreamingContext context, out ISurrogateSelector selector)
+            {
+                return base.GetSurrogate(StoredType(type), context, out selector);
+            }
+        }
+
+        private static Type StoredType(Type type)
+        {
+            if (!IsStoredType(type, new HashSet<Type>()))
+                throw new SerializationException("Settings do not store values of type " + type + ".");
+            return type;
+        }
+
+        /// <summary>
+        /// Settings store primitives, strings, enums, arrays of these and serializable classes or
+        /// structs whose fields are all of these kinds.
+        /// </summary>
+        private static bool IsStoredType(Type type, HashSet<Type> seen)
+        {
+            if (type.IsArray)
+                return IsStoredType(type.GetElementType(), seen);
+            if (type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(NameValPair) || !seen.Add(type))
+                return true;
+            if (type == typeof(object) || !type.IsSerializable || typeof(ISerializable).IsAssignableFrom(type))
+                return false;
+            for (Type t = type; t != null; t = t.BaseType)
+                foreach (System.Reflection.FieldInfo field in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    if (!IsStoredType(field.FieldType, seen))
+                        return false;
+            return true;
         }
 
         private string GetName(string name, object obj, string pname)
