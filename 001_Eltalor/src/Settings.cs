@@ -34,8 +34,17 @@ namespace Eltalor
         /// </summary>
         ~Settings()
         {
+            // A failure to write is dropped: an exception on the finalizer thread ends the process.
             if (this.mGlobal)
-                Persist();
+            {
+                try
+                {
+                    Persist();
+                }
+                catch (Exception)
+                {
+                }
+            }
         }
 
         /// <summary>
