@@ -248,27 +248,33 @@ namespace Eltalor
             System.IO.FileStream fileStream = new System.IO.FileStream(filename, System.IO.FileMode.Create);
             if (fileStream != null)
             {
-                if (this.Format == SettingsFormat.Xml)
+                try
                 {
-                    // The serializer must know every value type; they are listed on the root
-                    // element so that Fill can build the same one.
-                    Type[] types = mSettings.Where(p => p.Value != null).Select(p => p.Value.GetType()).Distinct().ToArray();
-                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(fileStream);
-                    writer.WriteStartElement("Settings");
-                    writer.WriteAttributeString("Types", String.Join("|", types.Select(t => t.AssemblyQualifiedName)));
-                    XmlSerializer serializer = new XmlSerializer(typeof(NameValPair[]), types);
-                    serializer.Serialize(writer, mSettings.ToArray());
-                    writer.WriteEndElement();
-                    writer.Close();
-                }
-                else
-                {
-                    IFormatter formatter = CreateFormatter();
-                    formatter.Serialize(fileStream, mSettings.ToArray());
-                }
+                    if (this.Format == SettingsFormat.Xml)
+                    {
+                        // The serializer must know every value type; they are listed on the root
+                        // element so that Fill can build the same one.
+                        Type[] types = mSettings.Where(p => p.Value != null).Select(p => p.Value.GetType()).Distinct().ToArray();
+                        System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(fileStream);
+                        writer.WriteStartElement("Settings");
+                        writer.WriteAttributeString("Types", String.Join("|", types.Select(t => t.AssemblyQualifiedName)));
+                        XmlSerializer serializer = new XmlSerializer(typeof(NameValPair[]), types);
+                        serializer.Serialize(writer, mSettings.ToArray());
+                        writer.WriteEndElement();
+                        writer.Close();
+                    }
+                    else
+                    {
+                        IFormatter formatter = CreateFormatter();
+                        formatter.Serialize(fileStream, mSettings.ToArray());
+                    }
 
-                fileStream.Flush();
-                fileStream.Close();
+                    fileStream.Flush();
+                }
+                finally
+                {
+                    fileStream.Close();
+                }
             }
         }
 
