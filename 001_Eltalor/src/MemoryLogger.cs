@@ -9,8 +9,8 @@ namespace Eltalor
 	public class MemoryLogger : ILogger
 	{
 		/// <summary>
-		/// Clear replaces this builder outright. Writes and Clear all take SyncRoot so they do not
-		/// interleave.
+		/// Clear replaces this builder outright. Reads, writes and Clear all take SyncRoot so they
+		/// do not interleave.
 		/// </summary>
 		StringBuilder message;
 
@@ -37,7 +37,7 @@ namespace Eltalor
 		/// Gets the log as a string.
 		/// </summary>
 		/// <value>The log.</value>
-		public string Log { get { return message.ToString( ); } }
+		public string Log { get { lock ( SyncRoot ) { return message.ToString( ); } } }
 		/// <summary>
 		/// Clears the log.
 		/// </summary>

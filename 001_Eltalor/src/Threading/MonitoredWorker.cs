@@ -248,7 +248,8 @@ namespace Eltalor.Threading
 
         protected void OnError(Notice notice)
         {
-            if (this.dc != null) this.dc(this, notice);
+            NoticeEventHandler handler = this.dc;
+            if (handler != null) handler(this, notice);
         }
 
         public float GetPercentage()

@@ -48,7 +48,8 @@ namespace Eltalor.Documents.Specialized
             // Rebuilds empty tables before reading; the XML read clears them and recreates tables
             // from the file.
             CreatePackTables();
-            base.ReadFromStream(stream);
+            if (!base.ReadFromStream(stream))
+                return false;
             TableToPack();
             return true;
         }
