@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using Eltalor;
@@ -27,6 +28,14 @@ namespace Tests.Core
         public Swatch[] Swatches = { new Swatch { Name = "a & b", Shade = Shade.Dark } };
         public Swatch Spare = new Swatch { Name = "spare" };
         public int Count = 5;
+    }
+
+    /// <summary>A text document that cannot read an empty file.</summary>
+    public class NonEmptyTextDocument : TextDocument
+    {
+        public NonEmptyTextDocument(string path) : base(path) { }
+
+        protected override bool ReadFromStream(Stream stream) { return base.ReadFromStream(stream) && stream.Length > 0; }
     }
 
     public class DataTests : IDisposable
@@ -67,7 +76,8 @@ namespace Tests.Core
             StringTable t = doc.CreateTable("People & Co");
             t.Columns.Add("Name", typeof(string));
             t.Columns.Add("Age", typeof(int));
-            t.AddRow("Smith & Sons <\"x\">", 40);
+            t.Columns.Add("2nd (alias)", typeof(string));
+            t.AddRow("Smith & Sons <\"x\">", 40, "Smith");
             SaveAs(doc, path);
 
             XmlTableDocument back = new XmlTableDocument(path);
@@ -75,6 +85,7 @@ namespace Tests.Core
             Assert.Equal("People & Co", back.Tables[0].Name);
             Assert.Equal("Smith & Sons <\"x\">", back.Tables[0][0]["Name"]);
             Assert.Equal(40, back.Tables[0][0]["Age"]);
+            Assert.Equal("Smith", back.Tables[0][0]["2nd (alias)"]);
         }
 
         [Fact]
@@ -112,6 +123,17 @@ namespace Tests.Core
             pack.CleanLabels();
             Assert.Equal(new[] { "base" }, pack.Labels);
             Assert.Equal(2, pack.Channels.GetNextChannelId());
+        }
+
+        [Fact]
+        public void DocumentOpenFailsAndReleasesTheFileWhenTheReadFails()
+        {
+            string path = Path.Combine(dir, "empty.txt");
+            File.WriteAllText(path, "");
+            NonEmptyTextDocument doc = new NonEmptyTextDocument(path);
+            Assert.False(doc.Open());
+            Assert.Equal(DocumentState.Closed, doc.State);
+            new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         }
 
         [Fact]
@@ -162,6 +184,10 @@ namespace Tests.Core
             new SimpleXmlFormatter().Serialize(ms, new Swatch());
             xd.LoadXml(System.Text.Encoding.UTF8.GetString(ms.ToArray()));
             Assert.Equal("", xd.DocumentElement["String"].GetAttribute("Value"));
+            ms = new MemoryStream();
+            new SimpleXmlFormatter().Serialize(ms, new List<string> { "a" });
+            xd.LoadXml(System.Text.Encoding.UTF8.GetString(ms.ToArray()));
+            Assert.Equal(XmlConvert.EncodeLocalName("List`1"), xd.DocumentElement.Name);
         }
 
         [Fact]
