@@ -64,7 +64,8 @@ namespace Tests.Core
             GeneralFollower follower = new GeneralFollower(20, pump);
             List<string> seen = new List<string>();
             ManualResetEvent running = new ManualResetEvent(false);
-            follower.Message += (s, n) => seen.Add(n.Group + " " + n.Message);
+            GeneralMessageEvent onMessage = (s, n) => seen.Add(n.Group + " " + n.Message);
+            follower.Message += onMessage;
             follower.Progress += (s, state, perc) =>
             {
                 seen.Add(state + " " + perc);
@@ -84,6 +85,9 @@ namespace Tests.Core
             follower.Follow(worker);
             Assert.True(worker.Run(1));
             Assert.True(PumpUntil(() => seen.Contains("Finished 0")));
+            follower.Message -= onMessage;
+            worker.Messages.Enqueue("unheard");
+            Assert.True(PumpUntil(() => worker.Messages.Count == 0));
             pump.Dispose();
             Assert.Equal("late", errors);
             Assert.Contains("Running 50", seen);

@@ -82,7 +82,8 @@ namespace Eltalor.Windows
                     {
                         // When there is no handler the notice is still dequeued and dropped, so
                         // the queue cannot grow unbounded.
-                        if (this.messageHandler != null) this.messageHandler(this, this.worker.Messages.Dequeue());
+                        Notice notice = this.worker.Messages.Dequeue();
+                        if (this.messageHandler != null) this.messageHandler(this, notice);
                     }
                 }
             }
