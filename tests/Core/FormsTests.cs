@@ -126,7 +126,7 @@ namespace Tests.Core
                 Bitmap bmp = new Bitmap(200, 20);
                 using (Graphics g = Graphics.FromImage(bmp))
                 {
-                    g.Clear(Color.White);
+                    g.Clear(Color.Black);
                     OnDrawItem(new DrawItemEventArgs(g, Font, new Rectangle(0, 0, 200, 20), 0, DrawItemState.NoFocusRect, Color.Black, Color.White));
                 }
                 return bmp;
@@ -142,11 +142,12 @@ namespace Tests.Core
         }
 
         [Fact]
-        public void ColumnComboBoxPaintsOnlyTheFirstColumn()
+        public void ColumnComboBoxPaintsItsBackgroundAndOnlyTheFirstColumn()
         {
             ShownColumns box = new ShownColumns();
             string first = Pixels(box.Draw("AB"));
             Assert.Contains("#", first);
+            Assert.Contains(".", first);
             Assert.Equal(first, Pixels(box.Draw("AB;CDEFGH")));
         }
 

@@ -59,18 +59,16 @@ namespace Eltalor.Windows.Forms
                 string [] itemStrings = this.Items[e.Index].ToString().Split(';');
 
                 // T‰me des fonds
-                if (e.State.Contains(DrawItemState.Focus))
-                {
-                    // The background is painted only for the focused item; other items keep what
-                    // was there.
-                    e.DrawBackground();
-                }
+                // Every item paints its background, in the highlight colour when selected, so
+                // no earlier highlight is left behind.
+                e.DrawBackground();
                 for (int i = 0; i < itemStrings.Length; i++)
                 {
                     if (i == 0)
                     {
                         // Drawn at x = 0 inside the item bounds, with the row's top edge as y.
-                        e.Graphics.DrawString(itemStrings[i], e.Font, new SolidBrush(e.ForeColor), new PointF(0, e.Bounds.Y));
+                        using (SolidBrush brush = new SolidBrush(e.ForeColor))
+                            e.Graphics.DrawString(itemStrings[i], e.Font, brush, new PointF(0, e.Bounds.Y));
                     }
                 }
 
