@@ -170,7 +170,22 @@ namespace Tests.Core
             Assert.Equal(new[] { Color.Blue.ToArgb(), Color.Green.ToArgb(), Color.Red.ToArgb() }, Array.ConvertAll(colours, c => c.ToArgb()));
             rtb.Rtf = hm.Format("{a}\n\\b\nint\n{c}", 7, 10);
             Assert.Equal("{a}\n\\b\nint\n{c}", rtb.Text);
+            string line = new string('a', 1500);
+            rtb.Rtf = hm.Format(line);
+            Assert.Equal(line, rtb.Text);
             rtb.Dispose();
+        }
+
+        [Fact]
+        public void HighLightDescriptorCollectionRaisesChangedOnEachChange()
+        {
+            HighLightDescriptorCollection list = (HighLightDescriptorCollection)Activator.CreateInstance(typeof(HighLightDescriptorCollection), true);
+            int changed = 0;
+            list.Changed += (s, e) => changed++;
+            HighlightDescriptor hd = new WordHighlightDescriptor(Color.Blue, null, FontStyle.Bold, false, "int");
+            list.Add(hd);
+            list.Remove(hd);
+            Assert.Equal(2, changed);
         }
 
         [Fact]

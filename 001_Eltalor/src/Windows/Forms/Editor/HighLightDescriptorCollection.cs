@@ -163,7 +163,9 @@ namespace Eltalor.Windows.Forms.Editor
 		/// <param name="value">The value.</param>
 		public int Add( HighlightDescriptor value )
 		{
-			return mInnerList.Add( value );
+			int index = mInnerList.Add( value );
+			DoChanged( );
+			return index;
 		}
 
 		/// <summary>

@@ -401,11 +401,10 @@ namespace Eltalor.Windows.Forms.Editor
 			List<string> tokens = new List<string>( );
 
 			string delims = Delimiters;
-			// Each buffer holds 1024 chars. A single run longer than that, escape backslashes
-			// included, throws IndexOutOfRangeException.
-			char[] del = new char[1024];
+			// Each buffer holds twice the range, room for a run of it all with every char escaped.
+			char[] del = new char[2 * ( end - start )];
 			int di = 0;
-			char[] nodel = new char[1024];
+			char[] nodel = new char[2 * ( end - start )];
 			int ni = 0;
 
 			for ( int i = start ; i < end ; i++ )
