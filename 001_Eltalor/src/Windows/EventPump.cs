@@ -271,10 +271,10 @@ namespace Eltalor.Windows
             // callback runs on the interface thread.
             mNowTick = System.Environment.TickCount;
 
-            // Adds the milliseconds elapsed since the last tick; a negative difference is taken as
-            // TickCount having wrapped, and the gap up to int.MaxValue is added instead. mLastTick
+            // Adds the milliseconds elapsed since the last tick; the int difference wraps with
+            // TickCount, so it stays right when TickCount passes int.MaxValue. mLastTick
             // starts at the TickCount of construction, so Ticks counts from there.
-            mTicks += (mNowTick - mLastTick) >= 0 ? (mNowTick - mLastTick) : (int.MaxValue - mLastTick) + mNowTick;
+            mTicks += mNowTick - mLastTick;
             mLastTick = mNowTick;
 
             TimerEvent[] list;
@@ -294,12 +294,13 @@ namespace Eltalor.Windows
                 // moved the event's reference time.
                 if (list[i].Expired() && list[i].Execute())
                 {
-                    mEvents.Remove(list[i]);
+                    Remove(list[i]);
                 }
                 else if (list[i].Interval <= 0 && list[i].Remaining < interval)
                 {
-                    // A one-shot still waiting out its delay brings the next tick forward to it.
-                    interval = (int)list[i].Remaining;
+                    // A one-shot still waiting out its delay brings the next tick forward to it;
+                    // at least 1 ms, as Ticks may have reached it since Expired was checked.
+                    interval = Math.Max(1, (int)list[i].Remaining);
                 }
 
                 // With AutoAjdust on, the timer is sped up to the smallest positive interval seen.
