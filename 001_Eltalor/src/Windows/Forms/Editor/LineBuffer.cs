@@ -58,8 +58,10 @@ namespace Eltalor.Windows.Forms.Editor
 
         public void Insert(char ch, bool overwrite)
         {
-            // Inserts at column X of the current line, then advances X by one, so consecutive
-            // calls type from left to right.
+            // Inserts at column X of the current line, or with overwrite replaces the char there,
+            // then advances X by one, so consecutive calls type from left to right.
+            if (overwrite && X < current.Value.Length)
+                current.Value = current.Value.Remove(X, 1);
             current.Value = current.Value.Insert(X++, ch.ToStr());
         }
     }
