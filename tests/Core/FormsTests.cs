@@ -64,7 +64,8 @@ namespace Tests.Core
             GeneralFollower follower = new GeneralFollower(20, pump);
             List<string> seen = new List<string>();
             ManualResetEvent running = new ManualResetEvent(false);
-            follower.Message += (s, n) => seen.Add(n.Group + " " + n.Message);
+            GeneralMessageEvent onMessage = (s, n) => seen.Add(n.Group + " " + n.Message);
+            follower.Message += onMessage;
             follower.Progress += (s, state, perc) =>
             {
                 seen.Add(state + " " + perc);
@@ -84,6 +85,9 @@ namespace Tests.Core
             follower.Follow(worker);
             Assert.True(worker.Run(1));
             Assert.True(PumpUntil(() => seen.Contains("Finished 0")));
+            follower.Message -= onMessage;
+            worker.Messages.Enqueue("unheard");
+            Assert.True(PumpUntil(() => worker.Messages.Count == 0));
             pump.Dispose();
             Assert.Equal("late", errors);
             Assert.Contains("Running 50", seen);
@@ -122,7 +126,7 @@ namespace Tests.Core
                 Bitmap bmp = new Bitmap(200, 20);
                 using (Graphics g = Graphics.FromImage(bmp))
                 {
-                    g.Clear(Color.White);
+                    g.Clear(Color.Black);
                     OnDrawItem(new DrawItemEventArgs(g, Font, new Rectangle(0, 0, 200, 20), 0, DrawItemState.NoFocusRect, Color.Black, Color.White));
                 }
                 return bmp;
@@ -138,11 +142,12 @@ namespace Tests.Core
         }
 
         [Fact]
-        public void ColumnComboBoxPaintsOnlyTheFirstColumn()
+        public void ColumnComboBoxPaintsItsBackgroundAndOnlyTheFirstColumn()
         {
             ShownColumns box = new ShownColumns();
             string first = Pixels(box.Draw("AB"));
             Assert.Contains("#", first);
+            Assert.Contains(".", first);
             Assert.Equal(first, Pixels(box.Draw("AB;CDEFGH")));
         }
 
@@ -165,7 +170,22 @@ namespace Tests.Core
             Assert.Equal(new[] { Color.Blue.ToArgb(), Color.Green.ToArgb(), Color.Red.ToArgb() }, Array.ConvertAll(colours, c => c.ToArgb()));
             rtb.Rtf = hm.Format("{a}\n\\b\nint\n{c}", 7, 10);
             Assert.Equal("{a}\n\\b\nint\n{c}", rtb.Text);
+            string line = new string('a', 1500);
+            rtb.Rtf = hm.Format(line);
+            Assert.Equal(line, rtb.Text);
             rtb.Dispose();
+        }
+
+        [Fact]
+        public void HighLightDescriptorCollectionRaisesChangedOnEachChange()
+        {
+            HighLightDescriptorCollection list = (HighLightDescriptorCollection)Activator.CreateInstance(typeof(HighLightDescriptorCollection), true);
+            int changed = 0;
+            list.Changed += (s, e) => changed++;
+            HighlightDescriptor hd = new WordHighlightDescriptor(Color.Blue, null, FontStyle.Bold, false, "int");
+            list.Add(hd);
+            list.Remove(hd);
+            Assert.Equal(2, changed);
         }
 
         [Fact]
