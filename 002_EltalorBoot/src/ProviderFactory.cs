@@ -117,7 +117,7 @@ namespace Eltalor.Boot
                     FileStream fs = null;
                     try
                     {
-                        fs = new FileStream(file, FileMode.Open);
+                        fs = new FileStream(file, FileMode.Open, FileAccess.Read);
                         bt = GetBaseType(fs);
                         fs.Close();
                     }
@@ -175,7 +175,7 @@ namespace Eltalor.Boot
                         version = new string(segs[1][0], 1) + "." +
                            new string(segs[1][1], 1) + "." +
                            new string(segs[1][2], 1) +
-                           (segs.Length > 3 ? segs[1].Substring(3) : "");
+                           (segs[1].Length > 3 ? segs[1].Substring(3) : "");
                     }
                     catch (Exception)
                     {

@@ -28,6 +28,7 @@ namespace Tests.Gui
             PType data = ProviderFactory.GetFullType(Ui.Write(dir, "abcdata_123(x9).mif", new byte[0]));
             Assert.Equal("x9 abc", data.Target);
             Assert.Equal("1.2.3", data.Version.ToString());
+            Assert.Equal("1.2.3b", ProviderFactory.GetFullType(Ui.Write(dir, "abcdata_123b.mif", new byte[0])).Version.ToString());
 
             Assert.Equal(ProviderType.LegacySource, ProviderFactory.GetFullType(Ui.Write(dir, "image2.bin", Ui.Source(new byte[10]))).Type);
             Assert.Equal(ProviderType.Unknown, ProviderFactory.GetFullType(Ui.Write(dir, "image3.bin", new byte[64])).Type);
