@@ -101,6 +101,7 @@ namespace Tests.Gui
             BundleProvider back = (BundleProvider)ProviderFactory.Create(path);
             Assert.Equal(new[] { "Core.LegacyCore.radio, 1.2.3, .bin", "Source.LegacySource.radio, 2.2.0, .mif" }, back.GetContents());
             back.Extract(Path.Combine(dir, "out"));
+            Assert.All(back.Sections, s => Assert.Equal(s.Start + s.Data.Length, s.End));
             Assert.Equal(Ui.Core(), File.ReadAllBytes(Path.Combine(dir, "out", "radio-core-1.2.3.bin")));
             Assert.Equal(File.ReadAllBytes(mif), File.ReadAllBytes(Path.Combine(dir, "out", "radio-source-2.2.0.mif")));
         }

@@ -44,7 +44,7 @@ namespace Eltalor.Boot.Providers
             if (this.PType.FullName.Contains(';'))
             {
                 string name = this.PType.FullName.Split(new[] { ';' })[0];
-                using (FileStream fs = new FileStream(name, FileMode.Open))
+                using (FileStream fs = new FileStream(name, FileMode.Open, FileAccess.Read))
                 {
                     contents = GetContents(fs, out offsets);
                 }
@@ -75,7 +75,7 @@ namespace Eltalor.Boot.Providers
                 {
                     Start = (int)fs.Position,
                     Data = reader.ReadBytes(lengths[i]),
-                    End = (int)fs.Position + lengths[i],
+                    End = (int)fs.Position,
                     Offset = 0
                 });                
             }
@@ -184,7 +184,7 @@ namespace Eltalor.Boot.Providers
 
             if (type.Type != ProviderType.Unknown)
             {
-                using (FileStream fs = new FileStream(filename, FileMode.Open))
+                using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 {
                     using (BinaryReader br = new BinaryReader(fs))
                     {
