@@ -43,6 +43,7 @@ namespace Eltalor.Boot
 			if (signal.IsCompleted && !signal.IsCancel)
 			{
 				cloader++;
+				retryCount = 0;
 				if (this.cloader != this.loaders.Count)
 				{
 					lp = this.loaders[this.cloader];
@@ -82,7 +83,8 @@ namespace Eltalor.Boot
 			}
 			catch (Exception e)
 			{
-				System.Windows.Forms.MessageBox.Show("Loader:startLoad: " + e.Message);
+				signal.QueueError("Loader:startLoad: " + e.Message);
+				signal.Cancel(MonitoredWorker.WorkerCancelReasons.Critical);
 			}
 		}
 

@@ -235,5 +235,24 @@ namespace Tests.Boot
                 Assert.Equal(Framed(data), radio.Stop().Sector(2));
             }
         }
+
+        /// <summary>Each bundle step has its own three tries, however many the step before it took.</summary>
+        [Fact]
+        public void EachBundleStepHasThreeTries()
+        {
+            string bdl = Write("bundle.bdl", new byte[0]);
+            var bp = new BundleProvider(ProviderFactory.GetFullType(bdl));
+            foreach (var f in new[] { Write("source.bin", Framed(Random(300, 12))),
+                Write("core.mif", Encoding.ASCII.GetBytes("WIDTH=16;\nCONTENT BEGIN\n00000000 : 0102;\nEND;\n")) })
+                bp.Add(ProviderFactory.GetFullType(f), f);
+            using (var fs = File.Create(bdl)) bp.Export(fs);
+            using (var radio = new Radio(Port, "--error 1"))
+            {
+                Result r = Download.Run(bdl, Port);
+                Assert.Equal(WorkerRunState.Cancelled, r.State);
+                Assert.Equal(new[] { "Try 1 of 3 failed. Trying again.", "Try 1 of 3 failed. Trying again.",
+                    "Try 2 of 3 failed. Trying again.", "Retries failed." }, r.Log.Where(l => l.Contains("failed")));
+            }
+        }
     }
 }
