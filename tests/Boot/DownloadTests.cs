@@ -254,5 +254,31 @@ namespace Tests.Boot
                     "Try 2 of 3 failed. Trying again.", "Retries failed." }, r.Log.Where(l => l.Contains("failed")));
             }
         }
+
+        /// <summary>
+        /// The port closed while the blocks go out (a write, or a read, fails: the try fails) or while
+        /// the radio erases (a read fails): the download ends and says why.
+        /// </summary>
+        [Theory]
+        [InlineData("", "Sending target", "Try 1 of 3 failed.")]
+        [InlineData("--erase-ms 3000", "Erasing", "Unexpected exception")]
+        public void PortClosedDuringDownloadEndsItWithTheError(string options, string during, string error)
+        {
+            Loader loader = null;
+            using (new Radio(Port, options))
+            {
+                Result r = Download.Run(Write("source.bin", Framed(Random(20000, 13))), Port, l => loader = l,
+                    x => x.Log.Any(l => l.StartsWith(during)) && Closed((Eltalor.IO.Ports.EltalorSerialPort)loader.Device), 20000);
+                Assert.NotEqual(WorkerRunState.Running, r.State);
+                Assert.Contains(r.Log, l => l.StartsWith(error));
+                Assert.DoesNotContain(r.Log, l => l.StartsWith("Completed"));
+            }
+        }
+
+        static bool Closed(Eltalor.IO.Ports.EltalorSerialPort port)
+        {
+            port.Close();
+            return false;
+        }
     }
 }

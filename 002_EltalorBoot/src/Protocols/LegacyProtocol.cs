@@ -275,7 +275,7 @@ namespace Eltalor.Boot.Protocols
             {
                 case SubState.Begin:
                     for (int i = 0; i < src.Sections.Length; i++)
-                        totalSize += src.Sections[i].Data.Length / BLOCK_SIZE;
+                        totalSize += (src.Sections[i].Data.Length + (src.Sections[i].Start + src.Sections[i].Offset == LEGACY_APP_ADDR ? 8 : 0) + BLOCK_SIZE - 1) / BLOCK_SIZE;
                     state = State.Section;
                     break;
             }
@@ -494,7 +494,8 @@ namespace Eltalor.Boot.Protocols
             }
             catch(Exception e)
             {
-                MessageBox.Show("Unexpected exception: " + e.Message);
+                signal.QueueError("Unexpected exception: " + e.Message);
+                signal.Cancel(MonitoredWorker.WorkerCancelReasons.Others);
             }
             return data;
         }
@@ -667,7 +668,8 @@ namespace Eltalor.Boot.Protocols
             }
             catch(Exception e)
             {
-                MessageBox.Show("Sending data have exception " + e.Message);
+                signal.QueueError("Sending data have exception " + e.Message);
+                signal.Cancel(MonitoredWorker.WorkerCancelReasons.Others);
             }
             return state;
         }
