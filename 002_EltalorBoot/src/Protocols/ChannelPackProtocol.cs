@@ -160,7 +160,7 @@ namespace Eltalor.Boot.Protocols
                                 //check the response
                                 if (LoaderTools.TestForOk(false, this.readBuffer, this.signal, this.reader))
                                 {
-                                    signal.SetCompletion(icount++ / itotal);
+                                    signal.SetCompletion(++icount / itotal);
                                     idx++;
                                 }
                             }
@@ -195,7 +195,7 @@ namespace Eltalor.Boot.Protocols
                                 //check the response
                                 if (LoaderTools.TestForOk(false, this.readBuffer, this.signal, this.reader))
                                 {
-                                    signal.SetCompletion(icount++ / itotal);
+                                    signal.SetCompletion(++icount / itotal);
                                     idx++;
                                 }
                             }
@@ -242,7 +242,7 @@ namespace Eltalor.Boot.Protocols
                                 //check the response
                                 if (LoaderTools.TestForOk(false, this.readBuffer, this.signal, this.reader))
                                 {
-                                    signal.SetCompletion(icount++ / itotal);
+                                    signal.SetCompletion(++icount / itotal);
                                     idx++;
                                 }
                             }
