@@ -235,5 +235,50 @@ namespace Tests.Boot
                 Assert.Equal(Framed(data), radio.Stop().Sector(2));
             }
         }
+
+        /// <summary>Each bundle step has its own three tries, however many the step before it took.</summary>
+        [Fact]
+        public void EachBundleStepHasThreeTries()
+        {
+            string bdl = Write("bundle.bdl", new byte[0]);
+            var bp = new BundleProvider(ProviderFactory.GetFullType(bdl));
+            foreach (var f in new[] { Write("source.bin", Framed(Random(300, 12))),
+                Write("core.mif", Encoding.ASCII.GetBytes("WIDTH=16;\nCONTENT BEGIN\n00000000 : 0102;\nEND;\n")) })
+                bp.Add(ProviderFactory.GetFullType(f), f);
+            using (var fs = File.Create(bdl)) bp.Export(fs);
+            using (var radio = new Radio(Port, "--error 1"))
+            {
+                Result r = Download.Run(bdl, Port);
+                Assert.Equal(WorkerRunState.Cancelled, r.State);
+                Assert.Equal(new[] { "Try 1 of 3 failed. Trying again.", "Try 1 of 3 failed. Trying again.",
+                    "Try 2 of 3 failed. Trying again.", "Retries failed." }, r.Log.Where(l => l.Contains("failed")));
+            }
+        }
+
+        /// <summary>
+        /// The port closed while the blocks go out (a write, or a read, fails: the try fails) or while
+        /// the radio erases (a read fails): the download ends and says why.
+        /// </summary>
+        [Theory]
+        [InlineData("", "Sending target", "Try 1 of 3 failed.")]
+        [InlineData("--erase-ms 3000", "Erasing", "Unexpected exception")]
+        public void PortClosedDuringDownloadEndsItWithTheError(string options, string during, string error)
+        {
+            Loader loader = null;
+            using (new Radio(Port, options))
+            {
+                Result r = Download.Run(Write("source.bin", Framed(Random(20000, 13))), Port, l => loader = l,
+                    x => x.Log.Any(l => l.StartsWith(during)) && Closed((Eltalor.IO.Ports.EltalorSerialPort)loader.Device), 20000);
+                Assert.NotEqual(WorkerRunState.Running, r.State);
+                Assert.Contains(r.Log, l => l.StartsWith(error));
+                Assert.DoesNotContain(r.Log, l => l.StartsWith("Completed"));
+            }
+        }
+
+        static bool Closed(Eltalor.IO.Ports.EltalorSerialPort port)
+        {
+            port.Close();
+            return false;
+        }
     }
 }

@@ -28,6 +28,7 @@ namespace Tests.Gui
             PType data = ProviderFactory.GetFullType(Ui.Write(dir, "abcdata_123(x9).mif", new byte[0]));
             Assert.Equal("x9 abc", data.Target);
             Assert.Equal("1.2.3", data.Version.ToString());
+            Assert.Equal("1.2.3b", ProviderFactory.GetFullType(Ui.Write(dir, "abcdata_123b.mif", new byte[0])).Version.ToString());
 
             Assert.Equal(ProviderType.LegacySource, ProviderFactory.GetFullType(Ui.Write(dir, "image2.bin", Ui.Source(new byte[10]))).Type);
             Assert.Equal(ProviderType.Unknown, ProviderFactory.GetFullType(Ui.Write(dir, "image3.bin", new byte[64])).Type);
@@ -100,6 +101,7 @@ namespace Tests.Gui
             BundleProvider back = (BundleProvider)ProviderFactory.Create(path);
             Assert.Equal(new[] { "Core.LegacyCore.radio, 1.2.3, .bin", "Source.LegacySource.radio, 2.2.0, .mif" }, back.GetContents());
             back.Extract(Path.Combine(dir, "out"));
+            Assert.All(back.Sections, s => Assert.Equal(s.Start + s.Data.Length, s.End));
             Assert.Equal(Ui.Core(), File.ReadAllBytes(Path.Combine(dir, "out", "radio-core-1.2.3.bin")));
             Assert.Equal(File.ReadAllBytes(mif), File.ReadAllBytes(Path.Combine(dir, "out", "radio-source-2.2.0.mif")));
         }
