@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Eltalor;
 using Eltalor.Data.B2050;
 using Eltalor.IO.Devices;
 using Eltalor.IO.Ports;
@@ -86,6 +87,34 @@ namespace Tests.IO
             Radio radio = Run(dev => dev.SetEEPROM(B2050Device.EEPROMMap.ALE, image, null), "--eeprom " + file);
             Assert.Equal(new[] { "SAW" }, radio.Commands);
             Assert.Equal(image, File.ReadAllBytes(file + ".ale"));
+        }
+
+        /// <summary>A memory transfer nothing answers leaves capture mode, so later replies are framed again.</summary>
+        [Fact]
+        public void UnansweredEepromTransfersStopCapturing()
+        {
+            using (new StandIn("loopback.py", Link))
+            {
+                var port = StandIn.Open(Link);
+                var dev = new B2050Device { Port = port, QueryTimeout = 300 };
+                var frames = new List<string>();
+                dev.Receive += (s, data) => { if (data != null) lock (frames) frames.Add(data.ToAscii()); };
+                try
+                {
+                    port.Close();
+                    dev.GetEEPROM(B2050Device.EEPROMMap.Standard, null);
+                    port.Open();
+                    dev.Query("read\n\x11");
+                    Assert.True(StandIn.Until(() => { lock (frames) return frames.Count == 1; }));
+                    port.Close();
+                    dev.SetEEPROM(B2050Device.EEPROMMap.Standard, new byte[10], null);
+                    port.Open();
+                    dev.Query("write\n\x11");
+                    Assert.True(StandIn.Until(() => { lock (frames) return frames.Count == 2; }));
+                    Assert.Equal(new[] { "read\n", "write\n" }, frames);
+                }
+                finally { port.Close(); port.Dispose(); }
+            }
         }
     }
 }

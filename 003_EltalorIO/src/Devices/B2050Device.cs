@@ -254,6 +254,7 @@ namespace Eltalor.IO.Devices
                 if (count++ == 25)
                 {
                     IOCtrl(0x147B, 9600);
+                    SetCapture(false);
                     return res;
                 }
             }
@@ -304,6 +305,7 @@ namespace Eltalor.IO.Devices
                 if (count++ == 25)
                 {
                     IOCtrl(0x147B, 9600);
+                    SetCapture(false);
                     return;
                 }
             }
