@@ -121,10 +121,12 @@ namespace Eltalor.IO
 
         /// <summary>
         /// Removes the receive handler, after which bytes sent by the stream are no longer queued.
+        /// Close and both Dispose calls end here.
         /// </summary>
-        void IDisposable.Dispose()
+        protected override void Dispose(bool disposing)
         {
             ioStream.Receive -= new DataReceiverEvent(layer_Receive);
+            base.Dispose(disposing);
         }
 
         public IIOStream IOStream

@@ -227,11 +227,14 @@ namespace Eltalor.IO
 
         private Protex GetPattern(string pattern)
         {
-            if (patterns.ContainsKey(pattern))
-                return patterns[pattern];
-            Protex temp = new Protex(pattern);
-            patterns.Add(pattern, temp);
-            return temp;
+            lock (patterns)
+            {
+                if (patterns.ContainsKey(pattern))
+                    return patterns[pattern];
+                Protex temp = new Protex(pattern);
+                patterns.Add(pattern, temp);
+                return temp;
+            }
         }
 
         /// <summary>
@@ -313,16 +316,19 @@ namespace Eltalor.IO
         }
 
         /// <summary>
-        /// The pattern is stored on the shared query state before the query starts.
+        /// The pattern is stored on the shared query state under SyncRoot, held until the query ends.
         /// </summary>
         public int Query(byte[] queryData, byte[] data, int index, int count, Protex pattern)
         {
-            query.Pattern = pattern;
+            lock (SyncRoot)
+            {
+                query.Pattern = pattern;
 
-            byte[] retVal = QueryStream(QueryType.Pattern, queryData);
-            int tcount = Math.Min(retVal.Length, count);
-            Array.Copy(retVal, 0, data, index, tcount);
-            return tcount;
+                byte[] retVal = QueryStream(QueryType.Pattern, queryData);
+                int tcount = Math.Min(retVal.Length, count);
+                Array.Copy(retVal, 0, data, index, tcount);
+                return tcount;
+            }
         }
 
         public string Query(string queryData, string pattern)
@@ -332,8 +338,11 @@ namespace Eltalor.IO
 
         public string Query(string queryData, Protex pattern)
         {
-            query.Pattern = pattern;
-            return QueryStream(QueryType.Pattern, queryData.ToBytesAscii()).ToAscii();
+            lock (SyncRoot)
+            {
+                query.Pattern = pattern;
+                return QueryStream(QueryType.Pattern, queryData.ToBytesAscii()).ToAscii();
+            }
         }
 
 

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Eltalor;
 using Eltalor.IO;
 using Eltalor.IO.Ports;
@@ -50,6 +52,11 @@ namespace Tests.IO
             Assert.Equal(5, adaptor.Read(buffer, 0, 10));
             Assert.Equal("hello", new List<byte>(buffer).GetRange(0, 5).ToAscii());
             Assert.Equal(0, adaptor.Read(buffer, 0, 10));
+            var after = StandIn.Received(stream);
+            adaptor.Close();
+            stream.Write("x".ToBytesAscii(), 0, 1);
+            Assert.True(StandIn.Until(() => after() == "x"));
+            Assert.Equal(0, adaptor.Length);
         }
 
         [Fact]
@@ -106,6 +113,31 @@ namespace Tests.IO
             Assert.Equal("", querier.Query(""));
             Assert.True(watch.ElapsedMilliseconds >= 700, watch.ElapsedMilliseconds.ToString());
             Assert.Equal(2, timeouts);
+
+            // A pattern query waiting on one thread keeps its pattern while another thread's waits its turn.
+            querier.InterTimeout = 0;
+            querier.QueryTimeout = 1500;
+            string matched = null;
+            var waiting = new Thread(() => matched = querier.Query("", new Protex("*a=[#];")));
+            var next = new Thread(() => querier.Query("", new Protex("*b=[#];")));
+            waiting.Start();
+            Thread.Sleep(300);
+            next.Start();
+            Thread.Sleep(300);
+            stream.Write("b=1;a=2;".ToBytesAscii(), 0, 8);
+            waiting.Join();
+            next.Join();
+            Assert.Equal("b=1;a=2;", matched);
+
+            // Queriers on two threads compile the same new patterns at once.
+            Task.WaitAll(Task.Run(() => Compile()), Task.Run(() => Compile()));
+        }
+
+        static void Compile()
+        {
+            var querier = new IOStreamQuerier(new IOStream()) { QueryTimeout = 0 };
+            for (int i = 0; i < 3000; i++)
+                querier.Query("", "compiled" + i);
         }
     }
 }
