@@ -32,6 +32,9 @@ namespace Tests.IO
                 Assert.True(port.Open("Addr=" + Link + ";Port=" + Link + ",9600"));
                 Assert.Equal(9600, port.BaudRate);
                 Assert.True(port.IsAlive);
+                port.Configure("Port=" + Link + ",19200");
+                Assert.Equal(19200, port.BaudRate);
+                Assert.True(port.IsAlive);
             }
             finally { port.Close(); port.Dispose(); }
             Assert.Equal(new[] { true, false, true, false }, states);

@@ -85,9 +85,9 @@ namespace Eltalor.IO.Ports
 
       if (tortoise != "") {
         bool isOpen = false;
-        // Only when the settings name a different port is the current one closed, and reopened
-        // afterwards. A StartsWith match leaves an open port open while settings are changed.
-        if (!@tortoise.StartsWith(sp.PortName)) {
+        // The settings string sets PortName, which an open SerialPort refuses, so an open port is
+        // closed and reopened afterwards.
+        if (sp.IsOpen) {
           /* Comes up a lot that people want to set the desired port before configuring
             * its port settings, so lets assume that.  If the port is open, close it
             * and reopen it once the settings are applied.
@@ -244,13 +244,13 @@ namespace Eltalor.IO.Ports
       lock (this.lockObj) {
         if (this.sp.IsOpen) {
           sp.Close();
+        }
 
-          // The loop is only cancelled when the port was open. Closing an already closed port
-          // leaves an existing signal running.
-          if (this.signal != null) {
-            this.signal.Cancel();
-            this.signal = null;
-          }
+        // The loop is cancelled also when the port did not open, so a failed Open leaves none
+        // running.
+        if (this.signal != null) {
+          this.signal.Cancel();
+          this.signal = null;
         }
       }
     }
@@ -436,9 +436,9 @@ namespace Eltalor.IO.Ports
       if (param.Length > (offset + 4)) {
         trimmed = param[offset + 4].Trim();
         if (trimmed != "") {
-          // Parsed with the current culture, so "1.5" depends on the decimal separator. Values
-          // other than 0, 1, 1.5 and 2 are ignored.
-          float stopBits = Single.Parse(trimmed);
+          // Parsed with the invariant culture, as SerializeToString writes "1.5". Values other
+          // than 0, 1, 1.5 and 2 are ignored.
+          float stopBits = Single.Parse(trimmed, System.Globalization.CultureInfo.InvariantCulture);
           if (stopBits == 0) {
             port.StopBits = StopBits.None;
           } else if (stopBits == 1) {
