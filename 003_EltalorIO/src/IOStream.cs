@@ -133,10 +133,10 @@ namespace Eltalor.IO {
     /// <summary>Triggers the Receive event.</summary>
     /// <param name="data">Data received.</param>
     protected virtual void OnReceive(byte[] data) {
-      // The null check and the invoke read the field twice. A handler removed on another thread
-      // between them can leave it null here.
-      if (eventReceive != null) {
-        eventReceive(this, data);
+      // The field is read once, so a handler removed on another thread cannot leave it null here.
+      DataReceiverEvent handler = eventReceive;
+      if (handler != null) {
+        handler(this, data);
       }
     }
 

@@ -35,7 +35,7 @@ namespace Tests.IO
                 gpib.Write("VOLT?");
                 gpib.IOCtrl(GPIBPort.MSG_CLEAR, null);
                 Assert.True(StandIn.Until(() => received().EndsWith("2.5\n0\n")));
-                string log = "++clr\n++addr 5\n*IDN?\n++read eoi\nVOLT 2.5\nVOLT?\n++read eoi\n"
+                string log = "++addr 5\n++clr\n*IDN?\n++read eoi\nVOLT 2.5\nVOLT?\n++read eoi\n"
                     + "++eos 2\n++eoi 0\n*rst\nVOLT?\n++read eoi\n++clr\n";
                 Assert.True(StandIn.Until(() => adapter.LogText == log), adapter.LogText);
             }

@@ -293,8 +293,8 @@ namespace Eltalor.IO.Forms
          * were items put in the box. Otherwise disable the control: */
         if (ports.Length > 0) {
           // Tries to keep the previous index position, not the same port. Falls back to the first
-          // item when the list has shrunk.
-          this.cbPort.SelectedIndex = (oldSelectedIndex < ports.Length) ? oldSelectedIndex : 0;
+          // item when the list has shrunk or nothing was selected.
+          this.cbPort.SelectedIndex = (oldSelectedIndex >= 0 && oldSelectedIndex < ports.Length) ? oldSelectedIndex : 0;
         } else {
           this.cbPort.SelectedIndex = -1;
         }

@@ -37,8 +37,10 @@ namespace Eltalor.IO.Ports
       List<byte> dataModified = new List<byte>(data.Skip(index).Take(count));
       int endIndex = (dataModified.Count - 1);
       // A trailing '\n' is replaced by '\r', an existing '\r' is kept, and anything else gets '\r'
-      // appended. For example, "ab\n" is sent as "ab\r". A count of 0 makes the index -1 and
-      // throws.
+      // appended. For example, "ab\n" is sent as "ab\r". A count of 0 sends nothing.
+      if (endIndex < 0) {
+        return 0;
+      }
       if (dataModified[endIndex] == 10) {//'\n'
         dataModified[endIndex] = 13;
       } else if (dataModified[endIndex] != 13) {//If the User tried to pass '\r' manually, don't tack on another..

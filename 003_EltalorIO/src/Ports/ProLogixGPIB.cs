@@ -106,16 +106,16 @@ namespace Eltalor.IO.Ports
         }
 
         /// <summary>
-        /// The controller is cleared before the address is set, so "++addr" is the last setup
-        /// command it sees. Nothing is sent if the serial port fails to open.
+        /// The address is set before the clear, so "++clr" reaches the configured instrument.
+        /// Nothing is sent if the serial port fails to open.
         /// </summary>
         protected override bool DoOpen()
         {
             bool retVal = port.Open(serial);
             if (retVal)
             {
-                Clear();
                 Write("++addr " + address);
+                Clear();
             }
             return retVal;
         }
