@@ -17,6 +17,9 @@ namespace Tests.Core
     [Collection("Gui")]
     public class FormsTests
     {
+        // The thread takes its message queue before a test starts a pump's timer (see Ui).
+        public FormsTests() { Application.DoEvents(); }
+
         static bool PumpUntil(Func<bool> done)
         {
             Stopwatch sw = Stopwatch.StartNew();
