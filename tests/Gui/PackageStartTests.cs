@@ -53,6 +53,7 @@ namespace Tests.Gui
             Assert.Equal(Ui.Core(), File.ReadAllBytes(unpacked + "/.load/radio-core-4.1.bin"));
             Assert.False(Ui.WaitFor(() => Ui.WindowNames().Contains("Load file"), 3), "the image was not found");
             program.Kill();
+            program.WaitForExit();
             Directory.Delete(unpacked, true);
         }
     }
