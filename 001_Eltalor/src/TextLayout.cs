@@ -29,7 +29,7 @@ namespace Eltalor
         private char gutterChar = ' ';
         private int windowWidth;
         string result;
-        private List<Column> cols2 = new List<Column>();
+        private List<Column> columns = new List<Column>();
         /// <summary>
         /// True while the single full-width column from the constructor or ClearColumns is in
         /// place; the first AddColumns call replaces it rather than adding to it.
@@ -60,7 +60,7 @@ namespace Eltalor
                 // Two characters are taken off the given width, e.g. TextLayout(80) starts with
                 // one 78-wide column.
                 this.windowWidth = windowWidth - 2;
-                cols2.Add(new Column(0, windowWidth - 2));
+                columns.Add(new Column(0, windowWidth - 2));
                 def = true;
                 result = "";
             }
@@ -79,28 +79,28 @@ namespace Eltalor
         {
             for (int i = 0; i < width.Length; i++)
             {
-                if (def) cols2.Clear();
+                if (def) columns.Clear();
                 def = false;
                 int tot = 0;
-                for (int j = 0; j < cols2.Count; j++)
+                for (int j = 0; j < columns.Count; j++)
                 {
-                    tot += cols2[j].Width + gutter;
+                    tot += columns[j].Width + gutter;
                 }
                 if (windowWidth > 0)
                 {
-                    cols2.Add(new Column(cols2.Count, width[i] > windowWidth - tot ? windowWidth - tot : width[i]));
+                    columns.Add(new Column(columns.Count, width[i] > windowWidth - tot ? windowWidth - tot : width[i]));
                 }
                 else
                 {
-                    cols2.Add(new Column(cols2.Count, width[i]));
+                    columns.Add(new Column(columns.Count, width[i]));
                 }
             }
         }
 
         public void ClearColumns()
         {
-            cols2.Clear();
-            cols2.Add(new Column(0, windowWidth));
+            columns.Clear();
+            columns.Add(new Column(0, windowWidth));
             def = true;
         }
 
@@ -122,10 +122,10 @@ namespace Eltalor
                     Add();
                     break;
                 case TLItem.Separator:
-                    string[] sep = new string[cols2.Count];
-                    for (int i = 0; i < cols2.Count; i++)
+                    string[] sep = new string[columns.Count];
+                    for (int i = 0; i < columns.Count; i++)
                     {
-                        sep[i] = new string('-', cols2[i].Width);
+                        sep[i] = new string('-', columns[i].Width);
                     }
                     Add(sep);
                     break;
@@ -135,9 +135,9 @@ namespace Eltalor
 
         public void Add()
         {
-            string[] blank = new string[cols2.Count];
+            string[] blank = new string[columns.Count];
 
-            for (int i = 0; i < cols2.Count; i++)
+            for (int i = 0; i < columns.Count; i++)
             {
                 blank[i] = "";
             }
@@ -158,39 +158,39 @@ namespace Eltalor
 
             // Columns beyond the strings given get an empty cell, and strings beyond the column
             // count are ignored; the row count is the tallest wrapped cell.
-            for (int i = 0; i < cols2.Count; i++)
+            for (int i = 0; i < columns.Count; i++)
             {
                 if (i < strs.Length)
-                    strLines.Add(FormatString(cols2[i].Width, strs[i]));
+                    strLines.Add(FormatString(columns[i].Width, strs[i]));
                 else
-                    strLines.Add(FormatString(cols2[i].Width, ""));
+                    strLines.Add(FormatString(columns[i].Width, ""));
 
                 maxlength = Math.Max(strLines[strLines.Count - 1].Length, maxlength);
             }
 
             for (int row = 0; row < maxlength; row++)
             {
-                for (int i = 0; i < cols2.Count; i++)
+                for (int i = 0; i < columns.Count; i++)
                 {
                     if (row < strLines[i].Length)
                         sb.Append(strLines[i][row]);
                     else
-                        sb.Append(' ', cols2[i].Width);
+                        sb.Append(' ', columns[i].Width);
 
-                    // The gutter character is centred in the gutter width: with Gutter 4, x1 is 1,
+                    // The gutter character is centred in the gutter width: with Gutter 4, leftPad is 1,
                     // giving one space, the character, then two spaces. No gutter follows the last
                     // column.
-                    if (i < cols2.Count - 1 && gutter > 0)
+                    if (i < columns.Count - 1 && gutter > 0)
                     {
 
-                        int x1 = (gutter - 1) / 2;
-                        if (x1 > 0)
-                            sb.Append(' ', x1);
+                        int leftPad = (gutter - 1) / 2;
+                        if (leftPad > 0)
+                            sb.Append(' ', leftPad);
 
                         sb.Append(gutterChar, 1);
 
-                        if (gutter - x1 - 1 > 0)
-                            sb.Append(' ', gutter - x1 - 1);
+                        if (gutter - leftPad - 1 > 0)
+                            sb.Append(' ', gutter - leftPad - 1);
                     }
                 }
 
@@ -258,13 +258,13 @@ namespace Eltalor
         // when breaking a word
         private char[] WordWrap(int width, char[] ch)
         {
-            // tab holds the index of the last space since the last break. When the running count
+            // lastSpace holds the index of the last space since the last break. When the running count
             // reaches width, that space becomes a newline and the count restarts at the characters
             // after it. With width 5, "ab cd ef" becomes "ab\ncd\nef". Without a space the count
             // just restarts, leaving an over-long piece for FormatString to cut. Carriage returns
             // become spaces first, so they also serve as break points.
             int linewidth = 0;
-            int tab = -1;
+            int lastSpace = -1;
             for (int i = 0; i < ch.Length; i++)
             {
                 if (ch[i] == '\n')
@@ -274,20 +274,20 @@ namespace Eltalor
                     ch[i] = ' ';
 
                 if (ch[i] == ' ')
-                    tab = i;
+                    lastSpace = i;
 
                 if ((linewidth = linewidth + 1) == width)
                 {
-                    if (tab != -1)
+                    if (lastSpace != -1)
                     {
-                        ch[tab] = '\n';
-                        linewidth = i - tab;
+                        ch[lastSpace] = '\n';
+                        linewidth = i - lastSpace;
                     }
                     else
                     {
 						linewidth = 0;
                     }
-                    tab = -1;
+                    lastSpace = -1;
                 }
             }
             return ch;
