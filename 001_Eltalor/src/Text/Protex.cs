@@ -169,18 +169,18 @@ namespace Eltalor.Text
             // never reset between groups, so groups are numbered in pattern order.
             cgroup = -1;
 
-            Boolean x;
-            Boolean ret = InternalMatch(root, input, input.Length, ref index, out x);
+            Boolean eon;
+            Boolean ret = InternalMatch(root, input, input.Length, ref index, out eon);
 
             // With toEnd set, both the input and the pattern must be fully consumed. Without it,
             // the pattern only has to be satisfied, and trailing input is ignored.
             if (toEnd)
             {
-                return ret ? x : false;
+                return ret ? eon : false;
             }
             else
             {
-                return x;
+                return eon;
             }
         }
 
@@ -295,7 +295,7 @@ namespace Eltalor.Text
                             // Each alternative starts from the same input position, and anything
                             // it recorded in MatchData or the current group is rolled back before
                             // the next one is tried.
-                            Int32 start2 = index;
+                            Int32 altStart = index;
                             Int32 count = matchData.Count;
                             // When no group has been entered yet (cgroup is -1), only MatchData is
                             // rolled back.
@@ -308,7 +308,7 @@ namespace Eltalor.Text
                                     nptr++;
                                     break;
                                 }
-                                index = start2;
+                                index = altStart;
                                 matchData.RemoveRange(count, matchData.Count - count);
                                 if (cgroup >= 0)
                                 {
@@ -511,12 +511,12 @@ namespace Eltalor.Text
                 if (pattern[index] == ':')
                 {
                     index++;
-                    List<byte> _out = new List<byte>();
+                    List<byte> capture = new List<byte>();
                     sub = ParsePattern(ref index, "]");
                     // The list is registered after its body is parsed, but it is the same object
                     // in both groups and groupByName. A duplicate name throws from Dictionary.Add.
-                    groups.Add(_out);
-                    groupByName.Add(name, _out);
+                    groups.Add(capture);
+                    groupByName.Add(name, capture);
                 }
                 else
                 {
