@@ -222,19 +222,19 @@ namespace Eltalor.Collections
         /// </summary>
         private class HashedListEnumerator : IEnumerator<dataT>
         {
-            private HashedList<keyT, dataT> mList;
+            private HashedList<keyT, dataT> mParent;
             private int mIndex = -1;
             public HashedListEnumerator(HashedList<keyT, dataT> parent)
             {
-                this.mList = parent;
+                this.mParent = parent;
             }
             public dataT Current
             {
-                get { return this.mList.mList[this.mIndex].Value; }
+                get { return this.mParent.mList[this.mIndex].Value; }
             }
             public void Dispose()
             {
-                this.mList = null;
+                this.mParent = null;
             }
             object IEnumerator.Current
             {
@@ -242,7 +242,7 @@ namespace Eltalor.Collections
             }
             public bool MoveNext()
             {
-                return ++this.mIndex < this.mList.mList.Count;
+                return ++this.mIndex < this.mParent.mList.Count;
             }
             public void Reset()
             {
