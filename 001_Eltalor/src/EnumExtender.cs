@@ -19,12 +19,12 @@ namespace Eltalor
 			// Compares flag names from ToString, so combined flags match when they share any one
 			// name; the test is by name, not by bit value.
 			string[] tests = obj.ToString().Split(',');
-			string[] s1 = en.ToString().Split(',');
+			string[] names = en.ToString().Split(',');
 			for (int i = 0; i < tests.Length; i++)
 			{
-				for (int j = 0; j < s1.Length; j++)
+				for (int j = 0; j < names.Length; j++)
 				{
-					if (tests[i].Trim() == s1[j].Trim())
+					if (tests[i].Trim() == names[j].Trim())
 					{
 						return true;
 					}
