@@ -154,11 +154,11 @@ namespace Eltalor.Collections
 			int newSize = (int)(amount / mExpandSize + 1) * mExpandSize;
 			int count = Count;
 
-			byte[] mCopy = new byte[newSize];
+			byte[] copy = new byte[newSize];
 			// Copies from mStart to the end of the old array, so already pulled bytes are dropped
 			// and the data moves to index 0.
-			Buffer.BlockCopy(mData, mStart, mCopy, 0, mData.Length - mStart);
-			mData = mCopy; mCopy = null;
+			Buffer.BlockCopy(mData, mStart, copy, 0, mData.Length - mStart);
+			mData = copy; copy = null;
 			mStart = 0;
 
 			System.GC.Collect();
@@ -529,9 +529,9 @@ namespace Eltalor.Collections
 			int newSize = (int)(mLength / mExpandSize + 1) * mExpandSize;
 			int count = Count;
 
-			byte[] mCopy = new byte[newSize];
-			Buffer.BlockCopy(mData, mStart, mCopy, 0, mLength);
-			mData = mCopy; mCopy = null;
+			byte[] copy = new byte[newSize];
+			Buffer.BlockCopy(mData, mStart, copy, 0, mLength);
+			mData = copy; copy = null;
 			mStart = 0;
 		}
 
