@@ -151,7 +151,7 @@ namespace Eltalor.Collections
 
 			// Rounds up to the next multiple past the request; for 1025 with step 256 this gives
 			// 1280.
-			int newSize = (int)(amount / mExpandSize + 1) * mExpandSize;
+			int newSize = (amount / mExpandSize + 1) * mExpandSize;
 			int count = Count;
 
 			byte[] copy = new byte[newSize];
@@ -205,7 +205,7 @@ namespace Eltalor.Collections
 				// Grows to a size past the bytes already in use plus the new ones, so the copy
 				// below stays in bounds.
 				if (mStart + mLength + items.Length >= mData.Length)
-					Expand((int)mStart + mData.Length + items.Length);
+					Expand(mStart + mData.Length + items.Length);
 
 				for (i = 0; i < items.Length; i++)
 					mData[mStart + mLength + i] = items[i];
@@ -526,7 +526,7 @@ namespace Eltalor.Collections
 		public void Trim()
 		{
 			// Always leaves at least one free step; a length of 300 with step 256 gives 512.
-			int newSize = (int)(mLength / mExpandSize + 1) * mExpandSize;
+			int newSize = (mLength / mExpandSize + 1) * mExpandSize;
 			int count = Count;
 
 			byte[] copy = new byte[newSize];

@@ -66,7 +66,7 @@ namespace Eltalor.Collections
 
         public IEnumerator<dataT> GetEnumerator()
         {
-            return list.Values.GetEnumerator() as IEnumerator<dataT>;
+            return list.Values.GetEnumerator();
         }
 
         #endregion
