@@ -223,8 +223,7 @@ namespace Eltalor
             string[] temp;
             StringBuilder linebuffer = new StringBuilder();
 
-            char[] ch = str.ToCharArray();
-            temp = StringExtender.ToStr(WordWrap(width, ch)).Split(new char[] { '\n' });
+            temp = StringExtender.ToStr(WordWrap(width, str.ToCharArray())).Split(new char[] { '\n' });
 
             // Each wrapped piece is padded to exactly width. A piece longer than width, left by
             // WordWrap when a word had no space to break at, is cut at width and the remainder

@@ -152,7 +152,6 @@ namespace Eltalor.Collections
 			// Rounds up to the next multiple past the request; for 1025 with step 256 this gives
 			// 1280.
 			int newSize = (amount / mExpandSize + 1) * mExpandSize;
-			int count = Count;
 
 			byte[] copy = new byte[newSize];
 			// Copies from mStart to the end of the old array, so already pulled bytes are dropped
@@ -527,7 +526,6 @@ namespace Eltalor.Collections
 		{
 			// Always leaves at least one free step; a length of 300 with step 256 gives 512.
 			int newSize = (mLength / mExpandSize + 1) * mExpandSize;
-			int count = Count;
 
 			byte[] copy = new byte[newSize];
 			Buffer.BlockCopy(mData, mStart, copy, 0, mLength);
