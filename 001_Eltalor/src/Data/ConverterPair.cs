@@ -35,7 +35,7 @@ namespace Eltalor.Data
 
         public outputT ToOut(object obj)
         {
-            return (outputT)To((inputT)obj);
+            return To((inputT)obj);
         }
 
         public object FromOut(outputT obj)
@@ -54,7 +54,7 @@ namespace Eltalor.Data
 
         public inputT FromIn(object obj)
         {
-            return (inputT)From((outputT)obj);
+            return From((outputT)obj);
         }
 
         #endregion

@@ -243,7 +243,7 @@ namespace Eltalor.Data.B2050
 
             public IEnumerator<StdChannel> GetEnumerator()
             {
-                return (IEnumerator<StdChannel>)channels.GetEnumerator();
+                return channels.GetEnumerator();
             }
 
             #endregion
@@ -252,7 +252,7 @@ namespace Eltalor.Data.B2050
 
             IEnumerator IEnumerable.GetEnumerator()
             {
-                return (IEnumerator)channels.GetEnumerator();
+                return channels.GetEnumerator();
             }
 
             #endregion
@@ -304,7 +304,7 @@ namespace Eltalor.Data.B2050
 
             public IEnumerator<StdChannel> GetEnumerator()
             {
-                return (IEnumerator<StdChannel>)channels.GetEnumerator();
+                return channels.GetEnumerator();
             }
 
             #endregion
@@ -313,7 +313,7 @@ namespace Eltalor.Data.B2050
 
             IEnumerator IEnumerable.GetEnumerator()
             {
-                return (IEnumerator)channels.GetEnumerator();
+                return channels.GetEnumerator();
             }
 
             #endregion
