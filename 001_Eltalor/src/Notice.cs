@@ -66,7 +66,7 @@ namespace Eltalor
             Regex values = new Regex(@"(?<msg>%m)|(?<exmsg>%e)|(?<inner>%i)|(?<exstack>%E)|(?<time>%t)|(?<type>%g)|(?<obj>%o)|(?<verbose>[.]*)");
             // Example: with group General and message "Disk full", the format "%g: %m" becomes
             // "General: Disk full".
-            string fstring = values.Replace(format, m =>
+            return values.Replace(format, m =>
                 {
                     if (m.Groups["msg"].Success)
                         return Message;
@@ -102,8 +102,6 @@ namespace Eltalor
                     // replaced with an empty string.
                     return "";
                 });
-
-            return fstring;
         }
 
 

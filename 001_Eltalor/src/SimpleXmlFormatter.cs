@@ -120,8 +120,7 @@ namespace Eltalor
         private void WriteIndent(int level)
         {
             // Four spaces per nesting level, so level 2 indents by 8.
-            string ind = new String(' ', level * 4);
-            sw.Write(ind);
+            sw.Write(new String(' ', level * 4));
         }
 
         /// <summary>

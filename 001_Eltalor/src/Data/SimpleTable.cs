@@ -137,8 +137,7 @@ namespace Eltalor.Data
 
             public void Add(params Object[] data)
             {
-                Row r = new Row(owner, data);
-                rows.Add(r);
+                rows.Add(new Row(owner, data));
                 this.owner.OnDataChanged();
             }
 
@@ -148,8 +147,7 @@ namespace Eltalor.Data
             /// </summary>
             public void AddUnsafe(params Object[] data)
             {
-                Row r = new Row(owner, data, true);
-                rows.Add(r);
+                rows.Add(new Row(owner, data, true));
                 owner.OnDataChanged();
             }
 
@@ -259,8 +257,7 @@ namespace Eltalor.Data
                 get { return this.rowData[this.owner.Columns[column]]; }
                 set
                 {
-                    var index = this.owner.Columns[column];
-                    this[index] = value;
+                    this[this.owner.Columns[column]] = value;
                 }
             }
         }
@@ -305,8 +302,7 @@ namespace Eltalor.Data
 
             public void Add(string name, Type type)
             {
-                var column = new Column(name, type);
-                this.Add(column);
+                this.Add(new Column(name, type));
             }
 
             public void Clear()
@@ -362,9 +358,7 @@ namespace Eltalor.Data
                     Column c = new Column(temp2[1]);
                     // Type.GetType returns null for a name it cannot resolve; the null is then
                     // looked up as a converter key and throws.
-                    Type t = Type.GetType(temp2[0]);
-
-                    c.SetType(t);
+                    c.SetType(Type.GetType(temp2[0]));
 
                     // Add also clears the owner's rows and raises DataChanged once per column.
                     this.Add(c);

@@ -223,8 +223,7 @@ namespace Eltalor.Data.B2050
 
             public void RemoveAt(int index)
             {
-                StdChannel channel = channels[index];
-                Remove(channel);
+                Remove(channels[index]);
             }
 
             public int IndexOf(StdChannel channel)
