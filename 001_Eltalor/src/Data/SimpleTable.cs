@@ -327,14 +327,14 @@ namespace Eltalor.Data
                 if (this.Count == 0)
                     return "";
 
-                Type temp = columns[0].Type;
+                Type type = columns[0].Type;
 
-                StringBuilder sb = new StringBuilder(temp.AssemblyQualifiedName + "@" + this.columns[0].Name);
+                StringBuilder sb = new StringBuilder(type.AssemblyQualifiedName + "@" + this.columns[0].Name);
 
                 for (var i = 1; i < columns.Count; ++i)
                 {
-                    temp = columns[i].Type;
-                    sb.Append(";" + temp.AssemblyQualifiedName + "@" + this.columns[i].Name);
+                    type = columns[i].Type;
+                    sb.Append(";" + type.AssemblyQualifiedName + "@" + this.columns[i].Name);
                 }
 
                 return sb.ToString();
@@ -342,23 +342,23 @@ namespace Eltalor.Data
 
             /// <summary>
             /// Names or type names that contain ';' or '@' break this format. An entry without '@'
-            /// makes temp2[1] throw.
+            /// makes parts[1] throw.
             /// </summary>
             public void Parse(string str)
             {
-                var temp = str.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                var definitions = str.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 
                 columns.Clear();
                 sorted.Clear();
 
-                for (int i = 0; i < temp.Length; ++i)
+                for (int i = 0; i < definitions.Length; ++i)
                 {
-                    var temp2 = temp[i].Split(new char[] { '@' }, StringSplitOptions.RemoveEmptyEntries);
+                    var parts = definitions[i].Split(new char[] { '@' }, StringSplitOptions.RemoveEmptyEntries);
 
-                    Column c = new Column(temp2[1]);
+                    Column c = new Column(parts[1]);
                     // Type.GetType returns null for a name it cannot resolve; the null is then
                     // looked up as a converter key and throws.
-                    c.SetType(Type.GetType(temp2[0]));
+                    c.SetType(Type.GetType(parts[0]));
 
                     // Add also clears the owner's rows and raises DataChanged once per column.
                     this.Add(c);
