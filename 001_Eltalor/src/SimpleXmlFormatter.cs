@@ -98,7 +98,7 @@ namespace Eltalor
             {
                 if (fields[i].IsPublic)
                 {
-                    SerialiseNode(((level + 1)), fields[i].GetValue(node), fields[i].FieldType);
+                    SerialiseNode(level + 1, fields[i].GetValue(node), fields[i].FieldType);
                 }
             }
 
@@ -109,7 +109,7 @@ namespace Eltalor
                 // cycles.
                 if (properties[i].CanWrite && properties[i].GetIndexParameters().Length == 0)
                 {
-                    SerialiseNode(((level + 1)), properties[i].GetValue(node, null), properties[i].PropertyType);
+                    SerialiseNode(level + 1, properties[i].GetValue(node, null), properties[i].PropertyType);
                 }
             }
 
