@@ -98,7 +98,7 @@ namespace Eltalor
             {
                 if (fields[i].IsPublic)
                 {
-                    SerialiseNode(((level + 1)), fields[i].GetValue(node), fields[i].FieldType);
+                    SerialiseNode(level + 1, fields[i].GetValue(node), fields[i].FieldType);
                 }
             }
 
@@ -109,7 +109,7 @@ namespace Eltalor
                 // cycles.
                 if (properties[i].CanWrite && properties[i].GetIndexParameters().Length == 0)
                 {
-                    SerialiseNode(((level + 1)), properties[i].GetValue(node, null), properties[i].PropertyType);
+                    SerialiseNode(level + 1, properties[i].GetValue(node, null), properties[i].PropertyType);
                 }
             }
 
@@ -120,8 +120,7 @@ namespace Eltalor
         private void WriteIndent(int level)
         {
             // Four spaces per nesting level, so level 2 indents by 8.
-            string ind = new String(' ', level * 4);
-            sw.Write(ind);
+            sw.Write(new String(' ', level * 4));
         }
 
         /// <summary>

@@ -223,8 +223,7 @@ namespace Eltalor.Data.B2050
 
             public void RemoveAt(int index)
             {
-                StdChannel channel = channels[index];
-                Remove(channel);
+                Remove(channels[index]);
             }
 
             public int IndexOf(StdChannel channel)
@@ -243,7 +242,7 @@ namespace Eltalor.Data.B2050
 
             public IEnumerator<StdChannel> GetEnumerator()
             {
-                return (IEnumerator<StdChannel>)channels.GetEnumerator();
+                return channels.GetEnumerator();
             }
 
             #endregion
@@ -252,7 +251,7 @@ namespace Eltalor.Data.B2050
 
             IEnumerator IEnumerable.GetEnumerator()
             {
-                return (IEnumerator)channels.GetEnumerator();
+                return channels.GetEnumerator();
             }
 
             #endregion
@@ -304,7 +303,7 @@ namespace Eltalor.Data.B2050
 
             public IEnumerator<StdChannel> GetEnumerator()
             {
-                return (IEnumerator<StdChannel>)channels.GetEnumerator();
+                return channels.GetEnumerator();
             }
 
             #endregion
@@ -313,7 +312,7 @@ namespace Eltalor.Data.B2050
 
             IEnumerator IEnumerable.GetEnumerator()
             {
-                return (IEnumerator)channels.GetEnumerator();
+                return channels.GetEnumerator();
             }
 
             #endregion
