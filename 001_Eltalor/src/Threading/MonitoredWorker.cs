@@ -133,7 +133,7 @@ namespace Eltalor.Threading
         //-----------------------------------------
         // member variables
 
-        private NoticeEventHandler dc;  //needs sync
+        private NoticeEventHandler errorHandler;  //needs sync
         private bool isCancel;
         private WorkerCancelReasons cancelReason;
         private int cancelLock;
@@ -181,9 +181,9 @@ namespace Eltalor.Threading
         public event NoticeEventHandler Error
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            add { this.dc += value; }
+            add { this.errorHandler += value; }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            remove { this.dc -= value; }
+            remove { this.errorHandler -= value; }
         }
 
         //-----------------------------------------
@@ -248,7 +248,7 @@ namespace Eltalor.Threading
 
         protected void OnError(Notice notice)
         {
-            NoticeEventHandler handler = this.dc;
+            NoticeEventHandler handler = this.errorHandler;
             if (handler != null) handler(this, notice);
         }
 
