@@ -127,7 +127,7 @@ namespace Eltalor.Windows
     /// </summary>
     class TimerEvent
     {
-        EventPumpDelegate ap;
+        EventPumpDelegate mCallback;
 
         long mLastTick;
         TimerSection mParent;
@@ -135,14 +135,14 @@ namespace Eltalor.Windows
         public event EventPumpDelegate Event
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { ap += value; }
+            add { mCallback += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { ap -= value; }
+            remove { mCallback -= value; }
         }
 
         public TimerEvent(EventPumpDelegate del, int interval, int delay, object[] parameters)
         {
-            ap = del;
+            mCallback = del;
             Interval = interval;
             Delay = delay;
             Parameters = parameters;
@@ -193,7 +193,7 @@ namespace Eltalor.Windows
 
         public bool Execute()
         {
-            ap(Parameters);
+            mCallback(Parameters);
             // A non-positive interval marks a one-shot, so the true result tells the section to
             // drop the event.
             if (Interval <= 0) 
