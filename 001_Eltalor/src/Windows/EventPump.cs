@@ -228,7 +228,7 @@ namespace Eltalor.Windows
 
         public TimerSection(bool autoadjust)
         {
-            AutoAjdust = autoadjust;
+            AutoAdjust = autoadjust;
             mTimer = new Timer();
             // Starts at 500 ms; the first tick replaces this with a period computed from the
             // events.
@@ -303,10 +303,10 @@ namespace Eltalor.Windows
                     interval = Math.Max(1, (int)list[i].Remaining);
                 }
 
-                // With AutoAjdust on, the timer is sped up to the smallest positive interval seen.
+                // With AutoAdjust on, the timer is sped up to the smallest positive interval seen.
                 // Example: events with intervals 100 and 50 start the period at 100, then the
                 // second sets the timer to 50 ms.
-                if (AutoAjdust && list[i].Interval > 0 && list[i].Interval < interval)
+                if (AutoAdjust && list[i].Interval > 0 && list[i].Interval < interval)
                 {
                     mTimer.Interval = list[i].Interval;
                     interval = mTimer.Interval;
@@ -323,7 +323,7 @@ namespace Eltalor.Windows
         }
 
         public long Ticks { get { return mTicks + (System.Environment.TickCount - mLastTick); } }
-        public bool AutoAjdust { get; set; }
+        public bool AutoAdjust { get; set; }
 
         public void Dispose()
         {
