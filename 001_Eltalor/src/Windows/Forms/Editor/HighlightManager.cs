@@ -402,49 +402,49 @@ namespace Eltalor.Windows.Forms.Editor
 
 			string delims = Delimiters;
 			// Each buffer holds twice the range, room for a run of it all with every char escaped.
-			char[] del = new char[2 * ( end - start )];
-			int di = 0;
 			char[] nodel = new char[2 * ( end - start )];
 			int ni = 0;
+			char[] del = new char[2 * ( end - start )];
+			int di = 0;
 
 			for ( int i = start ; i < end ; i++ )
 			{
 				if ( delims.Contains( new char[] { plain[i] } ) )
-				{
-					if ( di > 0 )
-					{
-						tokens.Add( del.Slice( 0, di ).ToStr( ) );
-						di = 0;
-					}
-					// add delimiter into to token;
-					if ( IsRtfReserved( plain[i] ) )
-						nodel[ni++] = '\\';
-					if ( ni > 0 )
-						if ( ( nodel[ni - 1] != plain[i] ) || ( plain[i] == '\n' ) )
-						{
-							tokens.Add( nodel.Slice( 0, ni ).ToStr( ) );
-							ni = 0;
-						}
-					nodel[ni++] = plain[i];
-				}
-				else
 				{
 					if ( ni > 0 )
 					{
 						tokens.Add( nodel.Slice( 0, ni ).ToStr( ) );
 						ni = 0;
 					}
-					// add non-delimiter to token.
+					// add delimiter into to token;
 					if ( IsRtfReserved( plain[i] ) )
 						del[di++] = '\\';
+					if ( di > 0 )
+						if ( ( del[di - 1] != plain[i] ) || ( plain[i] == '\n' ) )
+						{
+							tokens.Add( del.Slice( 0, di ).ToStr( ) );
+							di = 0;
+						}
 					del[di++] = plain[i];
+				}
+				else
+				{
+					if ( di > 0 )
+					{
+						tokens.Add( del.Slice( 0, di ).ToStr( ) );
+						di = 0;
+					}
+					// add non-delimiter to token.
+					if ( IsRtfReserved( plain[i] ) )
+						nodel[ni++] = '\\';
+					nodel[ni++] = plain[i];
 				}
 			}
 
-			if ( ni > 0 )
-				tokens.Add( nodel.Slice( 0, ni ).ToStr( ) );
 			if ( di > 0 )
 				tokens.Add( del.Slice( 0, di ).ToStr( ) );
+			if ( ni > 0 )
+				tokens.Add( nodel.Slice( 0, ni ).ToStr( ) );
 			return tokens;
 		}
 
