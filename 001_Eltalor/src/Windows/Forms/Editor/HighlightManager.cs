@@ -360,7 +360,7 @@ namespace Eltalor.Windows.Forms.Editor
 		{
 			// The +1 skips the empty first table entry. For example, the fore colour (key 0)
 			// becomes \cf1.
-			return @"\cf" + ( ( int )colourTable[hd.Color] + 1 );
+			return @"\cf" + ( colourTable[hd.Color] + 1 );
 		}
 
 		/// <summary>
