@@ -200,8 +200,7 @@ namespace Eltalor
         /// </summary>
         public void Write(string value)
         {
-            Notice n = new Notice(value, NoticeGroup.None, null, false);
-            Write(n);
+            Write(new Notice(value, NoticeGroup.None, null, false));
         }
 
         /// <summary>
@@ -262,14 +261,12 @@ namespace Eltalor
 
         public void Write(System.Exception e)
         {
-            Notice n = new Notice("", NoticeGroup.Error, e, false);
-            Write(n);
+            Write(new Notice("", NoticeGroup.Error, e, false));
         }
 
         public void Write(string title, System.Exception e)
         {
-            Notice n = new Notice(title, NoticeGroup.Error, e, false);
-            Write(n);
+            Write(new Notice(title, NoticeGroup.Error, e, false));
         }
 
         /// <summary>
