@@ -68,7 +68,7 @@ namespace Eltalor.Windows
         {
             // Adapts the EventHandler to the params-array delegate: the sender travels as param[0]
             // and the EventArgs as param[1], matching the argument order passed to Add below.
-            EventPumpDelegate wrapper = new EventPumpDelegate((param) => { object osender = param[0]; EventArgs e = (EventArgs)param[1]; handler(osender, e); });
+            EventPumpDelegate wrapper = new EventPumpDelegate((param) => { handler(param[0], (EventArgs)param[1]); });
 
             if (interval != -1)
             {
