@@ -68,7 +68,7 @@ namespace Eltalor.Windows
         {
             // Adapts the EventHandler to the params-array delegate: the sender travels as param[0]
             // and the EventArgs as param[1], matching the argument order passed to Add below.
-            EventPumpDelegate wrapper = new EventPumpDelegate((param) => { object osender = param[0]; EventArgs e = (EventArgs)param[1]; handler(osender, e); });
+            EventPumpDelegate wrapper = new EventPumpDelegate((param) => { handler(param[0], (EventArgs)param[1]); });
 
             if (interval != -1)
             {
@@ -127,7 +127,7 @@ namespace Eltalor.Windows
     /// </summary>
     class TimerEvent
     {
-        EventPumpDelegate ap;
+        EventPumpDelegate mCallback;
 
         long mLastTick;
         TimerSection mParent;
@@ -135,14 +135,14 @@ namespace Eltalor.Windows
         public event EventPumpDelegate Event
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { ap += value; }
+            add { mCallback += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { ap -= value; }
+            remove { mCallback -= value; }
         }
 
         public TimerEvent(EventPumpDelegate del, int interval, int delay, object[] parameters)
         {
-            ap = del;
+            mCallback = del;
             Interval = interval;
             Delay = delay;
             Parameters = parameters;
@@ -193,7 +193,7 @@ namespace Eltalor.Windows
 
         public bool Execute()
         {
-            ap(Parameters);
+            mCallback(Parameters);
             // A non-positive interval marks a one-shot, so the true result tells the section to
             // drop the event.
             if (Interval <= 0) 
@@ -228,7 +228,7 @@ namespace Eltalor.Windows
 
         public TimerSection(bool autoadjust)
         {
-            AutoAjdust = autoadjust;
+            AutoAdjust = autoadjust;
             mTimer = new Timer();
             // Starts at 500 ms; the first tick replaces this with a period computed from the
             // events.
@@ -303,10 +303,10 @@ namespace Eltalor.Windows
                     interval = Math.Max(1, (int)list[i].Remaining);
                 }
 
-                // With AutoAjdust on, the timer is sped up to the smallest positive interval seen.
+                // With AutoAdjust on, the timer is sped up to the smallest positive interval seen.
                 // Example: events with intervals 100 and 50 start the period at 100, then the
                 // second sets the timer to 50 ms.
-                if (AutoAjdust && list[i].Interval > 0 && list[i].Interval < interval)
+                if (AutoAdjust && list[i].Interval > 0 && list[i].Interval < interval)
                 {
                     mTimer.Interval = list[i].Interval;
                     interval = mTimer.Interval;
@@ -323,7 +323,7 @@ namespace Eltalor.Windows
         }
 
         public long Ticks { get { return mTicks + (System.Environment.TickCount - mLastTick); } }
-        public bool AutoAjdust { get; set; }
+        public bool AutoAdjust { get; set; }
 
         public void Dispose()
         {
