@@ -17,7 +17,7 @@ namespace Eltalor.Boot
 
 			if (buffer.Count >= 6)
 			{
-				string str = ((List<byte>)buffer).ToAscii();
+				string str = buffer.ToAscii();
 
 				if (str.Contains("OK\r\n"))
 				{
@@ -26,7 +26,7 @@ namespace Eltalor.Boot
 				}
 				else if (!ignoreError)
 				{
-					signal.QueueError("Invalid response from device: " + ((List<byte>)buffer).ToAsciiAN());
+					signal.QueueError("Invalid response from device: " + buffer.ToAsciiAN());
 					signal.Complete();
 					buffer.Clear();
 				}

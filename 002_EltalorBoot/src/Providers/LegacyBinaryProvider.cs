@@ -55,11 +55,11 @@ namespace Eltalor.Boot.Providers
         public override void Export(Stream stream)
         {
             int index = 0;
-            IProvider me = (IProvider)this;
+            IProvider me = this;
 
             // Writes the same length-minus-one header that Fill reads, so an exported source image
             // can be loaded again.
-            byte[] lhdr = ((int)(me.Sections[index].Data.Length - 1).Flip()).ToByteArray();
+            byte[] lhdr = (me.Sections[index].Data.Length - 1).Flip().ToByteArray();
             byte[] data = me.Sections[index].Data;
 
             // Fill gives core and DSP images offset 0 and reads them raw; only a source image
