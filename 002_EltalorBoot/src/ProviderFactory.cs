@@ -249,7 +249,7 @@ namespace Eltalor.Boot
             {
                 rv = ProviderBaseType.Source;
             }
-            else if (length == 120832)
+            else if (length == LegacyBinaryProvider.CORE_SIZE)
             {
                 rv = ProviderBaseType.Core;
             }

@@ -22,7 +22,7 @@ namespace Eltalor.Boot.Protocols
         /// <summary>
         /// IOCtrl code used to set the serial data rate on the device stream.
         /// </summary>
-        const int SERIAL_DATARATE = 5243;
+        const int SERIAL_DATARATE = (int)IOControl.SetBaudRate;
 
         private enum State { Connect, Erase, SendChannel, SendLabels, SendScanTables, Completed }
         
@@ -53,7 +53,7 @@ namespace Eltalor.Boot.Protocols
             this.device = device;
             this.reader = new IOStreamReader(device);
             this.readBuffer = new List<byte>();
-            sm.Reset(0);
+            sm.Reset((int)State.Connect);
             // The total counts every label, channel and scan-table entry, so completion reaches 1
             // only after all three stages.
             itotal = (float)pack.Labels.Count + pack.Channels.Count;

@@ -164,7 +164,7 @@ namespace Eltalor.Boot.Protocols
 
                             // CR is the wake-up byte; the device answers with OK once it hears it
                             // at the right speed.
-                            device.WriteByte(0x0D);
+                            device.WriteByte(ASCII.CR);
 
                             // Starts at 1, so the first rate change happens after one more
                             // CONNECT_RATE period, not two.
@@ -182,7 +182,7 @@ namespace Eltalor.Boot.Protocols
 
                                 // Every second timeout the rate is switched, so each speed gets
                                 // two CR attempts before moving on.
-                                if (lastRateCnt == 2)
+                                if (lastRateCnt == BAUDRATE_FLIP)
                                 {
                                     // rateCount wraps to 0 so the list is cycled until
                                     // CONNECT_TIMEOUT stops the machine.
@@ -196,7 +196,7 @@ namespace Eltalor.Boot.Protocols
 
                                 //Anomaly correction
                                 IOCtrl((int)IOControl.DiscardOutBuffer, null);
-                                device.WriteByte(0x0D);
+                                device.WriteByte(ASCII.CR);
                                 
                                 cTimeout.Reset();
 
@@ -280,7 +280,7 @@ namespace Eltalor.Boot.Protocols
                             // read.
                             SetDataRate(ConnectionRates[0]);
 
-                            device.WriteByte(0x0D);
+                            device.WriteByte(ASCII.CR);
 
                             lastRateCnt = 1;
                             cTimeout.Reset(1000);
@@ -297,7 +297,7 @@ namespace Eltalor.Boot.Protocols
                             if (cTimeout.IsTimeout())
                             {
 
-                                if (lastRateCnt == 2)
+                                if (lastRateCnt == BAUDRATE_FLIP)
                                 {
                                     
                                     if (++rateCount == ConnectionRates.Length)
@@ -310,7 +310,7 @@ namespace Eltalor.Boot.Protocols
 
                                 //Anomaly correction
                                 IOCtrl((int)IOControl.DiscardOutBuffer, null);
-                                device.WriteByte(0x0D);
+                                device.WriteByte(ASCII.CR);
 
                                 cTimeout.Reset();
 

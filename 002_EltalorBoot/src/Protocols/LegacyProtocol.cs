@@ -317,7 +317,7 @@ namespace Eltalor.Boot.Protocols
                             uploadRate = LoadRateAuto;
 
                             //Match core file size. (Exact 118kb = 120832 bytes)
-                            if (this.src.Length != 120832) 
+                            if (this.src.Length != Providers.LegacyBinaryProvider.CORE_SIZE) 
                             {
                                 signal.QueueError("Core code size does not match. Must be 118kb.");
                                 signal.Cancel();
@@ -451,7 +451,7 @@ namespace Eltalor.Boot.Protocols
                         else
                         {
                             int ch = MyReadByte();
-                            if (ch == 13)
+                            if (ch == ASCII.CR)
                             {
                                 // Once the core upload starts it is locked against cancel until
                                 // Disconnect releases it.
@@ -698,13 +698,13 @@ namespace Eltalor.Boot.Protocols
                 switch (rt)
                 {
                     case ResponseType.CR://0x0D - \r
-                        if (ch == 0x0D)
+                        if (ch == ASCII.CR)
                             ret = true;
                         break;
                     // Unlike CR, CROnly treats any byte other than CR or '!' as an error and
                     // cancels with Retry.
                     case ResponseType.CROnly:
-                        if (ch == 0x0D)
+                        if (ch == ASCII.CR)
                             ret = true;
                         else
                         {
