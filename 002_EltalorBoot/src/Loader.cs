@@ -31,9 +31,9 @@ namespace Eltalor.Boot
             this.mw.Complete();
         }
 
-		public void Add(IProtocol p, IProvider r, int timer)
+		public void Add(IProtocol protocol, IProvider source, int timer)
 		{
-			this.loaders.Add(new LoaderPair(p, r, timer));
+			this.loaders.Add(new LoaderPair(protocol, source, timer));
 		}
 
 		private void LoaderThread(object state, MonitoredWorker.Signal signal)
@@ -123,10 +123,10 @@ namespace Eltalor.Boot
 
 	public class LoaderPair
 	{
-		public LoaderPair(IProtocol p, IProvider r, int timer)
+		public LoaderPair(IProtocol protocol, IProvider source, int timer)
 		{
-			this.Protocol = p;
-			this.Source = r;
+			this.Protocol = protocol;
+			this.Source = source;
 			this.Timer = timer;
 		}
 

@@ -12,8 +12,8 @@ namespace Eltalor.Boot
         public PType(string file, ProviderBaseType btype, ProviderType type, ProviderType defaultType, string version, string target, bool absolute)
         {
 
-            string e = Path.GetExtension(file);
-            string n = Path.GetFileName(file);
+            string ext = Path.GetExtension(file);
+            string fileName = Path.GetFileName(file);
 
             Version = BVersion.Parse(version);
 
@@ -24,7 +24,7 @@ namespace Eltalor.Boot
 
             BaseType = btype;
             Type = type;
-            Extension = e;
+            Extension = ext;
 
             if (Type == ProviderType.Unknown)
                 Type = defaultType;
@@ -33,13 +33,13 @@ namespace Eltalor.Boot
             // Parse and ChannelPackProvider use to locate the file.
             if (absolute)
             {
-                Name = n + "; ";
+                Name = fileName + "; ";
                 FullName = Path.GetFullPath(file) + "; ";
             }
 
             // Format: "Type.Target, Version, ext", with FullName also prefixed by BaseType.
-            Name += Type + "." + Target + ", " + Version + ", " + e;
-            FullName += BaseType + "." + Type + "." + Target + ", " + Version + ", " + e;
+            Name += Type + "." + Target + ", " + Version + ", " + ext;
+            FullName += BaseType + "." + Type + "." + Target + ", " + Version + ", " + ext;
 
         }
 

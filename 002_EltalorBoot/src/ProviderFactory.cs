@@ -50,7 +50,7 @@ namespace Eltalor.Boot
         }
 
         /// <summary>
-        /// The base type comes from the file name; GetIFullType reads the file's contents only for
+        /// The base type comes from the file name; GetProviderType reads the file's contents only for
         /// a .bin whose name gives no base type.
         /// </summary>
         private static PType GetFullType(string file, ProviderType defaultType)
@@ -58,7 +58,7 @@ namespace Eltalor.Boot
             string version = GetVersionFromName(file);
             string target = GetTargetFromName(file);
             ProviderBaseType baseType = GetBaseType(file);
-            ProviderType type = ProviderFactory.GetIFullType(file, baseType);
+            ProviderType type = ProviderFactory.GetProviderType(file, baseType);
             return new PType(file, baseType, type, defaultType, version, target, true);
         }
 
@@ -87,7 +87,7 @@ namespace Eltalor.Boot
         /// Maps the extension and base type to a concrete type; an extension not listed here
         /// throws, and an unsupported base type throws ProviderInvalidException.
         /// </summary>
-        private static ProviderType GetIFullType(string file, ProviderBaseType bt)
+        private static ProviderType GetProviderType(string file, ProviderBaseType bt)
         {
             ProviderType type = ProviderType.Unknown;
             string ext = Path.GetExtension(file).ToLower();

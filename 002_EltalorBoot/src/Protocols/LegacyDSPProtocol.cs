@@ -252,8 +252,8 @@ namespace Eltalor.Boot.Protocols
 
                             // Bytes for this write: a full partWidth, or the remainder for the
                             // last one, e.g. 500 when sendCnt is 2 of a 2500-byte image.
-                            int t = (src.Length - (sendCnt * partWidth) > partWidth) ? partWidth : (int)src.Length - (sendCnt * partWidth);
-                                device.Write(src.Sections[0].Data, (sendCnt * partWidth), t);
+                            int count = (src.Length - (sendCnt * partWidth) > partWidth) ? partWidth : (int)src.Length - (sendCnt * partWidth);
+                                device.Write(src.Sections[0].Data, (sendCnt * partWidth), count);
 
                             // Fixed pause after each write; no acknowledgment is read between
                             // blocks.

@@ -148,10 +148,10 @@ namespace Eltalor.Boot.Protocols
                     // before.
                     if ((string)data != sp.PortName)
                     {
-                        bool b = sp.IsOpen;
+                        bool wasOpen = sp.IsOpen;
                         sp.Close();
                         sp.PortName = (string)data;
-                        if (b) sp.Open();
+                        if (wasOpen) sp.Open();
                     }
                     break;
                 case (int)IOControl.SetBaudRate:
@@ -507,17 +507,17 @@ namespace Eltalor.Boot.Protocols
                 case SubState.Begin:
                     // Sector byte is the start address / 64 KB; 0x10 is added when the upload rate
                     // differs from LoadRateAuto. E.g. 0x20000 gives sector 2.
-                    byte b = (byte)(((uploadRate != LoadRateAuto?0x10:0)) + (realstart / SECTION_SIZE));
-                    signal.QueueMessage("Sending header [Sector: " + b + ", Blocks(" + BLOCK_SIZE + " bytes): " + codeSize + "]...");
+                    byte sector = (byte)(((uploadRate != LoadRateAuto?0x10:0)) + (realstart / SECTION_SIZE));
+                    signal.QueueMessage("Sending header [Sector: " + sector + ", Blocks(" + BLOCK_SIZE + " bytes): " + codeSize + "]...");
 
                     IOCtrl((int)IOControl.DiscardOutBuffer, null);
                     IOCtrl((int)IOControl.DiscardInBuffer, null);
 
-                    MyWriteByte(b);
+                    MyWriteByte(sector);
                     MyWriteByte((byte)(codeSize >> 8));
                     MyWriteByte((byte)(codeSize & 0xff));
                     // The header repeats its three bytes inverted so the device can check them.
-                    MyWriteByte((byte)~b);
+                    MyWriteByte((byte)~sector);
                     MyWriteByte((byte)(~((byte)(codeSize >> 8))));
                     MyWriteByte((byte)(~((byte)(codeSize & 0xff))));
                     sm.Timeout = HEADER_TIMEOUT;

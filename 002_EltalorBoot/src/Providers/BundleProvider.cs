@@ -38,7 +38,7 @@ namespace Eltalor.Boot.Providers
 
         public string[] GetContents()
         {
-            int[] offsets;
+            int[] lengths;
             string[] contents = new string[0];
 
             if (this.PType.FullName.Contains(';'))
@@ -46,7 +46,7 @@ namespace Eltalor.Boot.Providers
                 string name = this.PType.FullName.Split(new[] { ';' })[0];
                 using (FileStream fs = new FileStream(name, FileMode.Open, FileAccess.Read))
                 {
-                    contents = GetContents(fs, out offsets);
+                    contents = GetContents(fs, out lengths);
                 }
             }
             else
