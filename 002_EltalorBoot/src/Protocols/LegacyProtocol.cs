@@ -148,10 +148,10 @@ namespace Eltalor.Boot.Protocols
                     // before.
                     if ((string)data != sp.PortName)
                     {
-                        bool b = sp.IsOpen;
+                        bool wasOpen = sp.IsOpen;
                         sp.Close();
                         sp.PortName = (string)data;
-                        if (b) sp.Open();
+                        if (wasOpen) sp.Open();
                     }
                     break;
                 case (int)IOControl.SetBaudRate:
@@ -317,7 +317,7 @@ namespace Eltalor.Boot.Protocols
                             uploadRate = LoadRateAuto;
 
                             //Match core file size. (Exact 118kb = 120832 bytes)
-                            if (this.src.Length != 120832) 
+                            if (this.src.Length != Providers.LegacyBinaryProvider.CORE_SIZE) 
                             {
                                 signal.QueueError("Core code size does not match. Must be 118kb.");
                                 signal.Cancel();
@@ -451,7 +451,7 @@ namespace Eltalor.Boot.Protocols
                         else
                         {
                             int ch = MyReadByte();
-                            if (ch == 13)
+                            if (ch == ASCII.CR)
                             {
                                 // Once the core upload starts it is locked against cancel until
                                 // Disconnect releases it.
@@ -507,17 +507,17 @@ namespace Eltalor.Boot.Protocols
                 case SubState.Begin:
                     // Sector byte is the start address / 64 KB; 0x10 is added when the upload rate
                     // differs from LoadRateAuto. E.g. 0x20000 gives sector 2.
-                    byte b = (byte)(((uploadRate != LoadRateAuto?0x10:0)) + (realstart / SECTION_SIZE));
-                    signal.QueueMessage("Sending header [Sector: " + b + ", Blocks(" + BLOCK_SIZE + " bytes): " + codeSize + "]...");
+                    byte sector = (byte)(((uploadRate != LoadRateAuto?0x10:0)) + (realstart / SECTION_SIZE));
+                    signal.QueueMessage("Sending header [Sector: " + sector + ", Blocks(" + BLOCK_SIZE + " bytes): " + codeSize + "]...");
 
                     IOCtrl((int)IOControl.DiscardOutBuffer, null);
                     IOCtrl((int)IOControl.DiscardInBuffer, null);
 
-                    MyWriteByte(b);
+                    MyWriteByte(sector);
                     MyWriteByte((byte)(codeSize >> 8));
                     MyWriteByte((byte)(codeSize & 0xff));
                     // The header repeats its three bytes inverted so the device can check them.
-                    MyWriteByte((byte)~b);
+                    MyWriteByte((byte)~sector);
                     MyWriteByte((byte)(~((byte)(codeSize >> 8))));
                     MyWriteByte((byte)(~((byte)(codeSize & 0xff))));
                     sm.Timeout = HEADER_TIMEOUT;
@@ -698,13 +698,13 @@ namespace Eltalor.Boot.Protocols
                 switch (rt)
                 {
                     case ResponseType.CR://0x0D - \r
-                        if (ch == 0x0D)
+                        if (ch == ASCII.CR)
                             ret = true;
                         break;
                     // Unlike CR, CROnly treats any byte other than CR or '!' as an error and
                     // cancels with Retry.
                     case ResponseType.CROnly:
-                        if (ch == 0x0D)
+                        if (ch == ASCII.CR)
                             ret = true;
                         else
                         {
