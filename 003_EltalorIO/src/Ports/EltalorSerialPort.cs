@@ -73,17 +73,17 @@ namespace Eltalor.IO.Ports
     private void DecodeParameters(SerialPort sp, Dictionary<string, string> @params) {
 
       //1. Determine what portstate is being constructed from:
-      string tortoise = "";      
+      string settings = "";      
       //First option: Index: this will fail if "Port" key is contained within the dictionary.
       if ( @params.ContainsKey( "Port" )) {
         // A named "Port" entry wins. Otherwise the second anonymous token "1" holds the settings
         // string, since "0" was already taken as the address.
-        tortoise = @params["Port"];
+        settings = @params["Port"];
       }else if ( (@params.Count >= 1) && @params.ContainsKey( "1" ) ) {
-        tortoise = @params["1"];
+        settings = @params["1"];
       }
 
-      if (tortoise != "") {
+      if (settings != "") {
         bool isOpen = false;
         // The settings string sets PortName, which an open SerialPort refuses, so an open port is
         // closed and reopened afterwards.
@@ -98,7 +98,7 @@ namespace Eltalor.IO.Ports
         }
 
         // The settings string also sets PortName, which Address then copies back from sp.
-        EltalorSerialPort.SerializeFromString(this.sp, tortoise);
+        EltalorSerialPort.SerializeFromString(this.sp, settings);
 
         this.Address = this.sp.PortName;
 

@@ -64,16 +64,16 @@ namespace Eltalor.IO.Ports
             get { return eos; }
             set {
                 eos = value;
-                int x = 3;
+                int code = 3;
                 switch (value)
                 {
-                    case EOSType.CR: x = 1; break;
-                    case EOSType.CRLF: x = 0; break;
-                    case EOSType.LF: x = 2; break;
-                    case EOSType.None: x = 3; break;
+                    case EOSType.CR: code = 1; break;
+                    case EOSType.CRLF: code = 0; break;
+                    case EOSType.LF: code = 2; break;
+                    case EOSType.None: code = 3; break;
                 }
 
-                Write("++eos " + x);
+                Write("++eos " + code);
             }
         }
 
