@@ -245,15 +245,14 @@ namespace Eltalor.IO.Devices
                 Query("SCR\r");
             }
             SetCapture(true);
-            // 0x147B is passed through as the IOCtrl message id; its value is used as given.
-            IOCtrl(0x147B, 115200);
+            IOCtrl((int)IOControl.SetBaudRate, 115200);
             while (buffer.Count == 0)
             {
                 Write("\x13\x11");
                 Thread.Sleep(200);
                 if (count++ == 25)
                 {
-                    IOCtrl(0x147B, 9600);
+                    IOCtrl((int)IOControl.SetBaudRate, 9600);
                     SetCapture(false);
                     return res;
                 }
@@ -275,7 +274,7 @@ namespace Eltalor.IO.Devices
             }
             // The baud rate must return to 9600 before capture ends, or later queries run at the
             // wrong speed.
-            IOCtrl(0x147B, 9600);
+            IOCtrl((int)IOControl.SetBaudRate, 9600);
             res = buffer.ToArray();
             SetCapture(false);
             return res;
@@ -296,7 +295,7 @@ namespace Eltalor.IO.Devices
                 Query("SCW\r");
             }
             SetCapture(true);
-            IOCtrl(0x147B, 115200);
+            IOCtrl((int)IOControl.SetBaudRate, 115200);
             // Waits for the device to send any byte as its ready signal, and discards it before
             // sending data.
             while (buffer.Count == 0)
@@ -304,7 +303,7 @@ namespace Eltalor.IO.Devices
                 Thread.Sleep(200);
                 if (count++ == 25)
                 {
-                    IOCtrl(0x147B, 9600);
+                    IOCtrl((int)IOControl.SetBaudRate, 9600);
                     SetCapture(false);
                     return;
                 }
@@ -330,7 +329,7 @@ namespace Eltalor.IO.Devices
             {
                 update(cur_count, cur_count);
             }
-            IOCtrl(0x147B, 9600);
+            IOCtrl((int)IOControl.SetBaudRate, 9600);
             SetCapture(false);
         }
 

@@ -42,9 +42,9 @@ namespace Eltalor.IO.Ports
         return 0;
       }
       if (dataModified[endIndex] == 10) {//'\n'
-        dataModified[endIndex] = 13;
-      } else if (dataModified[endIndex] != 13) {//If the User tried to pass '\r' manually, don't tack on another..
-        dataModified.Add(13);
+        dataModified[endIndex] = ASCII.CR;
+      } else if (dataModified[endIndex] != ASCII.CR) {//If the User tried to pass '\r' manually, don't tack on another..
+        dataModified.Add(ASCII.CR);
       }
 
 
