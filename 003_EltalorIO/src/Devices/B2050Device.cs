@@ -128,9 +128,9 @@ namespace Eltalor.IO.Devices
                 int chanCount = res.Length / 20;
                 for (int i = 0; i < chanCount; i++)
                 {
-                    char[] idStr = (((IEnumerable<char>)res).Skip(i * 20).Take(4)).ToArray();
-                    char[] RxStr = (((IEnumerable<char>)res).Skip(i * 20 + 4).Take(8)).ToArray();
-                    char[] TxStr = (((IEnumerable<char>)res).Skip(i * 20 + 12).Take(8)).ToArray();
+                    char[] idStr = res.Skip(i * 20).Take(4).ToArray();
+                    char[] RxStr = res.Skip(i * 20 + 4).Take(8).ToArray();
+                    char[] TxStr = res.Skip(i * 20 + 12).Take(8).ToArray();
                     IDFChannel idf = new IDFChannel()
                     {
                         Id = Int32.Parse(idStr.ToStr()),
