@@ -270,7 +270,6 @@ namespace Eltalor.IO
                     query.Reset(type);
 
                     IOStream.Write(queryData, 0, queryData.Length);
-                    queryData.ToAscii();
                 }
 
 
