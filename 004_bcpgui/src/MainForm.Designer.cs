@@ -167,7 +167,7 @@ namespace bcpgui
 			this.tsbSettings.Size = new System.Drawing.Size(81, 55);
 			this.tsbSettings.Text = "Settings";
 			this.tsbSettings.TextImageRelation = System.Windows.Forms.TextImageRelation.ImageAboveText;
-			this.tsbSettings.Click += new System.EventHandler(this.bExpand_Click);
+			this.tsbSettings.Click += new System.EventHandler(this.tsbSettings_Click);
 			// 
 			// gbDetails
 			// 

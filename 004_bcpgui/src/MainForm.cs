@@ -1073,7 +1073,7 @@ namespace bcpgui
 			}
 		}
 
-		private void bExpand_Click(object sender, EventArgs e)
+		private void tsbSettings_Click(object sender, EventArgs e)
 		{
 			ShowConvertPopup(true);
 		}

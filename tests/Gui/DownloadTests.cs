@@ -155,7 +155,7 @@ namespace Tests.Gui
                 {
                     MainForm form = NewForm();
                     Ui.Open(form, Ui.Write(dir, "radio-dsp-2.0.bin", Random(300, 4)));
-                    Ui.Answering(() => Ui.Call(form, "bExpand_Click", null, EventArgs.Empty), f =>
+                    Ui.Answering(() => Ui.Call(form, "tsbSettings_Click", null, EventArgs.Empty), f =>
                     {
                         f.Controls.OfType<ComboBox>().Single().SelectedItem = "115200";
                         f.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();

@@ -253,7 +253,7 @@ namespace Tests.Gui
             {
                 MainForm form = Ui.NewForm();
                 Ui.Open(form, core);
-                Ui.Answering(() => Ui.Call(form, "bExpand_Click", null, EventArgs.Empty), f =>
+                Ui.Answering(() => Ui.Call(form, "tsbSettings_Click", null, EventArgs.Empty), f =>
                 {
                     f.Controls.OfType<ComboBox>().Single().SelectedIndex = 2;
                     f.Controls.OfType<CheckBox>().Single().Checked = true;
