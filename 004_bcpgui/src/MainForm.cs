@@ -231,7 +231,7 @@ namespace bcpgui
 				// them again.
 				tsbOpen.Visible = false;
 				cbTarget.Enabled = false;
-				ShowConvertPopup(false);
+				ShowPropertyPopup(false);
 				tsbSettings.Visible = false;
 			}
 		}
@@ -569,7 +569,7 @@ namespace bcpgui
 			}
 		}
 
-		private void ShowConvertPopup(bool show)
+		private void ShowPropertyPopup(bool show)
 		{
 			if (show)
 			{
@@ -1075,7 +1075,7 @@ namespace bcpgui
 
 		private void tsbSettings_Click(object sender, EventArgs e)
 		{
-			ShowConvertPopup(true);
+			ShowPropertyPopup(true);
 		}
 
 		private void tsbCancel_Click(object sender, EventArgs e)
