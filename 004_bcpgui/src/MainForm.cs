@@ -609,10 +609,10 @@ namespace bcpgui
 			return title;
 		}
 
-		private string GetConvertName(string p)
+		private string GetConvertName(string path)
 		{
-			string newPath = Path.GetDirectoryName(p).ToPath() +
-				Path.GetFileNameWithoutExtension(p) + ".bin";
+			string newPath = Path.GetDirectoryName(path).ToPath() +
+				Path.GetFileNameWithoutExtension(path) + ".bin";
 
 			return newPath;
 		}
