@@ -611,10 +611,8 @@ namespace bcpgui
 
 		private string GetConvertName(string path)
 		{
-			string newPath = Path.GetDirectoryName(path).ToPath() +
+			return Path.GetDirectoryName(path).ToPath() +
 				Path.GetFileNameWithoutExtension(path) + ".bin";
-
-			return newPath;
 		}
 
 		private ProviderType GetTypeFromTarget()
