@@ -231,7 +231,7 @@ namespace bcpgui
 				// them again.
 				tsbOpen.Visible = false;
 				cbTarget.Enabled = false;
-				ShowConvertPopup(false);
+				ShowPropertyPopup(false);
 				tsbSettings.Visible = false;
 			}
 		}
@@ -569,7 +569,7 @@ namespace bcpgui
 			}
 		}
 
-		private void ShowConvertPopup(bool show)
+		private void ShowPropertyPopup(bool show)
 		{
 			if (show)
 			{
@@ -609,12 +609,10 @@ namespace bcpgui
 			return title;
 		}
 
-		private string GetConvertName(string p)
+		private string GetConvertName(string path)
 		{
-			string newPath = Path.GetDirectoryName(p).ToPath() +
-				Path.GetFileNameWithoutExtension(p) + ".bin";
-
-			return newPath;
+			return Path.GetDirectoryName(path).ToPath() +
+				Path.GetFileNameWithoutExtension(path) + ".bin";
 		}
 
 		private ProviderType GetTypeFromTarget()
@@ -1073,9 +1071,9 @@ namespace bcpgui
 			}
 		}
 
-		private void bExpand_Click(object sender, EventArgs e)
+		private void tsbSettings_Click(object sender, EventArgs e)
 		{
-			ShowConvertPopup(true);
+			ShowPropertyPopup(true);
 		}
 
 		private void tsbCancel_Click(object sender, EventArgs e)
