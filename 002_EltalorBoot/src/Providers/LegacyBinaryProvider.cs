@@ -55,16 +55,15 @@ namespace Eltalor.Boot.Providers
         public override void Export(Stream stream)
         {
             int index = 0;
-            IProvider me = this;
 
             // Writes the same length-minus-one header that Fill reads, so an exported source image
             // can be loaded again.
-            byte[] lhdr = (me.Sections[index].Data.Length - 1).Flip().ToByteArray();
-            byte[] data = me.Sections[index].Data;
+            byte[] lhdr = (this.Sections[index].Data.Length - 1).Flip().ToByteArray();
+            byte[] data = this.Sections[index].Data;
 
             // Fill gives core and DSP images offset 0 and reads them raw; only a source image
             // (offset 0x020000) carries the header, trailer and padding.
-            if (me.Sections[index].Offset == 0)
+            if (this.Sections[index].Offset == 0)
             {
                 stream.Write(data, 0, data.Length);
                 return;
@@ -73,7 +72,7 @@ namespace Eltalor.Boot.Providers
             byte[] trailer = new byte[] { (byte)'G', (byte)'M', (byte)'H', (byte)'!' };
             // Pads header, data and trailer up to a multiple of 256 bytes; a total that is already
             // a multiple still gets a full 256 bytes of padding.
-            byte[] fill = new byte[256 - ((me.Sections[index].Data.Length + 8) % 256)];
+            byte[] fill = new byte[256 - ((this.Sections[index].Data.Length + 8) % 256)];
 
             stream.Write(lhdr, 0, 4);
             stream.Write(data, 0, data.Length);
